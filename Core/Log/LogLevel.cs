@@ -1,0 +1,10 @@
+namespace Toolbox.Mobile.Core.Log
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Warn,
+        Error
+    }
+}
