@@ -1,4 +1,5 @@
 using Toolbox.Mobile.Business.Managers;
+using Toolbox.Mobile.Services;
 using Toolbox.Mobile.Services.Interfaces;
 using Toolbox.Mobile.Ui.Services.Implementations;
 using Toolbox.Mobile.Ui.Services.Interfaces;
@@ -14,12 +15,32 @@ namespace Toolbox.Mobile
 
             var services = builder.Services;
 
+            // Settings
+            services.AddSingleton<ISettingService, SettingService>();
+            services.AddSingleton<EnvironmentHelper>();
+
             // Storage and encryption
             services.AddSingleton<EncryptionManager>();
             services.AddSingleton<IStorageService, StorageService>();
             services.AddSingleton<ISecureStorageService, SecureStorageService>();
             services.AddSingleton<IEncryptionService, EncryptionService>();
             services.AddSingleton<IPersistenceService, PersistenceService>();
+
+            // Analytics (part 001)
+
+            // Connectivity, REST web service and sign-in (part 003)
+
+            // Session, permissions, messages, QR, PDF and navigation (part 003)
+
+            // Clients (part 005)
+
+            // Assessments (part 002) and their validators (part 004)
+
+            // Referrals and classification (part 002)
+
+            // Sync (part 002)
+
+            // Assessment screen (part 004)
 
             return builder.Build();
         }

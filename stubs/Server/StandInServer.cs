@@ -1,0 +1,39 @@
+// Stand-in for the program's back-end server: an in-memory ASP.NET Core minimal API on loopback
+// with only the endpoints that the program's services call. Sign-in is a plain stand-in.
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+
+namespace Stubs.Server;
+
+public static class StandInServer
+{
+    /// <summary>
+    /// Builds the server on <paramref name="url"/> (port 0 takes a free port).
+    /// </summary>
+    public static WebApplication Build(string url)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls(url);
+        builder.Logging.ClearProviders();
+
+        // In-memory stores, one per area
+
+        var app = builder.Build();
+
+        // Endpoints, one file per area
+
+        return app;
+    }
+
+    /// <summary>
+    /// Starts the server on a free loopback port and gives it with its base address.
+    /// </summary>
+    public static async Task<(WebApplication App, string BaseAddress)> StartAsync()
+    {
+        var app = Build("http://127.0.0.1:0");
+        await app.StartAsync();
+        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        return (app, address);
+    }
+}
