@@ -1,0 +1,8 @@
+namespace Toolbox.Mobile.Services.Models.EnumTypes
+{
+    public enum AnalyticsTypeServiceModel
+    {
+        Event,
+        Timing
+    }
+}
