@@ -1,4 +1,8 @@
+using Toolbox.Mobile.Assessments.Pipelines;
+using Toolbox.Mobile.Assessments.Repositories;
+using Toolbox.Mobile.Assessments.Ui.Factories;
 using Toolbox.Mobile.Business.Managers;
+using Toolbox.Mobile.Business.Repositories;
 using Toolbox.Mobile.Services;
 using Toolbox.Mobile.Services.Interfaces;
 using Toolbox.Mobile.Ui.Services.Implementations;
@@ -35,6 +39,11 @@ namespace Toolbox.Mobile
             // Clients (part 005)
 
             // Assessments (part 002) and their validators (part 004)
+            services.AddSingleton<QuestionRepository>();
+            services.AddSingleton<VersionRepository>();
+            services.AddSingleton<AssessmentRepository>();
+            services.AddSingleton<UserRepository>();
+            services.AddSingleton<IAssessmentValidatorFactory, AssessmentValidatorFactory>();
 
             // Referrals and classification (part 002)
 

@@ -234,7 +234,7 @@ public static partial class AssessmentModelExtensions
 
                 foreach (QuestionModel? visibleQuestion in sec.Questions)
                 {
-                    QuestionExtensions.Validate(visibleQuestion, answers: answers, assessmentValidator: assessment.AssessmentValidator);
+                    QuestionExtensions.Validate(visibleQuestion, answers: answers, answerChanged: null, assessmentValidator: assessment.AssessmentValidator);
                 }
             }
 

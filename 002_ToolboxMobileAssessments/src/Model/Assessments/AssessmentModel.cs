@@ -134,7 +134,7 @@ public class AssessmentModel : Toolbox.Mobile.Business.Definitions.Model.Assessm
     /// Returns false when PostInstanceSetup has not built the pipeline, or when a run is in
     /// progress and addToBacklog is false. Answer-change events always pass true.
     /// </summary>
-    public bool Validate(AnswerModel answerChanged, Func<AnswerModel, Task> onValidationCompleted = null, bool addToBacklog = false)
+    public override bool Validate(AnswerModel answerChanged, Func<AnswerModel, Task> onValidationCompleted = null, bool addToBacklog = false)
     {
         if (_validationPipeline != null)
         {

@@ -1,0 +1,13 @@
+namespace Toolbox.Mobile.Assessments.Model;
+
+/// <summary>
+/// A questionnaire-wide check: it fails when all its calculations hold, and then gives its message
+/// with its severity (FATAL or WARNING).
+/// </summary>
+public class ValidationModel
+{
+    public int ValidationId { get; set; }
+    public string Message { get; set; }
+    public string Severity { get; set; }
+    public List<CalculationModel> Calculations { get; set; } = [];
+}

@@ -1,0 +1,13 @@
+namespace Toolbox.Mobile.Assessments.Repositories;
+
+/// <summary>
+/// Which of a version's questionnaires an assessment is answered on.
+/// </summary>
+public enum QuestionLoaderMode
+{
+    Normal,
+    EndOfLifePathway,
+    ExceptionCircumstancesPathway,
+    Default = Normal,
+    ECPathway = ExceptionCircumstancesPathway
+}

@@ -1,0 +1,8 @@
+namespace Toolbox.Mobile.Business.Repositories;
+
+/// <summary>
+/// The users kept on the device.
+/// </summary>
+public class UserRepository
+{
+}
