@@ -1,3 +1,6 @@
+using Plugin.Fingerprint;
+using Plugin.Fingerprint.Abstractions;
+using toolbox.mobile.services.analytics.google;
 using Toolbox.Mobile.Business.Managers;
 using Toolbox.Mobile.Services;
 using Toolbox.Mobile.Services.Interfaces;
@@ -27,6 +30,13 @@ namespace Toolbox.Mobile
             services.AddSingleton<IPersistenceService, PersistenceService>();
 
             // Analytics (part 001)
+            services.AddSingleton<IFingerprint>(CrossFingerprint.Current);
+            services.AddSingleton<IHardwareService, HardwareService>();
+            services.AddSingleton<IProxyInfoProvider, ProxyInfoProvider>();
+            services.AddSingleton<IConnectivityState, ConnectivityState>();
+            services.AddSingleton<IPubSubService, WeakReferencePubSubService>();
+            services.AddSingleton<GAnalyticsManager>();
+            services.AddSingleton<IAnalyticsService, AnalyticsService>();
 
             // Connectivity, REST web service and sign-in (part 003)
 

@@ -53,7 +53,7 @@ namespace toolbox.mobile.services.analytics.google
         /// <summary>
         /// The URI to post to in order to send events
         /// </summary>
-        private Uri GoogleAnalyticsUrl => new($"https://www.google-analytics.com/mp/collect?api_secret={_settingService.GoogleAnalyticsAPISecret}&measurement_id={_settingService.GoogleAnalyticsMeasurementId}");
+        private Uri GoogleAnalyticsUrl => new($"{_settingService.GetSetting<string>("GoogleAnalyticsHost", false, "https://www.google-analytics.com")}/mp/collect?api_secret={_settingService.GoogleAnalyticsAPISecret}&measurement_id={_settingService.GoogleAnalyticsMeasurementId}");
 
         /// <summary>
         /// An ID used to identity the device the analytics events are happening on (a concatenation of deviceid.userlogin)

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Builder;
 using Stubs.Platform;
 using Stubs.Server;
 using Toolbox.Mobile;
-using Toolbox.Mobile.Services.Interfaces;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -20,10 +19,13 @@ public static class TestApp
 
     private static readonly Lazy<(MauiApp App, Window Window)> Started = new(() =>
     {
-        var started = PhonePlatform.Start(MauiProgram.CreateMauiApp,
-                                          Path.Combine(Path.GetTempPath(), "toolbox-tests-" + Guid.NewGuid().ToString("N")));
-        started.App.Services.GetRequiredService<ISettingService>().SetSetting("EnvironmentHost", ServerAddress, false);
-        return started;
+        // Set before the start: the program's services reach their hosts from the start.
+        foreach (var host in new[] { "EnvironmentHost", "GoogleAnalyticsHost" })
+        {
+            PhonePlatform.Preferences.Set(host, ServerAddress);
+        }
+        return PhonePlatform.Start(MauiProgram.CreateMauiApp,
+                                   Path.Combine(Path.GetTempPath(), "toolbox-tests-" + Guid.NewGuid().ToString("N")));
     });
 
     public static MauiApp App => Started.Value.App;
