@@ -31,6 +31,13 @@ namespace Toolbox.Mobile
             // Connectivity, REST web service and sign-in (part 003)
 
             // Session, permissions, messages, QR, PDF and navigation (part 003)
+            services.AddSingleton<IPubSubService, WeakReferencePubSubService>();
+            services.AddSingleton<IInactivitySessionService, InactivitySessionService>();
+            services.AddSingleton<IMessageService, MessageService>();
+            services.AddSingleton<IPermissionsService, PermissionsService>();
+            services.AddSingleton<IQRCodeService, QRCodeService>();
+            services.AddSingleton<IPdfService, PdfService>();
+            services.AddSingleton<INavigationService, NavigationService>();
 
             // Clients (part 005)
 

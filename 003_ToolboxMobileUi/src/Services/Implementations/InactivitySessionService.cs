@@ -110,10 +110,6 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
             // Must be set before ExtendSession, which does nothing while the session is inactive.
             IsSessionActive = true;
 
-            // Runs before any new timeout below is applied, so the first expiration uses the
-            // previous duration.
-            ExtendSession();
-
             if(appInactivityTimeoutInSeconds != null)
             {
                 AppInactivityTimeout = appInactivityTimeoutInSeconds.Value;
@@ -124,6 +120,9 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
             {
                 AssessmentExpiredDays = assessmentExpiredTimeInDays.Value;
             }
+
+            // Runs after any new timeout above is applied, so the first expiration uses it.
+            ExtendSession();
 
             // The task completes only when the session expires or is ended.
             await StartSessionTimerAsync();

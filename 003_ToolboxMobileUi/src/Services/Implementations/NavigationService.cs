@@ -164,7 +164,7 @@ public class NavigationService : INavigationService
     public BasePopup? GetPopup(string navigatePage, params object[] args)
     {
         BasePopup? popup = GetInstanceFromNavigatePopup(navigatePage, args);
-        string className = TypeDescriptor.GetClassName(popup);
+        string className = popup == null ? navigatePage : TypeDescriptor.GetClassName(popup);
         Logger.Info($"NavigationService.GetPopup: Popup with Page {className}");
         return popup;
     }

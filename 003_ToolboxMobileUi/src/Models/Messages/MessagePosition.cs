@@ -1,0 +1,12 @@
+namespace Toolbox.Mobile.Ui.Models.Messages
+{
+    /// <summary>
+    /// Where a message shows on the screen.
+    /// </summary>
+    public enum MessagePosition
+    {
+        Top,
+        Center,
+        Bottom
+    }
+}

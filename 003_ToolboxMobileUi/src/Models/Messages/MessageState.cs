@@ -1,0 +1,12 @@
+namespace Toolbox.Mobile.Ui.Models.Messages
+{
+    /// <summary>
+    /// The kind of a message.
+    /// </summary>
+    public enum MessageState
+    {
+        Information,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,20 @@
+namespace Toolbox.Mobile.Ui.Models.QRScanner
+{
+    /// <summary>
+    /// The kinds of metadata a reader finds beside a barcode's value.
+    /// </summary>
+    public enum MetadataType
+    {
+        Other,
+        Orientation,
+        ByteSegments,
+        ErrorCorrectionLevel,
+        IssueNumber,
+        SuggestedPrice,
+        PossibleCountry,
+        UpcEanExtension,
+        Pdf417ExtraMetadata,
+        StructuredAppendSequence,
+        StructuredAppendParity
+    }
+}

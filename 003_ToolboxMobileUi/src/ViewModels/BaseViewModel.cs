@@ -1,0 +1,11 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Toolbox.Mobile.Ui.ViewModels
+{
+    /// <summary>
+    /// The base of the view models that the navigation service binds to pages.
+    /// </summary>
+    public abstract class BaseViewModel : ObservableObject
+    {
+    }
+}
