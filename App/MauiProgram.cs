@@ -31,7 +31,6 @@ namespace Toolbox.Mobile
             // Connectivity, REST web service and sign-in (part 003)
 
             // Session, permissions, messages, QR, PDF and navigation (part 003)
-            services.AddSingleton<IPubSubService, WeakReferencePubSubService>();
             services.AddSingleton<IInactivitySessionService, InactivitySessionService>();
             services.AddSingleton<IMessageService, MessageService>();
             services.AddSingleton<IPermissionsService, PermissionsService>();
