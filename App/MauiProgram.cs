@@ -1,3 +1,6 @@
+using Plugin.Fingerprint;
+using Plugin.Fingerprint.Abstractions;
+using toolbox.mobile.services.analytics.google;
 using Toolbox.Mobile.Assessments.Pipelines;
 using Toolbox.Mobile.Assessments.Repositories;
 using Toolbox.Mobile.Assessments.Ui.Factories;
@@ -31,10 +34,23 @@ namespace Toolbox.Mobile
             services.AddSingleton<IPersistenceService, PersistenceService>();
 
             // Analytics (part 001)
+            services.AddSingleton<IFingerprint>(CrossFingerprint.Current);
+            services.AddSingleton<IHardwareService, HardwareService>();
+            services.AddSingleton<IProxyInfoProvider, ProxyInfoProvider>();
+            services.AddSingleton<IConnectivityState, ConnectivityState>();
+            services.AddSingleton<IPubSubService, WeakReferencePubSubService>();
+            services.AddSingleton<GAnalyticsManager>();
+            services.AddSingleton<IAnalyticsService, AnalyticsService>();
 
             // Connectivity, REST web service and sign-in (part 003)
 
             // Session, permissions, messages, QR, PDF and navigation (part 003)
+            services.AddSingleton<IInactivitySessionService, InactivitySessionService>();
+            services.AddSingleton<IMessageService, MessageService>();
+            services.AddSingleton<IPermissionsService, PermissionsService>();
+            services.AddSingleton<IQRCodeService, QRCodeService>();
+            services.AddSingleton<IPdfService, PdfService>();
+            services.AddSingleton<INavigationService, NavigationService>();
 
             // Clients (part 005)
 

@@ -18,11 +18,13 @@ public static class StandInServer
         builder.Logging.ClearProviders();
 
         // In-memory stores, one per area
+        builder.Services.AddSingleton<AnalyticsStore>();
         builder.Services.AddSingleton<AssessmentStore>();
 
         var app = builder.Build();
 
         // Endpoints, one file per area
+        app.MapAnalyticsEndpoints();
         app.MapAssessmentEndpoints();
 
         return app;
