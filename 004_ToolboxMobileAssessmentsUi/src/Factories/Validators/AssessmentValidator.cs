@@ -14,11 +14,8 @@ namespace Toolbox.Mobile.Assessments.Ui.Factories.Validators;
 /// </summary>
 public abstract class AssessmentValidator : IAssessmentValidator
 {
-    private static readonly ParameterExpression[] Parameters =
-    [
-        Expression.Parameter(typeof(AnswerModel), ""),
-        Expression.Parameter(typeof(IEnumerable<AnswerModel>), "answers")
-    ];
+    private static readonly ParameterExpression Answer = Expression.Parameter(typeof(AnswerModel), "");
+    private static readonly ParameterExpression Answers = Expression.Parameter(typeof(IEnumerable<AnswerModel>), "answers");
 
     private readonly ConcurrentDictionary<string, Func<AnswerModel, IEnumerable<AnswerModel>, bool>> _compiled = new();
 
@@ -31,6 +28,9 @@ public abstract class AssessmentValidator : IAssessmentValidator
 
     public AnswerModel? FirstOrDefault(string linq, IEnumerable<AnswerModel> answers) => Where(linq, answers).FirstOrDefault();
 
-    private static Func<AnswerModel, IEnumerable<AnswerModel>, bool> Compile(string linq) =>
-        (Func<AnswerModel, IEnumerable<AnswerModel>, bool>)DynamicExpressionParser.ParseLambda(Parameters, typeof(bool), linq).Compile();
+    private static Func<AnswerModel, IEnumerable<AnswerModel>, bool> Compile(string linq)
+    {
+        var condition = DynamicExpressionParser.ParseLambda([Answer], typeof(bool), linq, new Dictionary<string, object> { ["answers"] = Answers });
+        return Expression.Lambda<Func<AnswerModel, IEnumerable<AnswerModel>, bool>>(condition.Body, Answer, Answers).Compile();
+    }
 }
