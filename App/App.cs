@@ -1,3 +1,5 @@
+using Toolbox.Mobile.Services.Interfaces;
+
 namespace Toolbox.Mobile
 {
     /// <summary>
@@ -6,6 +8,12 @@ namespace Toolbox.Mobile
     /// </summary>
     public class App : Application
     {
+        public App(IServiceProvider services)
+        {
+            // Keeps the connectivity state from the start; the web service and analytics read it.
+            services.GetRequiredService<IConnectivityService>();
+        }
+
         protected override Window CreateWindow(IActivationState activationState)
             => new Window(new NavigationPage(new ContentPage { Title = "Toolbox" }));
     }

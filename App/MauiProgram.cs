@@ -39,6 +39,9 @@ namespace Toolbox.Mobile
             services.AddSingleton<IAnalyticsService, AnalyticsService>();
 
             // Connectivity, REST web service and sign-in (part 003)
+            services.AddSingleton<IAuthenticationService, AuthenticationService>();
+            services.AddSingleton<IRestWebService, RestWebService>();
+            services.AddSingleton<IConnectivityService, ConnectivityService>();
 
             // Session, permissions, messages, QR, PDF and navigation (part 003)
 

@@ -63,8 +63,8 @@ namespace Toolbox.Mobile.Services
             };
             fill(googleAnalyticsEvent.Params);
 
-            // Off the caller's thread: the manager may wait up to 5 s for its send lock.
-            _ = Task.Run(() => _analyticsManager.AddEvent(googleAnalyticsEvent));
+            // Queued at once; a send that a full queue starts is not awaited.
+            _ = _analyticsManager.AddEvent(googleAnalyticsEvent);
             return googleAnalyticsEvent;
         }
     }

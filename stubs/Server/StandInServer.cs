@@ -19,21 +19,26 @@ public static class StandInServer
 
         // In-memory stores, one per area
         builder.Services.AddSingleton<AnalyticsStore>();
+        builder.Services.AddSingleton<SignInStore>();
 
         var app = builder.Build();
 
         // Endpoints, one file per area
         app.MapAnalyticsEndpoints();
+        app.MapConnectivityEndpoints();
+        app.MapSignInEndpoints();
 
         return app;
     }
 
     /// <summary>
-    /// Starts the server on a free loopback port and gives it with its base address.
+    /// Starts the server on a free loopback port and gives it with its base address;
+    /// <paramref name="mapMore"/> maps a host's own endpoints before the start.
     /// </summary>
-    public static async Task<(WebApplication App, string BaseAddress)> StartAsync()
+    public static async Task<(WebApplication App, string BaseAddress)> StartAsync(Action<WebApplication> mapMore = null)
     {
         var app = Build("http://127.0.0.1:0");
+        mapMore?.Invoke(app);
         await app.StartAsync();
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return (app, address);

@@ -1,8 +1,8 @@
 using System.Text.Json;
 using Stubs.Server;
 using toolbox.mobile.services.analytics.google;
+using Toolbox.Mobile.Services;
 using Toolbox.Mobile.Services.Interfaces;
-using Toolbox.Mobile.Services.Models.Analytics.Event.Timing;
 using Toolbox.Mobile.Services.Models.EnumTypes;
 using Toolbox.Mobile.Services.Models.PubSub;
 using Toolbox.Mobile.Ui.Analytics.Models;
@@ -132,37 +132,20 @@ public class AnalyticsTests : IDisposable
     }
 
     [Fact]
-    public async Task Logged_timings_actions_and_navigations_reach_the_endpoint_as_events()
+    public async Task Timed_api_calls_actions_and_navigations_reach_the_endpoint_as_events()
     {
         _settings.GoogleAnalyticsEventLimit = 3;
-        var analytics = TestApp.Get<IAnalyticsService>();
-        var timing = (APITimingEvent)analytics.LogEvent(AnalyticsTypeServiceModel.Timing, null, "https://server/api/thing");
-        timing.Start();
-        timing.Update(System.Net.HttpStatusCode.OK);
-        timing.Stop();
-        analytics.LogEvent(AnalyticsTypeServiceModel.Event, "Next section", "AssessmentVM");
+        var healthcheck = TestApp.Get<EnvironmentHelper>().HealthcheckUri;
+        Assert.True(await TestApp.Get<IRestWebService>().CanReachUriAsync(new Uri(healthcheck)));
+        TestApp.Get<IAnalyticsService>().LogEvent(AnalyticsTypeServiceModel.Event, "Next section", "AssessmentVM");
         TestApp.Get<IPubSubService>().Raise("NavigationAnalytics",
             new PubSubEventArgs("NavigationAnalytics", new AnalyticsEventModel { TypeOfAnalytics = AnalyticsTypeServiceModel.Event, Source = "ClientPage" }));
 
-        var events = await Poll(() => _store.Batches.SelectMany(Events).ToList(), e => e.Count >= 3);
+        var events = await TestNetwork.Poll(() => _store.Batches.SelectMany(Events).ToList(), e => e.Count >= 3);
         var byName = events.ToDictionary(e => e.GetProperty("name").GetString(), e => e.GetProperty("params"));
-        Assert.Equal("https://server/api/thing", byName["api_timing"].GetProperty("ac_endpoint").GetString());
+        Assert.Equal(healthcheck, byName["api_timing"].GetProperty("ac_endpoint").GetString());
         Assert.Equal("200", byName["api_timing"].GetProperty("ac_status_code").GetString());
         Assert.Equal("Next section", byName["user_action"].GetProperty("ac_action_name").GetString());
         Assert.Equal("ClientPage", byName["screen_view"].GetProperty("screen_name").GetString());
-    }
-
-    /// <summary>
-    /// Reads <paramref name="read"/> until <paramref name="done"/> holds, for up to 30 seconds.
-    /// </summary>
-    internal static async Task<T> Poll<T>(Func<T> read, Func<T, bool> done)
-    {
-        var value = read();
-        for (var waited = 0; !done(value) && waited < 30_000; waited += 100)
-        {
-            await Task.Delay(100);
-            value = read();
-        }
-        return value;
     }
 }

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Builder;
 using Stubs.Platform;
 using Stubs.Server;
 using Toolbox.Mobile;
+using Toolbox.Mobile.Services.Interfaces;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -15,17 +16,23 @@ namespace Program.Tests;
 public static class TestApp
 {
     private static readonly Lazy<(WebApplication App, string BaseAddress)> StartedServer = new(() =>
-        StandInServer.StartAsync().GetAwaiter().GetResult());
+        StandInServer.StartAsync(TestEndpoints.Map).GetAwaiter().GetResult());
 
     private static readonly Lazy<(MauiApp App, Window Window)> Started = new(() =>
     {
         // Set before the start: the program's services reach their hosts from the start.
-        foreach (var host in new[] { "EnvironmentHost", "GoogleAnalyticsHost" })
+        foreach (var host in new[] { "EnvironmentHost", "GoogleAnalyticsHost", "InternetCheckHost" })
         {
             PhonePlatform.Preferences.Set(host, ServerAddress);
         }
-        return PhonePlatform.Start(MauiProgram.CreateMauiApp,
-                                   Path.Combine(Path.GetTempPath(), "toolbox-tests-" + Guid.NewGuid().ToString("N")));
+        var started = PhonePlatform.Start(MauiProgram.CreateMauiApp,
+                                          Path.Combine(Path.GetTempPath(), "toolbox-tests-" + Guid.NewGuid().ToString("N")));
+
+        // The connectivity service's first checks run in the background and end with a
+        // re-authentication: wait for it, so that no test runs alongside them.
+        SpinWait.SpinUntil(() => ServerGet<SignInStore>().Reauthentications > 0, TimeSpan.FromSeconds(30));
+        started.App.Services.GetRequiredService<IConnectivityService>().PerformReAuthenticateNow().GetAwaiter().GetResult();
+        return started;
     });
 
     public static MauiApp App => Started.Value.App;

@@ -39,7 +39,7 @@ public class ConnectivityService : IConnectivityService, IConnectivityState
     public event EventHandler? HeathAccessChanged;
     public event EventHandler? AuthenticateChanged;
 
-    private readonly String _internetConnectionHostName = "https://www.google.com";
+    private String _internetConnectionHostName => _environmentHelper.InternetCheckHost;
 
     /// <summary>
     /// Static, so every instance of this service shares these four locks. Each admits one caller at
@@ -105,8 +105,8 @@ public class ConnectivityService : IConnectivityService, IConnectivityState
                 var reauthenticate = await _restWebService.Reauthenticate();
 
                 result.ErrorMessage = reauthenticate.error;
-                result.TokenValid = !reauthenticate.revoked;
-                result.CanAuthenticate = reauthenticate.valid;
+                result.TokenValid = !reauthenticate.isInvalidKey;
+                result.CanAuthenticate = reauthenticate.success;
             }
             catch (InternalServerException _)
             {
@@ -366,6 +366,8 @@ public class ConnectivityService : IConnectivityService, IConnectivityState
     {
         var isInternetReachable = IsOnline ? await _restWebService.CanReachUriAsync(new Uri(_internetConnectionHostName)) : false;
         SetInternetConnection(isInternetReachable);
+
+        CheckForInternetAccessRestored();
     }
 
     void SetInternetConnection(Boolean isInternetReachable)
@@ -382,9 +384,6 @@ public class ConnectivityService : IConnectivityService, IConnectivityState
                 ///We have to fire the event from the main thread or else the notifications all occur on non main threads causing WinUI nuget references to explode.
                 InternetChanged?.Invoke(this, EventArgs.Empty);
             });
-
-            // The recheck timer is started or stopped only when HasInternet changes.
-            CheckForInternetAccessRestored();
         }
     }
 
