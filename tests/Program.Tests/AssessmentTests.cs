@@ -1,5 +1,3 @@
-using System.Globalization;
-using System.Text.Json;
 using Toolbox.Mobile.Assessments.Extensions;
 using Toolbox.Mobile.Assessments.Model;
 using Toolbox.Mobile.Assessments.Model.Assessments;
@@ -21,9 +19,16 @@ public class AssessmentTests
     private readonly QuestionRepository _questionRepository = TestApp.Get<QuestionRepository>();
 
     [Fact]
-    public async Task A_questionnaire_is_set_up_for_the_assessments_version_and_pathway()
+    public async Task Questionnaires_come_down_and_one_is_set_up_for_the_assessments_version_and_pathway()
     {
         var assessment = await NewAssessmentAsync(setUp: false);
+        Assert.Equal((12.1, 1.0), (assessment.UIVersion.AssessmentVersionId, assessment.UIVersion.UIVersionNumber));
+        var versions = TestApp.Get<VersionRepository>();
+        Assert.Equal(12.0, (await versions.GetUIVersionAsync("Home support", new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero))).AssessmentVersionId);
+        Assert.Equal(("ANACC", 1.3), ((await versions.GetUIVersionAsync("UA", DateTimeOffset.Now)).Type, (await versions.GetUIVersionAsync("New", DateTimeOffset.Now)).UIVersionNumber));
+        Assert.Null(await versions.GetUIVersionAsync("Home support", new DateTimeOffset(2020, 1, 1, 0, 0, 0, TimeSpan.Zero)));
+        Assert.Equal(["1", "3"], (await versions.GetActiveLovVersions()).Order());
+
         await SetUpAsync(assessment);
         Assert.Equal(["Triage", "Daily living", "Support", "Health"], assessment.GetSections().Select(s => s.SectionName));
 
@@ -229,7 +234,7 @@ public class AssessmentTests
         {
             Id = Guid.NewGuid().ToString(),
             AssessmentType = "Home support",
-            UIVersion = new AssessmentUIVersionModel { Type = "IAT", AssessmentVersionId = 12.1, UIVersionNumber = 1.0, IsCurrent = true, Version = new() { HealthConditionVersion = "3" } }
+            UIVersion = await TestApp.Get<VersionRepository>().GetUIVersionAsync("Home support", DateTimeOffset.Now)
         };
         assessment.PostInstanceSetup(TestApp.Get<AssessmentRepository>(), TestApp.Get<IPubSubService>(), TestApp.Get<IAssessmentValidatorFactory>());
         if (setUp)
@@ -250,15 +255,8 @@ public class AssessmentTests
 
     private static readonly Lazy<Task> QuestionnairesKept = new(async () =>
     {
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Data", "Assessments", "Questionnaires")))
-        {
-            var parts = Path.GetFileNameWithoutExtension(file).Split('_');
-            var questionnaire = JsonSerializer.Deserialize(File.ReadAllText(file), AssessmentsSerializerContext.Default.QuestionnaireServiceModel);
-            foreach (var (mode, configuration) in questionnaire.Configurations)
-            {
-                await TestApp.Get<QuestionRepository>().SaveAsync(parts[0], double.Parse(parts[1], CultureInfo.InvariantCulture), double.Parse(parts[2], CultureInfo.InvariantCulture), Enum.Parse<QuestionLoaderMode>(mode), configuration);
-            }
-        }
+        Assert.True((await TestNetwork.SignIn()).success);
+        await TestApp.Get<VersionRepository>().DownloadConfigurationsAsync();
     });
 
     /// <summary>
