@@ -11,12 +11,14 @@ public static class AssessmentEndpoints
 {
     public static void MapAssessmentEndpoints(this WebApplication app)
     {
-        app.MapGet("/api/assessments/versions", (AssessmentStore store) => Json(store.Versions));
+        var endpoints = app.MapGroup("/api").RequireSignIn();
 
-        app.MapGet("/api/assessments/questionnaires/{type}/{assessmentVersionId}/{uiVersionNumber}", (string type, string assessmentVersionId, string uiVersionNumber, AssessmentStore store) =>
+        endpoints.MapGet("/assessments/versions", (AssessmentStore store) => Json(store.Versions));
+
+        endpoints.MapGet("/assessments/questionnaires/{type}/{assessmentVersionId}/{uiVersionNumber}", (string type, string assessmentVersionId, string uiVersionNumber, AssessmentStore store) =>
             Json(store.FindQuestionnaire(type, double.Parse(assessmentVersionId, CultureInfo.InvariantCulture), double.Parse(uiVersionNumber, CultureInfo.InvariantCulture))));
 
-        app.MapGet("/api/lovs/healthconditions/{version}", (string version, AssessmentStore store) => Json(store.FindHealthConditions(version)));
+        endpoints.MapGet("/lovs/healthconditions/{version}", (string version, AssessmentStore store) => Json(store.FindHealthConditions(version)));
     }
 
     private static IResult Json(JsonNode? node) => node is null ? Results.NotFound() : Results.Text(node.ToJsonString(), "application/json");

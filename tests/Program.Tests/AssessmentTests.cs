@@ -38,6 +38,8 @@ public class AssessmentTests
         Assert.Same(questionnaire, assessment.AssessmentLovs);
         assessment.SetupQuestions(_questionRepository, true, true, forceSetup: true);
         Assert.Equal(["Triage", "End of life"], assessment.GetSections().Select(s => s.SectionName));
+        assessment.SetupQuestions(_questionRepository, false, true, forceSetup: true);
+        Assert.Equal("Exceptional circumstances", assessment.GetSections().Last().SectionName);
 
         var other = await NewAssessmentAsync(setUp: false);
         Assert.NotSame(assessment.GetQuestions()[1], (await SetUpAsync(other)).GetQuestions()[1]);
