@@ -98,6 +98,8 @@ public class AssessmentTests
 
         await ChangeAsync(assessment, 3, "Daughter");
         Assert.True(livesWith.IsValid);
+        // The changed answers are kept on the device.
+        await Until(() => TestApp.Get<AssessmentRepository>().GetAnswersAsync(assessment.Id).ContinueWith(read => read.IsCompletedSuccessfully && read.Result?.Any(a => a.QuestionId == 3 && a.AnswerValue == "Daughter") == true).Result);
         // The question that prepopulates from it takes the value.
         Assert.Equal("Daughter", Answer(assessment, 26).AnswerValue);
 

@@ -54,6 +54,15 @@ public class AssessmentValidationPipeline
                 {
                     await _assessmentRepository.SaveAsync(_assessment);
                 }
+            }
+            catch (Exception e)
+            {
+                Logger.Exception(e);
+            }
+
+            // A validation that failed still ends, so that whoever waits for it goes on.
+            try
+            {
                 if (request.OnValidationEnd != null)
                 {
                     await request.OnValidationEnd(request.AnswerToValidate);

@@ -1,6 +1,5 @@
 using System.Collections.Specialized;
 using System.ComponentModel;
-using System.Text.Json.Serialization;
 using Toolbox.Mobile.Assessments.Model;
 using Toolbox.Mobile.Assessments.Model.Questions;
 using Toolbox.Mobile.Business.Definitions.Models;
@@ -35,7 +34,6 @@ namespace Toolbox.Mobile.Business.Definitions.Model.Assessments
         /// <summary>
         /// While set, answer changes mark nothing and start no validation.
         /// </summary>
-        [JsonIgnore]
         public bool IsLoading { get; set; }
 
         /// <summary>
@@ -62,7 +60,6 @@ namespace Toolbox.Mobile.Business.Definitions.Model.Assessments
             }
         }
 
-        [JsonIgnore]
         public ObservableRangeCollection<ValidationModel> FailedValidations { get; } = new();
 
         public virtual void OnChildPropertyChanged(object sender, PropertyChangedEventArgs args)
