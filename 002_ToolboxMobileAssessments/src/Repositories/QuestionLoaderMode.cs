@@ -8,6 +8,9 @@ public enum QuestionLoaderMode
     Normal,
     EndOfLifePathway,
     ExceptionCircumstancesPathway,
+    /// <summary>
+    /// Other names of the same modes.
+    /// </summary>
     Default = Normal,
     ECPathway = ExceptionCircumstancesPathway
 }

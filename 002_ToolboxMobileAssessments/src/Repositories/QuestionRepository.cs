@@ -75,5 +75,5 @@ public class QuestionRepository
     }
 
     private static string Key(string questionnaireType, double assessmentVersionId, double uiVersionNumber, QuestionLoaderMode questionLoaderMode) =>
-        string.Format(CultureInfo.InvariantCulture, "{0}_{1:F1}_{2:F1}_{3}", questionnaireType, assessmentVersionId, uiVersionNumber, questionLoaderMode);
+        string.Format(CultureInfo.InvariantCulture, "{0}_{1:F1}_{2:F1}_{3}", questionnaireType, assessmentVersionId, uiVersionNumber, (int)questionLoaderMode);
 }
