@@ -1,4 +1,6 @@
 using Toolbox.Mobile.Business.Managers;
+using Toolbox.Mobile.Business.Repositories;
+using Toolbox.Mobile.Data.Assessments.Repositories;
 using Toolbox.Mobile.Services;
 using Toolbox.Mobile.Services.Interfaces;
 using Toolbox.Mobile.Ui.Services.Implementations;
@@ -33,6 +35,12 @@ namespace Toolbox.Mobile
             // Session, permissions, messages, QR, PDF and navigation (part 003)
 
             // Clients (part 005)
+            services.AddSingleton<LovsManager>();
+            services.AddSingleton<IClientService, ClientService>();
+            services.AddSingleton<IAttachmentService, AttachmentService>();
+            services.AddSingleton<ClientDataRepository>();
+            services.AddSingleton<NotesRepository>();
+            services.AddSingleton<ClientRepository>();
 
             // Assessments (part 002) and their validators (part 004)
 

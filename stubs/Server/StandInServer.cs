@@ -18,10 +18,12 @@ public static class StandInServer
         builder.Logging.ClearProviders();
 
         // In-memory stores, one per area
+        builder.Services.AddSingleton<ClientStore>();
 
         var app = builder.Build();
 
         // Endpoints, one file per area
+        app.MapClientEndpoints();
 
         return app;
     }

@@ -1,0 +1,9 @@
+namespace Toolbox.Mobile.Business.Model.EnumTypes
+{
+    public enum ClientStatusModel
+    {
+        Active,
+        Inactive,
+        Deceased
+    }
+}

@@ -1,0 +1,8 @@
+namespace Toolbox.Mobile.Business.Model.EnumTypes
+{
+    public enum ConsentDecisionTypeModel
+    {
+        Yes,
+        No
+    }
+}

@@ -1,0 +1,7 @@
+namespace Toolbox.Mobile.Business.Model.EnumTypes
+{
+    public enum ConsentStatusTypeModel
+    {
+        New
+    }
+}

@@ -1,0 +1,10 @@
+namespace Toolbox.Mobile.Business.Model.EnumTypes
+{
+    public enum WalletCheckStatusModel
+    {
+        Unknown,
+        NotChecked,
+        Passed,
+        Failed
+    }
+}

@@ -1,0 +1,7 @@
+namespace Toolbox.Mobile.Business.Model
+{
+    public class GovernmentIDsModel
+    {
+        public string DvaNumber { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Toolbox.Mobile.Business.Model
+{
+    /// <summary>
+    /// How the client is notified.
+    /// </summary>
+    public class NotificationModel
+    {
+        public string Id { get; set; }
+        public bool EmailNotificationFlag { get; set; }
+        public bool SMSNotificationFlag { get; set; }
+    }
+}

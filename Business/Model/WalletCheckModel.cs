@@ -1,0 +1,11 @@
+namespace Toolbox.Mobile.Business.Model
+{
+    /// <summary>
+    /// An identity document sighted for the client.
+    /// </summary>
+    public class WalletCheckModel
+    {
+        public string DocumentType { get; set; }
+        public string DocumentSubType { get; set; }
+    }
+}
