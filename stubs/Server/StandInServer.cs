@@ -18,11 +18,13 @@ public static class StandInServer
         builder.Logging.ClearProviders();
 
         // In-memory stores, one per area
+        builder.Services.AddSingleton<AnalyticsStore>();
         builder.Services.AddSingleton<ClientStore>();
 
         var app = builder.Build();
 
         // Endpoints, one file per area
+        app.MapAnalyticsEndpoints();
         app.MapClientEndpoints();
 
         return app;
