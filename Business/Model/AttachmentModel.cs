@@ -3,7 +3,6 @@ namespace Toolbox.Mobile.Business.Model
     public class AttachmentModel
     {
         public string Id { get; set; }
-        public string FileName { get; set; }
         public string FileType { get; set; }
 
         /// <summary>

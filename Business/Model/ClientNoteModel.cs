@@ -4,7 +4,6 @@ namespace Toolbox.Mobile.Business.Model
     {
         public string Id { get; set; }
         public string Note { get; set; }
-        public DateTimeOffset? CreatedOn { get; set; }
 
         /// <summary>
         /// Came down from the server.

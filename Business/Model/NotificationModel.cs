@@ -6,7 +6,5 @@ namespace Toolbox.Mobile.Business.Model
     public class NotificationModel
     {
         public string Id { get; set; }
-        public bool EmailNotificationFlag { get; set; }
-        public bool SMSNotificationFlag { get; set; }
     }
 }

@@ -5,7 +5,6 @@ namespace Toolbox.Mobile.Business.Model
     /// </summary>
     public class WalletCheckModel
     {
-        public string DocumentType { get; set; }
         public string DocumentSubType { get; set; }
     }
 }

@@ -88,8 +88,6 @@ namespace Toolbox.Mobile.Data.Assessments
     public class NotificationDataModel
     {
         public string Id { get; set; }
-        public bool EmailNotificationFlag { get; set; }
-        public bool SMSNotificationFlag { get; set; }
     }
 
     public class AddressDataModel
@@ -132,7 +130,6 @@ namespace Toolbox.Mobile.Data.Assessments
     {
         public string Id { get; set; }
         public string Note { get; set; }
-        public DateTimeOffset? CreatedOn { get; set; }
         public bool Downloaded { get; set; }
         public bool Uploaded { get; set; }
     }
@@ -140,7 +137,6 @@ namespace Toolbox.Mobile.Data.Assessments
     public class AttachmentDataModel
     {
         public string Id { get; set; }
-        public string FileName { get; set; }
         public string FileType { get; set; }
         public string FilePath { get; set; }
         public string AttachmentType { get; set; }
@@ -150,7 +146,6 @@ namespace Toolbox.Mobile.Data.Assessments
 
     public class WalletCheckDataModel
     {
-        public string DocumentType { get; set; }
         public string DocumentSubType { get; set; }
     }
 }

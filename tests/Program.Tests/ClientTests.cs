@@ -230,7 +230,7 @@ public class ClientTests
         Assert.False(await _clients.UpdateContactDetailsAsync(new ClientModel { Id = "1-none", ContactDetails = new ContactDetailsModel() }));
 
         client.WalletCheckStatus = WalletCheckStatusModel.Passed;
-        client.WalletChecks.Add(new WalletCheckModel { DocumentType = "Licence", DocumentSubType = "  Driver  " });
+        client.WalletChecks.Add(new WalletCheckModel { DocumentSubType = "  Driver  " });
         Assert.True(await _clients.UpdateWalletCheckAsync(client));
         Assert.True((await _clients.GetClientAsync(client.Id)).WalletCheckUploaded);
         Assert.Equal("Passed", (string)_store.Clients[client.Id]["WalletCheckStatus"]);

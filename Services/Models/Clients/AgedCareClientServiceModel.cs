@@ -64,8 +64,6 @@ namespace Toolbox.Mobile.Services.Models.Clients
     public class NotificationServiceModel
     {
         public string Id { get; set; }
-        public bool EmailNotificationFlag { get; set; }
-        public bool SMSNotificationFlag { get; set; }
     }
 
     public class AddressServiceModel
@@ -115,6 +113,5 @@ namespace Toolbox.Mobile.Services.Models.Clients
     {
         public string Id { get; set; }
         public string Note { get; set; }
-        public DateTimeOffset? CreatedOn { get; set; }
     }
 }

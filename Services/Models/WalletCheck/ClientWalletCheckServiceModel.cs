@@ -12,7 +12,6 @@ namespace Toolbox.Mobile.Services.Models.WalletCheck
 
     public class WalletCheckServiceModel
     {
-        public string DocumentType { get; set; }
         public string DocumentSubType { get; set; }
     }
 
