@@ -41,8 +41,17 @@ namespace Toolbox.Mobile
             services.AddSingleton<IAnalyticsService, AnalyticsService>();
 
             // Connectivity, REST web service and sign-in (part 003)
+            services.AddSingleton<IAuthenticationService, AuthenticationService>();
+            services.AddSingleton<IRestWebService, RestWebService>();
+            services.AddSingleton<IConnectivityService, ConnectivityService>();
 
             // Session, permissions, messages, QR, PDF and navigation (part 003)
+            services.AddSingleton<IInactivitySessionService, InactivitySessionService>();
+            services.AddSingleton<IMessageService, MessageService>();
+            services.AddSingleton<IPermissionsService, PermissionsService>();
+            services.AddSingleton<IQRCodeService, QRCodeService>();
+            services.AddSingleton<IPdfService, PdfService>();
+            services.AddSingleton<INavigationService, NavigationService>();
 
             // Clients (part 005)
             services.AddSingleton<LovsManager>();

@@ -1,6 +1,6 @@
 // Stand-in for the server's client endpoints: fetch, search, duplicates, registration, updates
 // checked against the row version, wallet checks, verification codes, notes and attachments;
-// and the lists of values, from Data/lovs.json.
+// and the lists of values, from Data/lovs.json. Each needs a signed-in user.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -13,9 +13,9 @@ public static class ClientEndpoints
 {
     public static void MapClientEndpoints(this WebApplication app)
     {
-        app.MapGet("/api/lovs", () => Results.Text(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "lovs.json")), "application/json"));
+        app.MapGet("/api/lovs", () => Results.Text(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "lovs.json")), "application/json")).RequireSignIn();
 
-        var clients = app.MapGroup("/api/clients");
+        var clients = app.MapGroup("/api/clients").RequireSignIn();
 
         clients.MapGet("/{id}", (string id, ClientStore store) => Found(store.Clients.GetValueOrDefault(id)));
         clients.MapGet("/search/{id}", (string id, ClientStore store) => Found(store.Clients.GetValueOrDefault(id)));

@@ -7,10 +7,14 @@ using Toolbox.Mobile.Business.Repositories;
 
 namespace Program.Tests;
 
-public class ClientTests
+public class ClientTests : IAsyncLifetime
 {
     private readonly ClientRepository _clients = TestApp.Get<ClientRepository>();
     private readonly ClientStore _store = TestApp.ServerGet<ClientStore>();
+
+    public async Task InitializeAsync() => Assert.True((await TestNetwork.SignIn()).success);
+
+    public Task DisposeAsync() => Task.CompletedTask;
 
     private static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..8];
 
