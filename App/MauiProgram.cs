@@ -6,6 +6,7 @@ using Toolbox.Mobile.Assessments.Repositories;
 using Toolbox.Mobile.Assessments.Ui.Factories;
 using Toolbox.Mobile.Business.Managers;
 using Toolbox.Mobile.Business.Repositories;
+using Toolbox.Mobile.Data.Assessments.Repositories;
 using Toolbox.Mobile.Services;
 using Toolbox.Mobile.Services.Interfaces;
 using Toolbox.Mobile.Ui.Services.Implementations;
@@ -56,6 +57,12 @@ namespace Toolbox.Mobile
             services.AddSingleton<INavigationService, NavigationService>();
 
             // Clients (part 005)
+            services.AddSingleton<LovsManager>();
+            services.AddSingleton<IClientService, ClientService>();
+            services.AddSingleton<IAttachmentService, AttachmentService>();
+            services.AddSingleton<ClientDataRepository>();
+            services.AddSingleton<NotesRepository>();
+            services.AddSingleton<ClientRepository>();
 
             // Assessments (part 002) and their validators (part 004)
             services.AddSingleton<QuestionRepository>();

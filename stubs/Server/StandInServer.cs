@@ -21,6 +21,7 @@ public static class StandInServer
         builder.Services.AddSingleton<AnalyticsStore>();
         builder.Services.AddSingleton<SignInStore>();
         builder.Services.AddSingleton<AssessmentStore>();
+        builder.Services.AddSingleton<ClientStore>();
 
         var app = builder.Build();
 
@@ -29,6 +30,7 @@ public static class StandInServer
         app.MapConnectivityEndpoints();
         app.MapSignInEndpoints();
         app.MapAssessmentEndpoints();
+        app.MapClientEndpoints();
 
         return app;
     }
