@@ -5,12 +5,11 @@ using Toolbox.Mobile.Assessments.Model.Questions;
 using Toolbox.Mobile.Assessments.Model.Referrals;
 using Toolbox.Mobile.Assessments.Pipelines;
 using Toolbox.Mobile.Assessments.Repositories;
+using Toolbox.Mobile.Assessments.StyleFormulas;
 using Toolbox.Mobile.Assessments.Ui.Factories.Validators;
-using Toolbox.Mobile.Business.Definitions.Models;
 using Toolbox.Mobile.Business.Managers;
 using Toolbox.Mobile.Business.Repositories;
 using Toolbox.Mobile.Services.Interfaces;
-using Toolbox.Mobile.Services.Models.Questions;
 
 namespace Program.Tests;
 
@@ -185,16 +184,30 @@ public class AssessmentTests
     }
 
     [Fact]
+    public async Task Lists_of_values_come_down_with_the_health_conditions_of_each_version_in_use()
+    {
+        var assessment = await NewAssessmentAsync(setUp: false);
+        var lovs = TestApp.Get<LovsManager>();
+        Assert.True(await lovs.SyncAsync(await TestApp.Get<VersionRepository>().GetActiveLovVersions()));
+
+        var healthConditions = await assessment.VersionedHealthConditions(lovs);
+        Assert.Equal("3", healthConditions.Version);
+        Assert.Contains(healthConditions.Lov, c => c.HealthConditionAnswer() == "1301:Musculoskeletal system:Osteoarthritis");
+        Assert.NotEmpty((await lovs.GetAsync()).AttachmentTypes);
+
+        assessment.UIVersion.Version.HealthConditionVersion = "2";
+        Assert.Empty((await assessment.VersionedHealthConditions(lovs)).Lov);
+        Assert.False(await lovs.SyncAsync(["9"]));
+    }
+
+    [Fact]
     public async Task Random_answers_fill_every_visible_question()
     {
         var assessment = await NewAssessmentAsync();
-        var healthConditions = new Toolbox.Mobile.Business.Model.LovVersionedData
-        {
-            Version = "3",
-            Lov = [new LovServiceModel { Code = "0401", Category = "Dementia", Description = "Alzheimer's disease" }]
-        };
+        var lovs = TestApp.Get<LovsManager>();
+        Assert.True(await lovs.SyncAsync(await TestApp.Get<VersionRepository>().GetActiveLovVersions()));
 
-        await assessment.PopulateAssessmentWithRandomAnswers(healthConditions);
+        await assessment.PopulateAssessmentWithRandomAnswers(await assessment.VersionedHealthConditions(lovs));
         var validated = new TaskCompletionSource();
         assessment.Validate(null, _ => { validated.TrySetResult(); return Task.CompletedTask; }, true);
         await validated.Task.WaitAsync(TimeSpan.FromSeconds(30));
@@ -205,7 +218,7 @@ public class AssessmentTests
                                .ToList();
         Assert.NotEmpty(filled);
         Assert.All(filled, q => Assert.False(string.IsNullOrEmpty(q.Answer.AnswerValue), q.QuestionTitle));
-        Assert.Equal("0401:Dementia:Alzheimer's disease", Question(assessment, 30).SubQuestions[0].Answer.AnswerValue);
+        Assert.Matches("^(0401|1101|1301):", Question(assessment, 30).SubQuestions[0].Answer.AnswerValue);
         Assert.Equal(2, Question(assessment, 32).SubQuestions.Count);
     }
 
