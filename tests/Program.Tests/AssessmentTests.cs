@@ -171,6 +171,10 @@ public class AssessmentTests
         Assert.Null(assessment.GetAnswerByQuestionId(-1));
         Assert.Same(assessment.GetAnswer("health_Medication", "r2"), assessment.GetAnswerLinq("QuestionId==33 && AnswerValue==\"12\"", assessment.AssessmentValidator));
 
+        // An expression that fails, or none, gives the default.
+        Assert.True(ExpressionEvaluator.Evaluate(null, "NoSuchMember==1", [.. assessment.Answers], true, assessment.AssessmentValidator));
+        Assert.Null(ExpressionEvaluator.Evaluate(null, " ", [.. assessment.Answers], default(decimal?), assessment.AssessmentValidator));
+
         var age = Question(assessment, 4);
         Assert.True(assessment.GetAnswer("health_Medication", "r2").IsNumeric());
         Assert.False(Answer(assessment, 4).IsNumeric());
