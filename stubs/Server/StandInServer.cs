@@ -19,16 +19,16 @@ public static class StandInServer
 
         // In-memory stores, one per area
         builder.Services.AddSingleton<AnalyticsStore>();
-        builder.Services.AddSingleton<AssessmentStore>();
         builder.Services.AddSingleton<SignInStore>();
+        builder.Services.AddSingleton<AssessmentStore>();
 
         var app = builder.Build();
 
         // Endpoints, one file per area
         app.MapAnalyticsEndpoints();
-        app.MapAssessmentEndpoints();
         app.MapConnectivityEndpoints();
         app.MapSignInEndpoints();
+        app.MapAssessmentEndpoints();
 
         return app;
     }
