@@ -1,9 +1,11 @@
 using Plugin.Fingerprint;
 using Plugin.Fingerprint.Abstractions;
 using toolbox.mobile.services.analytics.google;
+using Toolbox.Mobile.Assessments.Managers;
 using Toolbox.Mobile.Assessments.Pipelines;
 using Toolbox.Mobile.Assessments.Repositories;
 using Toolbox.Mobile.Assessments.Ui.Factories;
+using Toolbox.Mobile.Assessments.Ui.ViewModels;
 using Toolbox.Mobile.Business.Managers;
 using Toolbox.Mobile.Business.Repositories;
 using Toolbox.Mobile.Services;
@@ -69,6 +71,9 @@ namespace Toolbox.Mobile
             // Sync (part 002)
 
             // Assessment screen (part 004)
+            services.AddSingleton<GCManager>();
+            services.AddTransient<QuestionUIFactory>();
+            services.AddTransient<AssessmentVM>();
 
             return builder.Build();
         }

@@ -1,11 +1,9 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-
 namespace Toolbox.Mobile.Ui.ViewModels
 {
     /// <summary>
     /// The base of the view models that the navigation service binds to pages.
     /// </summary>
-    public abstract class BaseViewModel : ObservableObject
+    public abstract class BaseViewModel : ObservableViewModel
     {
     }
 }

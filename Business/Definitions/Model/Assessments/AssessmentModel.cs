@@ -33,6 +33,11 @@ namespace Toolbox.Mobile.Business.Definitions.Model.Assessments
         public bool Readonly { get; set; }
 
         /// <summary>
+        /// The percentage of the visible sections that are valid, as the assessment screen shows it.
+        /// </summary>
+        public int ProgressComplete { get; set; }
+
+        /// <summary>
         /// While set, answer changes mark nothing and start no validation.
         /// </summary>
         [JsonIgnore]

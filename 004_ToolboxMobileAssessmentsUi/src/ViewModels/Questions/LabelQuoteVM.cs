@@ -1,0 +1,16 @@
+using Toolbox.Mobile.Assessments.Model.Questions;
+using Toolbox.Mobile.Assessments.Ui.Factories;
+using Toolbox.Mobile.Services.Interfaces;
+
+namespace Toolbox.Mobile.Assessments.Ui.ViewModels.Questions;
+
+/// <summary>
+/// A label shown as a quote callout.
+/// </summary>
+public class LabelQuoteVM : LabelVM
+{
+    public LabelQuoteVM(IAnalyticsService analyticsService, QuestionUIFactory questionUIFactory, QuestionModel question)
+        : base(analyticsService, questionUIFactory, question)
+    {
+    }
+}
