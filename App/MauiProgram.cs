@@ -71,6 +71,7 @@ namespace Toolbox.Mobile
             // Sync (part 002)
 
             // Assessment screen (part 004)
+            services.AddSingleton<LovsManager>();
             services.AddSingleton<GCManager>();
             services.AddTransient<QuestionUIFactory>();
             services.AddTransient<AssessmentVM>();

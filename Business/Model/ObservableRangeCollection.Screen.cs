@@ -1,56 +1,74 @@
 using System.Collections.Specialized;
+using System.ComponentModel;
 
 namespace Toolbox.Mobile.Business.Model
 {
     /// <summary>
-    /// Replacing and redrawing items one at a time, so that a list on the screen keeps its rows and
-    /// its place instead of being reset.
+    /// Replacing and redrawing items in place, so that a list on the screen keeps its rows and its
+    /// place instead of being reset.
     /// </summary>
     public partial class ObservableRangeCollection<T> : IDisposable
     {
         /// <summary>
-        /// Makes the collection hold <paramref name="collection"/>, item by item: each position is
-        /// replaced, unless <paramref name="keepUnchanged"/> and it already holds that item, then
-        /// new items are added and left-over ones removed.
+        /// Makes the collection hold <paramref name="collection"/>, reporting each item changed on
+        /// its own.
         /// </summary>
         public void ReplaceRangeWithoutResetEvent(IEnumerable<T> collection, bool keepUnchanged)
         {
-            ReplaceRangeWithoutResetEvent(collection, 0, keepUnchanged).GetAwaiter().GetResult();
+            ReplaceRangeWithoutResetEvent(collection, 1, keepUnchanged);
         }
 
         /// <summary>
-        /// As the other form, letting the thread do other work (draw the rows) after each
-        /// <paramref name="batchSize"/> items changed; 0 never yields.
+        /// Makes the collection hold <paramref name="collection"/>: each position is replaced,
+        /// unless <paramref name="keepUnchanged"/> and it holds that item already, then new items
+        /// are added and left-over ones removed. Each change is reported with at most
+        /// <paramref name="itemsPerNotification"/> items.
         /// </summary>
-        public async Task ReplaceRangeWithoutResetEvent(IEnumerable<T> collection, int batchSize, bool keepUnchanged)
+        public Task ReplaceRangeWithoutResetEvent(IEnumerable<T> collection, int itemsPerNotification, bool keepUnchanged)
         {
+            CheckReentrancy();
             var items = collection.ToList();
-            var changed = 0;
-            for (var index = 0; index < items.Count; index++)
+            var index = 0;
+            while (index < items.Count)
             {
-                if (index >= Count)
+                var start = index;
+                var adding = index >= Count;
+                var oldItems = new List<T>();
+                while (index < items.Count && index - start < itemsPerNotification && (index >= Count) == adding
+                       && (adding || !keepUnchanged || !EqualityComparer<T>.Default.Equals(Items[index], items[index])))
                 {
-                    Add(items[index]);
+                    if (adding)
+                    {
+                        Items.Add(items[index]);
+                    }
+                    else
+                    {
+                        oldItems.Add(Items[index]);
+                        Items[index] = items[index];
+                    }
+                    index++;
                 }
-                else if (!keepUnchanged || !EqualityComparer<T>.Default.Equals(this[index], items[index]))
+
+                if (index == start)
                 {
-                    this[index] = items[index];
-                }
-                else
-                {
+                    index++;
                     continue;
                 }
 
-                if (batchSize > 0 && ++changed % batchSize == 0)
-                {
-                    await Task.Yield();
-                }
+                var newItems = items.GetRange(start, index - start);
+                OnCollectionChanged(adding
+                    ? new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, newItems, start)
+                    : new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, newItems, oldItems, start));
             }
 
             while (Count > items.Count)
             {
                 RemoveAt(Count - 1);
             }
+
+            OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
+            OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+            return Task.CompletedTask;
         }
 
         /// <summary>
