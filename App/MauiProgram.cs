@@ -78,7 +78,6 @@ namespace Toolbox.Mobile
             // Sync (part 002)
 
             // Assessment screen (part 004)
-            services.AddSingleton<LovsManager>();
             services.AddSingleton<GCManager>();
             services.AddTransient<QuestionUIFactory>();
             services.AddTransient<AssessmentVM>();
