@@ -76,6 +76,9 @@ namespace Toolbox.Mobile
             // Referrals and classification (part 002)
 
             // Sync (part 002)
+            services.AddSingleton<HandshakeRepository>();
+            services.AddSingleton<OrganisationRepository>();
+            services.AddSingleton<FacilityRepository>();
 
             // Assessment screen (part 004)
             services.AddSingleton<GCManager>();

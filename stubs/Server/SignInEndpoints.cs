@@ -12,7 +12,7 @@ namespace Stubs.Server;
 public class SignInStore
 {
     private readonly ConcurrentDictionary<string, string> _deviceKeys = new();
-    private readonly ConcurrentDictionary<string, (string RequestUserToken, DateTime Expiry)> _accessTokens = new();
+    private readonly ConcurrentDictionary<string, (string RequestUserToken, DateTime Expiry, string User)> _accessTokens = new();
     private int _reauthentications;
 
     public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromHours(1);
@@ -46,11 +46,15 @@ public class SignInStore
                && request.Headers["RequestUserToken"] == token.RequestUserToken;
     }
 
+    /// <summary>The user whose access token the request carries.</summary>
+    public string? UserOf(HttpRequest request) =>
+        _accessTokens.TryGetValue(request.Headers.Authorization.ToString().Replace("Bearer ", ""), out var token) ? token.User : null;
+
     private object Issue(string deviceKey)
     {
         var accessToken = NewToken();
         var requestUserToken = NewToken();
-        _accessTokens[accessToken] = (requestUserToken, DateTime.UtcNow + AccessTokenLifetime);
+        _accessTokens[accessToken] = (requestUserToken, DateTime.UtcNow + AccessTokenLifetime, _deviceKeys[deviceKey]);
         return new
         {
             access_token = accessToken,

@@ -1,0 +1,12 @@
+namespace Toolbox.Mobile.Services.Exceptions
+{
+    /// <summary>
+    /// The user's roles do not allow what was asked.
+    /// </summary>
+    public class InvalidUserRoleException : Exception
+    {
+        public InvalidUserRoleException(string message) : base(message)
+        {
+        }
+    }
+}
