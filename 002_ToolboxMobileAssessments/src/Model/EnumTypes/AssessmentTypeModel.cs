@@ -6,7 +6,10 @@ namespace Toolbox.Mobile.Assessments.Model.EnumTypes;
 public enum AssessmentTypeModel
 {
     New,
-    UA
+    UA,
+    Comprehensive,
+    HomeSupport,
+    SupportPlanReview
 }
 
 /// <summary>
@@ -14,7 +17,7 @@ public enum AssessmentTypeModel
 /// </summary>
 public static class AssessmentTypeModelMapper
 {
-    public static string ToDescriptionString(AssessmentTypeModel assessmentType) => assessmentType.ToString();
+    public static string ToDescriptionString(this AssessmentTypeModel assessmentType) => assessmentType.ToString();
 
     /// <summary>
     /// The type with that description, or null when none has it.

@@ -1,0 +1,32 @@
+namespace Toolbox.Mobile.Assessments.Model.EnumTypes;
+
+/// <summary>
+/// The part of the end-of-life pathway a referral is on: before (PartA) or after (PartB) triage,
+/// or in a support plan review.
+/// </summary>
+public enum EndOfLifePathwayTypeModel
+{
+    PartA,
+    PartB,
+    SupportPlanReview
+}
+
+/// <summary>
+/// How the end-of-life form was verified.
+/// </summary>
+public enum EndOfLifeFormVerificationTypeModel
+{
+    FormSighted,
+    FormNotSighted
+}
+
+/// <summary>
+/// End-of-life types as the records and the server carry them: by name.
+/// </summary>
+public static class EndOfLifePathwayTypeModelMapper
+{
+    public static string ToDescriptionString(this EndOfLifePathwayTypeModel pathway) => pathway.ToString();
+
+    public static EndOfLifePathwayTypeModel? FromDescriptionString(string? description) =>
+        Enum.TryParse<EndOfLifePathwayTypeModel>(description, out var pathway) ? pathway : null;
+}
