@@ -13,7 +13,5 @@ namespace Toolbox.Mobile.Services
         public string UnmatchedFacilityUrl => Url("api/facilities/unmatched");
 
         public string ResidentialReferralsUrl => Url("api/residential/referrals");
-
-        public string SupportPlanReviewsUrl => Url("api/supportplans/reviews");
     }
 }

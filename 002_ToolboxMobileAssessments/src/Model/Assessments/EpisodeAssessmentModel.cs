@@ -9,7 +9,7 @@ namespace Toolbox.Mobile.Assessments.Model.Assessments;
 /// A referral's assessment in its episode: its status, consents, outcome and support plan, and
 /// the answered questionnaire.
 /// </summary>
-public class EpisodeAssessmentModel
+public partial class EpisodeAssessmentModel
 {
     public string Id { get; set; }
 

@@ -7,7 +7,7 @@ namespace Toolbox.Mobile.Assessments.Model.Referrals;
 /// What referrals have in common: the client referred, where the referral stands on the device
 /// and its status on the server.
 /// </summary>
-public class BaseReferralModel
+public partial class BaseReferralModel
 {
     private bool _isDirty;
 
