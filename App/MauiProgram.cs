@@ -74,6 +74,15 @@ namespace Toolbox.Mobile
             services.AddSingleton<IAssessmentValidatorFactory, AssessmentValidatorFactory>();
 
             // Referrals and classification (part 002)
+            services.AddSingleton<AuthenticationManager>();
+            services.AddSingleton<IIATReferralService, IATReferralService>();
+            services.AddSingleton<IATReferralDataRepository>();
+            services.AddSingleton<IATAssessmentRepository>();
+            services.AddSingleton<KpiRepository>();
+            services.AddSingleton<SupportPlanRepository>();
+            services.AddSingleton<SupportPlanSummaryRepository>();
+            services.AddSingleton<SupportPlanReviewRepository>();
+            services.AddSingleton<IATReferralsRepository>();
 
             // Sync (part 002)
 

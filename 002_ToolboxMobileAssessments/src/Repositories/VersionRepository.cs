@@ -1,6 +1,7 @@
 using System.Globalization;
 using Toolbox.Mobile.Assessments.Model;
 using Toolbox.Mobile.Assessments.Model.EnumTypes;
+using Toolbox.Mobile.Assessments.Model.Referrals;
 using Toolbox.Mobile.Business.Definitions.Models;
 using Toolbox.Mobile.Data.Assessments.Repositories;
 using Toolbox.Mobile.Services;
@@ -74,4 +75,10 @@ public class VersionRepository
         return (await _versions.GetAllAsync()).Where(v => v.Type == type && v.IsCurrent && v.Version.EffectiveFrom <= date && (v.Version.EffectiveTo == null || date < v.Version.EffectiveTo))
                                               .MaxBy(v => v.AssessmentVersionId);
     }
+
+    /// <summary>
+    /// The UI version for the referral's assessment type in force at its version date; null when
+    /// there is none.
+    /// </summary>
+    public Task<AssessmentUIVersionModel?> GetUIVersionAsync(IATReferralModel referral) => GetUIVersionAsync(referral.AssessmentType, referral.VersionDateValue);
 }

@@ -27,6 +27,10 @@ namespace Toolbox.Mobile.Data.Assessments.Repositories
         /// </summary>
         public async Task<T?> GetAsync(string key) => _persistenceService.Exists(FileName(key)) ? await _persistenceService.Deserialise<T>(_context, FileName(key)) : null;
 
+        public bool Exists(string key) => _persistenceService.Exists(FileName(key));
+
+        public bool Delete(string key) => _persistenceService.Delete(FileName(key));
+
         public async Task<List<T>> GetAllAsync()
         {
             List<T> records = [];

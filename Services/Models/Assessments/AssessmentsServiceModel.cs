@@ -81,4 +81,14 @@ namespace Toolbox.Mobile.Services.Models.Assessments
         public string StatusReason { get; set; }
         public string StatusComment { get; set; }
     }
+
+    /// <summary>
+    /// The referral the server created for a client.
+    /// </summary>
+    public class CreateReferralResultServiceModel
+    {
+        public string ReferralId { get; set; }
+        public string EpisodeId { get; set; }
+        public string AssessmentId { get; set; }
+    }
 }

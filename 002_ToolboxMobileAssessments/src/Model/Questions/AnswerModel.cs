@@ -54,4 +54,14 @@ public class AnswerModel : ObservableObject
         AnswerValue = source.AnswerValue;
         return true;
     }
+
+    /// <summary>
+    /// Empties the answer: no value and no scores.
+    /// </summary>
+    public void ClearAnswer()
+    {
+        AnswerScore = null;
+        BarthelAnswerScore = null;
+        AnswerValue = null;
+    }
 }

@@ -1,0 +1,12 @@
+using Toolbox.Mobile.Business.Model;
+
+namespace Toolbox.Mobile.Business.Managers
+{
+    /// <summary>
+    /// Holds the signed-in user.
+    /// </summary>
+    public class AuthenticationManager
+    {
+        public UserModel User { get; set; }
+    }
+}
