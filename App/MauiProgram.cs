@@ -88,6 +88,9 @@ namespace Toolbox.Mobile
             services.AddSingleton<HandshakeRepository>();
             services.AddSingleton<OrganisationRepository>();
             services.AddSingleton<FacilityRepository>();
+            services.AddSingleton<ReferralRepository>();
+            services.AddSingleton<IATReferralManager>();
+            services.AddSingleton<SyncManager>();
 
             // Assessment screen (part 004)
             services.AddSingleton<GCManager>();

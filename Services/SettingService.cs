@@ -64,6 +64,7 @@ namespace Toolbox.Mobile.Services
         public string GoogleAnalyticsAPISecret { get => GetSetting<string>(nameof(GoogleAnalyticsAPISecret), false, null); set => SetSetting(nameof(GoogleAnalyticsAPISecret), value, false); }
         public string GoogleAnalyticsMeasurementId { get => GetSetting<string>(nameof(GoogleAnalyticsMeasurementId), false, null); set => SetSetting(nameof(GoogleAnalyticsMeasurementId), value, false); }
         public bool SendGoogleAnalyticsBatchedOnEventSend { get => GetSetting<bool>(nameof(SendGoogleAnalyticsBatchedOnEventSend), false, "False"); set => SetSetting(nameof(SendGoogleAnalyticsBatchedOnEventSend), value, false); }
+        public int AssessmentExpiredDays { get => GetSetting<int>(nameof(AssessmentExpiredDays), false, "30"); set => SetSetting(nameof(AssessmentExpiredDays), value, false); }
 
         /// <summary>
         /// Made once, on first use, and kept.

@@ -3,6 +3,6 @@ namespace Toolbox.Mobile.Business.Repositories;
 /// <summary>
 /// The users kept on the device.
 /// </summary>
-public class UserRepository
+public partial class UserRepository
 {
 }

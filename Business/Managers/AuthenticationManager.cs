@@ -5,7 +5,7 @@ namespace Toolbox.Mobile.Business.Managers
     /// <summary>
     /// Holds the signed-in user.
     /// </summary>
-    public class AuthenticationManager
+    public partial class AuthenticationManager
     {
         public UserModel User { get; set; }
     }

@@ -3,7 +3,7 @@ namespace Toolbox.Mobile.Business.Model
     /// <summary>
     /// The signed-in user and what the user may do.
     /// </summary>
-    public class UserModel
+    public partial class UserModel
     {
         public string Id { get; set; }
         public bool CanDownloadIatAssessments { get; set; }

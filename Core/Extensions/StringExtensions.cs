@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace Toolbox.Mobile.Core.Extensions
 {
-    public static class StringExtensions
+    public static partial class StringExtensions
     {
         /// <summary>
         /// The major and minor parts of a version number, e.g. 12.1 for "12.1.3"; 0 when there is none.

@@ -24,5 +24,6 @@ namespace Toolbox.Mobile.Services.Interfaces
         string GoogleAnalyticsAPISecret { get; set; }
         string GoogleAnalyticsMeasurementId { get; set; }
         bool SendGoogleAnalyticsBatchedOnEventSend { get; set; }
+        int AssessmentExpiredDays { get; set; }
     }
 }

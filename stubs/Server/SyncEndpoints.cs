@@ -1,7 +1,7 @@
 // Stand-in for the server's sync endpoints: the signed-in user's profile, the handshake that
-// answers the user's capabilities, the user's organisation and its other users, the unmatched
-// facility, the user's residential facility referrals and their uploads, and support plan
-// reviews. Each needs a signed-in user.
+// answers the user's capabilities, the user's organisation, the users of an organisation, the unmatched
+// facility, the user's residential facility referrals and their uploads, and the current support
+// plan reviews of a user. Each needs a signed-in user.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -19,13 +19,8 @@ public static class SyncEndpoints
 
         endpoints.MapGet("/users/profile", (HttpRequest request, SyncStore store) => Json(Profile(request, store)));
 
-        endpoints.MapGet("/users", (HttpRequest request, SyncStore store) =>
-        {
-            var profile = Profile(request, store);
-            return profile is null
-                ? Results.NotFound()
-                : List(store.Users.Values.Where(x => (string?)x["OrganisationId"] == (string?)profile["OrganisationId"] && x != profile));
-        });
+        endpoints.MapGet("/users", (string organisationId, SyncStore store) =>
+            List(store.Users.Values.Where(x => (string?)x["OrganisationId"] == organisationId)));
 
         endpoints.MapPost("/handshake", (HttpRequest request, JsonObject handshake, SyncStore store) =>
             Json(Profile(request, store) is { } profile ? new JsonObject { ["Capabilities"] = profile["Capabilities"]?.DeepClone() ?? new JsonArray() } : null));
@@ -51,8 +46,9 @@ public static class SyncEndpoints
             return Json(referral);
         });
 
-        endpoints.MapGet("/supportplans/reviews", (string loginId, SyncStore store) =>
-            List(store.SupportPlanReviews.Values.Where(x => (string?)x["AssessorId"] == loginId)));
+        // Reviews not yet completed or cancelled are current.
+        endpoints.MapGet("/iat/reviews", (string loginId, SyncStore store) =>
+            List(store.SupportPlanReviews.Values.Where(x => (string?)x["AssessorId"] == loginId && (string?)x["Review"]?["Status"] is "Pending" or "InProgress")));
     }
 
     private static string? User(HttpRequest request) => request.HttpContext.RequestServices.GetRequiredService<SignInStore>().UserOf(request);

@@ -13,19 +13,15 @@ namespace Toolbox.Mobile.Assessments.Repositories;
 /// </summary>
 public class ReferralRepository
 {
-    private const string Folder = "residential-referrals";
-
     private readonly IRestWebService _restWebService;
     private readonly EnvironmentHelper _environmentHelper;
-    private readonly IPersistenceService _persistenceService;
     private readonly RecordFolder<ReferralModel> _referrals;
 
     public ReferralRepository(IRestWebService restWebService, EnvironmentHelper environmentHelper, IPersistenceService persistenceService)
     {
         _restWebService = restWebService;
         _environmentHelper = environmentHelper;
-        _persistenceService = persistenceService;
-        _referrals = new(persistenceService, ResidentialReferralsSerializerContext.Default, Folder);
+        _referrals = new(persistenceService, ResidentialReferralsSerializerContext.Default, "residential-referrals");
     }
 
     /// <summary>
@@ -92,7 +88,7 @@ public class ReferralRepository
     {
         foreach (var referral in (await _referrals.GetAllAsync()).Where(x => x.IsComplete && x.UploadedOn < DatetimeHelper.GetCurrentDateTime.AddDays(-expiryDays)))
         {
-            Delete(referral);
+            _referrals.Delete(referral.Id);
         }
     }
 
@@ -100,7 +96,7 @@ public class ReferralRepository
     {
         foreach (var referral in (await GetReferralsAsync(user)).Where(x => x.IsPendingDelete))
         {
-            Delete(referral);
+            _referrals.Delete(referral.Id);
         }
     }
 
@@ -119,6 +115,4 @@ public class ReferralRepository
 
     private async Task<List<ReferralModel>> GetReferralsAsync(UserModel user) =>
         (await _referrals.GetAllAsync()).Where(x => x.AssessorId == user.LoginId).ToList();
-
-    private void Delete(ReferralModel referral) => _persistenceService.Delete(Path.Combine(Folder, referral.Id));
 }

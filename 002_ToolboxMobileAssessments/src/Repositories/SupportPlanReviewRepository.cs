@@ -10,7 +10,7 @@ namespace Toolbox.Mobile.Assessments.Repositories;
 /// <summary>
 /// The support plan reviews of the referrals, on the device and with the server.
 /// </summary>
-public class SupportPlanReviewRepository
+public partial class SupportPlanReviewRepository
 {
     private readonly IATReferralDataRepository _dataRepository;
     private readonly IRestWebService _restWebService;

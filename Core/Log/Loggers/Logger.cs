@@ -31,6 +31,8 @@ namespace Toolbox.Mobile.Core.Log.Loggers
 
         public static void Log(LogLevel level, Exception exception, [CallerMemberName] string tag = null) => Write(level, () => exception?.ToString(), tag);
 
+        public static void Log(LogLevel level, string message, [CallerMemberName] string tag = null) => Write(level, () => message, tag);
+
         private static void Write(LogLevel level, Func<string> message, string tag)
         {
             if (IsEnabledFor(level))
