@@ -14,7 +14,7 @@ namespace Toolbox.Mobile.Data.Assessments
     {
         public string Id { get; set; }
         public string ClientId { get; set; }
-        public ClientDataModel Client { get; set; }
+        public ClientDataModel? Client { get; set; }
         public string State { get; set; }
         public string? Status { get; set; }
         public string? StatusReason { get; set; }
@@ -25,7 +25,7 @@ namespace Toolbox.Mobile.Data.Assessments
         public bool IsDirty { get; set; }
 
         public string EpisodeId { get; set; }
-        public EpisodeAssessmentDataModel Assessment { get; set; }
+        public EpisodeAssessmentDataModel? Assessment { get; set; }
         public string AssessmentType { get; set; }
         public string AssessmentSetting { get; set; }
         public bool CanConvertToComprehensiveAssessment { get; set; }
@@ -38,8 +38,8 @@ namespace Toolbox.Mobile.Data.Assessments
         public string? EndOfLifePathway { get; set; }
         public string EndOfLifeDetails { get; set; }
         public string? EndOfLifeFormVerification { get; set; }
-        public FirstInterventionModel FirstIntervention { get; set; }
-        public KpiModel Kpi { get; set; }
+        public FirstInterventionModel? FirstIntervention { get; set; }
+        public KpiModel? Kpi { get; set; }
         public DateTimeOffset? DueDate { get; set; }
         public DateTimeOffset? IssueDate { get; set; }
         public DateTimeOffset? AcceptanceDate { get; set; }
@@ -53,7 +53,7 @@ namespace Toolbox.Mobile.Data.Assessments
     {
         public string Id { get; set; }
         public string ServerAssessmentId { get; set; }
-        public List<AnswerModel> Answers { get; set; }
+        public List<AnswerModel>? Answers { get; set; }
         public string Status { get; set; }
         public string StatusReason { get; set; }
         public string StatusComments { get; set; }
@@ -62,7 +62,7 @@ namespace Toolbox.Mobile.Data.Assessments
         public double AssessmentVersionId { get; set; }
         public double AssessmentUIVersionId { get; set; }
         public bool IsCheckedOut { get; set; }
-        public List<AssessmentConsentModel> Consents { get; set; }
+        public List<AssessmentConsentModel>? Consents { get; set; }
         public DateTimeOffset? TriageCompletionDate { get; set; }
         public string IATOutcome { get; set; }
         public string ExceptionalCircumstancesStage { get; set; }
@@ -77,8 +77,8 @@ namespace Toolbox.Mobile.Data.Assessments
         public bool ATOngoingPromptFlag { get; set; }
         public bool ATShortTermPromptFlag { get; set; }
         public bool HMShortTermPromptFlag { get; set; }
-        public SupportPlanModel SupportPlan { get; set; }
-        public SupportPlanSummaryModel SupportPlanSummary { get; set; }
-        public SupportPlanReviewModel SupportPlanReview { get; set; }
+        public SupportPlanModel? SupportPlan { get; set; }
+        public SupportPlanSummaryModel? SupportPlanSummary { get; set; }
+        public SupportPlanReviewModel? SupportPlanReview { get; set; }
     }
 }

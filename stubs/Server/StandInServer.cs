@@ -22,6 +22,7 @@ public static class StandInServer
         builder.Services.AddSingleton<SignInStore>();
         builder.Services.AddSingleton<AssessmentStore>();
         builder.Services.AddSingleton<ClientStore>();
+        builder.Services.AddSingleton<ReferralStore>();
 
         var app = builder.Build();
 
@@ -31,6 +32,7 @@ public static class StandInServer
         app.MapSignInEndpoints();
         app.MapAssessmentEndpoints();
         app.MapClientEndpoints();
+        app.MapReferralEndpoints();
 
         return app;
     }

@@ -23,18 +23,18 @@ namespace Toolbox.Mobile.Services.Models.Assessments
         public string AssessmentId { get; set; }
         public string ClientId { get; set; }
         public AgedCareClientServiceModel Client { get; set; }
-        public string Status { get; set; }
-        public string StatusReason { get; set; }
+        public string? Status { get; set; }
+        public string? StatusReason { get; set; }
         public string StatusDescription { get; set; }
         public string AssessmentType { get; set; }
         public string AssessmentSetting { get; set; }
-        public string Priority { get; set; }
+        public string? Priority { get; set; }
         public string PriorityReason { get; set; }
         public string OutletId { get; set; }
         public string OutletName { get; set; }
         public bool IsSelfReferral { get; set; }
         public bool CanConvertToComprehensiveAssessment { get; set; }
-        public string EndOfLifePathway { get; set; }
+        public string? EndOfLifePathway { get; set; }
         public DateTimeOffset? IssueDate { get; set; }
         public DateTimeOffset? AcceptanceDate { get; set; }
         public DateTimeOffset? KpiDueDate { get; set; }

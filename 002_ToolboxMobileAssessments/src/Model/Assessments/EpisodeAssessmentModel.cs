@@ -18,7 +18,7 @@ public class EpisodeAssessmentModel
     /// </summary>
     public string ServerAssessmentId { get; set; }
 
-    public AssessmentModel Assessment { get; set; }
+    public AssessmentModel? Assessment { get; set; }
 
     public EpisodeAssessmentStatusTypeModel Status { get; set; }
     public string StatusReason { get; set; }
@@ -54,7 +54,7 @@ public class EpisodeAssessmentModel
     public bool ATShortTermPromptFlag { get; set; }
     public bool HMShortTermPromptFlag { get; set; }
 
-    public SupportPlanModel SupportPlan { get; set; }
-    public SupportPlanSummaryModel SupportPlanSummary { get; set; }
-    public SupportPlanReviewModel SupportPlanReview { get; set; }
+    public SupportPlanModel? SupportPlan { get; set; }
+    public SupportPlanSummaryModel? SupportPlanSummary { get; set; }
+    public SupportPlanReviewModel? SupportPlanReview { get; set; }
 }

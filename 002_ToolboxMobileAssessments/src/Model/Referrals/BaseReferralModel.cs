@@ -13,7 +13,7 @@ public class BaseReferralModel
 
     public string Id { get; set; }
     public string ClientId { get; set; }
-    public ClientModel Client { get; set; }
+    public ClientModel? Client { get; set; }
 
     public ReferralStateModel State { get; set; }
     public ReferralStatusModel? Status { get; set; }

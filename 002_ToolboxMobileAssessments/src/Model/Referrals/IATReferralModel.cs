@@ -10,13 +10,21 @@ namespace Toolbox.Mobile.Assessments.Model.Referrals;
 public partial class IATReferralModel : BaseReferralModel
 {
     /// <summary>
+    /// A referral taken from the server waits for its check-out.
+    /// </summary>
+    public IATReferralModel()
+    {
+        State = ReferralStateModel.AcceptedPendingCheckout;
+    }
+
+    /// <summary>
     /// The referral's id, as the server knows it.
     /// </summary>
     public string ReferralId => Id;
 
     public string EpisodeId { get; set; }
 
-    public EpisodeAssessmentModel Assessment { get; set; }
+    public EpisodeAssessmentModel? Assessment { get; set; }
 
     /// <summary>
     /// The description of the assessment's type (see AssessmentTypeModelMapper).
@@ -37,8 +45,8 @@ public partial class IATReferralModel : BaseReferralModel
     public string EndOfLifeDetails { get; set; }
     public EndOfLifeFormVerificationTypeModel? EndOfLifeFormVerification { get; set; }
 
-    public FirstInterventionModel FirstIntervention { get; set; }
-    public KpiModel Kpi { get; set; }
+    public FirstInterventionModel? FirstIntervention { get; set; }
+    public KpiModel? Kpi { get; set; }
 
     public DateTimeOffset? DueDate { get; set; }
     public DateTimeOffset? IssueDate { get; set; }

@@ -1,0 +1,204 @@
+using System.Text.Json.Nodes;
+using Stubs.Server;
+using Toolbox.Mobile.Assessments.Model.EnumTypes;
+using Toolbox.Mobile.Assessments.Model.Referrals;
+using Toolbox.Mobile.Assessments.Repositories;
+using Toolbox.Mobile.Business.Managers;
+using Toolbox.Mobile.Business.Model;
+using Toolbox.Mobile.Business.Repositories;
+
+namespace Program.Tests;
+
+public class ReferralTests : IAsyncLifetime
+{
+    private readonly IATReferralsRepository _referrals = TestApp.Get<IATReferralsRepository>();
+    private readonly ReferralStore _store = TestApp.ServerGet<ReferralStore>();
+    private readonly string _userId = Unique("user-");
+
+    public async Task InitializeAsync()
+    {
+        Assert.True((await TestNetwork.SignIn()).success);
+        await TestApp.Get<VersionRepository>().DownloadConfigurationsAsync();
+        TestApp.Get<AuthenticationManager>().User = new UserModel { Id = _userId, CanDownloadIatAssessments = true, CanIatReferralBackup = true };
+    }
+
+    public Task DisposeAsync() => Task.CompletedTask;
+
+    private static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..8];
+
+    private static async Task<ClientModel> RegisterAsync()
+    {
+        var clients = TestApp.Get<ClientRepository>();
+        var result = await clients.RegisterClientAsync(new ClientModel { Id = Guid.NewGuid().ToString(), FirstName = "Ivy", LastName = Unique("Referred") });
+        return await clients.FetchClientAsync(result.AgedCareID);
+    }
+
+    private async Task<IATReferralModel> NewReferralAsync(string outletName = "North outlet") =>
+        await _referrals.CreateNewIATReferral(await RegisterAsync(), AssessmentTypeModel.HomeSupport, new UserPositionModel { OutletId = "O-1", OutletName = outletName });
+
+    [Fact]
+    public async Task A_new_referral_for_a_registered_client_is_kept_and_found_by_state_and_outlet()
+    {
+        var outletName = Unique("Outlet ");
+        var referral = await NewReferralAsync(outletName);
+
+        Assert.Equal((ReferralStateModel.IATCreatedNew, ReferralStatusModel.AcceptedPendingCheckout, EpisodeAssessmentStatusTypeModel.AssessmentPendingDetermination),
+                     (referral.State, referral.Status, referral.Assessment.Status));
+        Assert.Equal((12.1, 1.0), (referral.Assessment.AssessmentVersionId, referral.Assessment.AssessmentUIVersionId));
+        Assert.Equal(referral.AcceptanceDate.Value.AddDays(28), referral.DueDate);
+        Assert.False(referral.Assessment.Assessment.IsLoading);
+
+        Assert.True(await _referrals.ReferralExists(referral.Id));
+        Assert.Contains(referral.Id, (await _referrals.GetReferralsAsync(ReferralStateModel.IATCreatedNew)).Select(r => r.Id));
+        Assert.Contains(referral.Id, (await _referrals.GetReferralsAsync(ReferralStateModel.TriageCompleted, ReferralStateModel.IATCreatedNew)).Select(r => r.Id));
+        Assert.DoesNotContain(referral.Id, (await _referrals.GetReferralsAsync(ReferralStateModel.TriageCompleted)).Select(r => r.Id));
+        Assert.Equal([referral.Id], (await _referrals.GetReferralsForOutletAsync(new IATOutletModel { OutletName = outletName })).Select(r => r.Id));
+
+        var outlet = (await _referrals.GetAssessmentOutletsAsync()).Single(o => o.OutletName == outletName);
+        Assert.Equal((1, 1, 0), (outlet.ReferralCount, outlet.Stats["TriageNotStarted"], outlet.Stats["TriageInProgress"]));
+
+        // Read back set up, with its questions when asked; changes are kept.
+        var loaded = await _referrals.GetAsync(referral.Id, setupQuestions: true);
+        Assert.True(loaded.IsVersionValid);
+        Assert.True(loaded.Assessment.Assessment.IsConfigured);
+        Assert.Equal(referral.Client.FullName, loaded.Client.FullName);
+        Assert.Null((await _referrals.GetAsync(referral.Id)).Assessment.Assessment.AssessmentLovs);
+        loaded.PriorityReason = "Lives alone";
+        Assert.True(await _referrals.UpdateReferralAsync(loaded));
+        Assert.Equal("Lives alone", (await _referrals.GetAsync(referral.Id)).PriorityReason);
+        Assert.Null(await _referrals.GetAsync("none"));
+
+        // A client made on the device gets an id; its referral is deleted, a registered client's only hidden.
+        var offlineClient = new ClientModel { FirstName = "Otto" };
+        var offline = await _referrals.CreateNewIATReferral(offlineClient, AssessmentTypeModel.HomeSupport, new UserPositionModel { OutletName = outletName });
+        Assert.True(Guid.TryParse(offlineClient.Id, out _));
+        await _referrals.RemoveAsync(offline, true);
+        Assert.False(await _referrals.ReferralExists(offline.Id));
+        await _referrals.RemoveAsync(loaded, true);
+        Assert.Equal(ReferralStateModel.Removed, (await _referrals.GetAsync(referral.Id)).State);
+        Assert.Empty(await _referrals.GetReferralsForOutletAsync(new IATOutletModel { OutletName = outletName }));
+    }
+
+    [Fact]
+    public async Task Triage_then_assessment_commence_and_change_the_states_as_the_code_says()
+    {
+        var referral = await NewReferralAsync();
+
+        // Without a recommended assessment type, triage does not complete.
+        Assert.True(await _referrals.CommenceTriageAsync(referral, "Client"));
+        Assert.Equal((ReferralStateModel.AcceptedPendingCheckout, ReferralStatusModel.Assessing, EpisodeAssessmentStatusTypeModel.Triage),
+                     (referral.State, referral.Status, referral.Assessment.Status));
+        Assert.Equal("Client", referral.Assessment.Consents.Single(c => c.Status == EpisodeAssessmentStatusTypeModel.Triage).ObtainedBy);
+        Assert.Equal([referral.Id], (await _referrals.GetReferralsPendingBackupAsync(referral.Id)).Select(r => r.Id));
+        Assert.False(await _referrals.CompleteTriageAsync(referral));
+        await TestNetwork.Poll(() => (string)_store.Assessment(referral.Id)?["Status"], status => status == "Triage");
+
+        // On the end-of-life pathway an urgent referral completes triage and is uploaded.
+        referral = await NewReferralAsync();
+        Assert.True(await _referrals.SetEOLPathway(referral, EndOfLifeFormVerificationTypeModel.FormSighted, "Palliative"));
+        Assert.Equal((EndOfLifePathwayTypeModel.PartA, PriorityModel.Urgent), (referral.EndOfLifePathway, referral.Priority));
+        Assert.Equal(EndOfLifePathwayTypeModel.PartA, referral.Assessment.EndOfLifePathway);
+        Assert.True(await _referrals.CommenceTriageAsync(referral, "Client"));
+        Assert.Equal(["Triage", "End of life"], referral.Assessment.Assessment.GetSections().Select(s => s.SectionName));
+        await TestNetwork.Poll(() => (string)_store.Assessment(referral.Id)?["Status"], status => status == "Triage");
+        Assert.True(await _referrals.CompleteTriageAsync(referral));
+        Assert.Equal((ReferralStateModel.TriageCompleted, EpisodeAssessmentStatusTypeModel.TriageCompleted), (referral.State, referral.Assessment.Status));
+        Assert.NotNull(referral.Assessment.TriageCompletionDate);
+        Assert.Equal("TriageCompleted", (string)_store.Assessment(referral.Id)["Status"]);
+
+        Assert.True(await _referrals.CommenceAssessmentAsync(referral, "Carer", populateFromTriage: true));
+        var stored = await _referrals.GetAsync(referral.Id);
+        Assert.Equal((ReferralStateModel.AcceptedPendingCheckout, EpisodeAssessmentStatusTypeModel.InProgress), (stored.State, stored.Assessment.Status));
+        Assert.Equal(("Carer", "Provided for assessment"), stored.Assessment.Consents.Where(c => c.Status == EpisodeAssessmentStatusTypeModel.InProgress).Select(c => (c.ObtainedBy, c.Type)).Single());
+        Assert.True(stored.IsDirty);
+
+        // A conversion changes the type at once and tells the server.
+        Assert.True(await _referrals.ConvertAssessmentTypeAsync(stored, AssessmentTypeModel.Comprehensive, "A1", "P1", "Ann", "Assessor", "S1", "Sue", "Supervisor", "Clinical needs", "None"));
+        Assert.Equal((AssessmentTypeModel.Comprehensive, "Comprehensive"), (stored.Assessment.AssessmentType, stored.AssessmentType));
+        await TestNetwork.Poll(() => _store.Conversions.Any(c => (string)c["ReferralId"] == referral.Id), done => done);
+    }
+
+    [Fact]
+    public async Task A_sync_brings_down_an_assigned_referral_uploads_a_changed_one_and_reconciles_the_rest()
+    {
+        var client = await RegisterAsync();
+        var assigned = _store.Assign(_userId, TestApp.ServerGet<ClientStore>().Clients[client.Id]);
+        var id = (string)assigned["AssessmentReferral"]["ID"];
+
+        Assert.True(await _referrals.SyncAsync());
+        var down = await _referrals.GetAsync(id);
+        Assert.Equal((ReferralStateModel.AcceptedPendingCheckout, EpisodeAssessmentStatusTypeModel.AssessmentPendingDetermination, client.FullName),
+                     (down.State, down.Assessment.Status, down.Client.FullName));
+        Assert.Empty(await _referrals.GetReferralsPendingBackupAsync(id));
+
+        // The server's details fill in the referral; a referral the server creates has its ids.
+        _store.Referrals[id]["AssessmentReferral"]["KpiMilestone"] = "Assessment";
+        Assert.True(await _referrals.UpdateReferralFromWebService(down));
+        Assert.Equal(("Assessment", (string)_store.Assessment(id)["ID"]), (down.Kpi.Milestone, down.Assessment.ServerAssessmentId));
+        var created = await _referrals.CreateReferralFromWebService(client.Id, "Urgent", "Falls", "HomeSupport", "O-1", "Non-Hospital");
+        Assert.Equal("Urgent", (string)_store.Referrals[created.ReferralId]["AssessmentReferral"]["Priority"]);
+
+        // A cancelled triage is uploaded and checked in by the next sync.
+        Assert.True(await _referrals.CommenceTriageAsync(down, "Client"));
+        await TestNetwork.Poll(() => (string)_store.Assessment(id)?["Status"], status => status == "Triage");
+        Assert.True(await _referrals.CancelAssessmentAsync(down, "Moved away", "Declined at triage", "Refused"));
+        Assert.Equal((ReferralStateModel.IATCancelledPendingUpload, EpisodeAssessmentStatusTypeModel.TriageCancelled), (down.State, down.Assessment.Status));
+        Assert.True(await _referrals.SyncAsync());
+        Assert.Equal("TriageCancelled", (string)_store.Assessment(id)["Status"]);
+        var uploaded = await _referrals.GetAsync(id);
+        Assert.Equal(ReferralStateModel.CheckedInUploaded, uploaded.State);
+        Assert.NotNull(uploaded.SuccessfullyUploadedTime);
+
+        // A checked-out referral that the server takes away is conflicted, and checked out again once it is back.
+        var other = _store.Assign(_userId, TestApp.ServerGet<ClientStore>().Clients[client.Id]);
+        var otherId = (string)other["AssessmentReferral"]["ID"];
+        _store.Assessment(otherId)["IsCheckedOut"] = true;
+        Assert.True(await _referrals.SyncAsync());
+        Assert.True((await _referrals.GetAsync(otherId)).IsDownloaded);
+        _store.AssignedTo.TryRemove(otherId, out _);
+        Assert.True(await _referrals.SyncAsync());
+        Assert.Equal(ReferralStateModel.ConflictedUpdateOnServer, (await _referrals.GetAsync(otherId)).State);
+        _store.AssignedTo[otherId] = _userId;
+        Assert.True(await _referrals.SyncAsync());
+        Assert.Equal(ReferralStateModel.ReallocatedPendingCheckout, (await _referrals.GetAsync(otherId)).State);
+    }
+
+    [Fact]
+    public async Task A_cancelled_assessment_comes_back_from_the_cancelled_assessments()
+    {
+        var referral = await NewReferralAsync();
+        referral.Assessment.ServerAssessmentId = "AS-1";
+
+        Assert.True(await _referrals.CancelAssessmentAsync(referral, "Not today", "Unwell", "Refused"));
+
+        Assert.Equal((ReferralStateModel.IATChangedClient, ReferralStatusModel.Cancelled, EpisodeAssessmentStatusTypeModel.Cancelled),
+                     (referral.State, referral.Status, referral.Assessment.Status));
+        Assert.Empty(referral.Assessment.Assessment.Answers);
+        var consent = referral.Assessment.Consents.Single();
+        Assert.Equal(("Consent was not given", "Provided for triage", "Refused"), (consent.ObtainedBy, consent.Type, consent.Reason));
+        Assert.NotNull(consent.EndDate);
+        var cancelled = (await _referrals.GetCancelledAssessmentsAsync()).Single(c => c.ReferralId == referral.Id);
+        Assert.Equal(("AS-1", "SelfReferralCancelled", "Client does not consent", "Refused"), (cancelled.AssessmentId, cancelled.Status, cancelled.StatusReason, cancelled.StatusComment));
+    }
+
+    [Fact]
+    public async Task Offline_or_without_download_rights_the_sync_does_not_call_the_server()
+    {
+        var requests = _store.Requests;
+        TestApp.Get<AuthenticationManager>().User.CanDownloadIatAssessments = false;
+        Assert.True(await _referrals.SyncAsync());
+        Assert.Equal(requests, _store.Requests);
+
+        TestApp.Get<AuthenticationManager>().User.CanDownloadIatAssessments = true;
+        await TestNetwork.GoOffline();
+        try
+        {
+            Assert.False(await _referrals.SyncAsync());
+            Assert.Equal(requests, _store.Requests);
+        }
+        finally
+        {
+            await TestNetwork.GoOnline();
+        }
+    }
+}
