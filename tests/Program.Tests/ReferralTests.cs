@@ -115,7 +115,18 @@ public class ReferralTests : IAsyncLifetime
         // A conversion changes the type at once and tells the server.
         Assert.True(await _referrals.ConvertAssessmentTypeAsync(stored, AssessmentTypeModel.Comprehensive, "A1", "P1", "Ann", "Assessor", "S1", "Sue", "Supervisor", "Clinical needs", "None"));
         Assert.Equal((AssessmentTypeModel.Comprehensive, "Comprehensive"), (stored.Assessment.AssessmentType, stored.AssessmentType));
-        await TestNetwork.Poll(() => _store.Conversions.Any(c => (string)c["ReferralId"] == referral.Id), done => done);
+        await TestNetwork.Poll(() => _store.Conversions.Any(c => (string)c["ReferralId"] == referral.Id) && (string)_store.Assessment(referral.Id)["Status"] == "InProgress", done => done);
+
+        // Urgent services skip triage; exceptional circumstances take consents and their own questionnaire.
+        var urgent = await NewReferralAsync();
+        Assert.True(await _referrals.CommenceUrgentServicesAsync(urgent));
+        Assert.Equal((ReferralStateModel.AcceptedPendingCheckout, ReferralStatusModel.Accepted, EpisodeAssessmentStatusTypeModel.SupportPlanReviewInProgress),
+                     (urgent.State, urgent.Status, urgent.Assessment.Status));
+        var exceptional = await NewReferralAsync();
+        await _referrals.CommenceExceptionalCircumstancesAsync(exceptional, "Before Triage", "Client", "Unwell", "In hospital", "Carer");
+        Assert.Equal("Exceptional circumstances", exceptional.Assessment.Assessment.GetSections().Last().SectionName);
+        Assert.Equal([("Provided for service", "Carer"), (null, "Client")], exceptional.Assessment.Consents.Select(c => (c.Type, c.ObtainedBy)));
+        await TestNetwork.Poll(() => _store.Assessment(urgent.Id) is not null && _store.Assessment(exceptional.Id) is not null, done => done);
     }
 
     [Fact]
