@@ -49,6 +49,7 @@ public class ReferralTests : IAsyncLifetime
         Assert.False(referral.Assessment.Assessment.IsLoading);
 
         Assert.True(await _referrals.ReferralExists(referral.Id));
+        Assert.Empty(await _referrals.GetReferralsPendingBackupAsync(referral.Id));
         Assert.Contains(referral.Id, (await _referrals.GetReferralsAsync(ReferralStateModel.IATCreatedNew)).Select(r => r.Id));
         Assert.Contains(referral.Id, (await _referrals.GetReferralsAsync(ReferralStateModel.TriageCompleted, ReferralStateModel.IATCreatedNew)).Select(r => r.Id));
         Assert.DoesNotContain(referral.Id, (await _referrals.GetReferralsAsync(ReferralStateModel.TriageCompleted)).Select(r => r.Id));
@@ -142,7 +143,10 @@ public class ReferralTests : IAsyncLifetime
                      (down.State, down.Assessment.Status, down.Client.FullName));
         Assert.Empty(await _referrals.GetReferralsPendingBackupAsync(id));
 
-        // The server's details fill in the referral; a referral the server creates has its ids.
+        // The referral goes up when asked; the server's details fill it in; a referral the server creates has its ids.
+        down.PriorityReason = "Carer away";
+        Assert.True(await _referrals.UpdateReferralAsync(down, true));
+        Assert.Equal("Carer away", (string)_store.Referrals[id]["AssessmentReferral"]["PriorityReason"]);
         _store.Referrals[id]["AssessmentReferral"]["KpiMilestone"] = "Assessment";
         Assert.True(await _referrals.UpdateReferralFromWebService(down));
         Assert.Equal(("Assessment", (string)_store.Assessment(id)["ID"]), (down.Kpi.Milestone, down.Assessment.ServerAssessmentId));

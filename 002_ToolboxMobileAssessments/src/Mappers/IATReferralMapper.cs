@@ -26,6 +26,9 @@ public static partial class IATReferralMapper
     [MapProperty(nameof(AssessmentReferralServiceModel.ID), nameof(IATReferralModel.Id))]
     [MapProperty(nameof(AssessmentReferralServiceModel.EpisodeID), nameof(IATReferralModel.EpisodeId))]
     [MapProperty(nameof(AssessmentReferralServiceModel.KpiDueDate), nameof(IATReferralModel.DueDate))]
+    [MapProperty(nameof(AssessmentReferralServiceModel.DateOfFirstIntervention), "FirstIntervention.Date")]
+    [MapProperty(nameof(AssessmentReferralServiceModel.FirstInterventionOutcome), "FirstIntervention.Outcome")]
+    [MapProperty(nameof(AssessmentReferralServiceModel.FirstInterventionTiming), "FirstIntervention.Timing")]
     [MapperIgnoreTarget(nameof(IATReferralModel.Assessment))]
     public static partial IATReferralModel ToIATReferralModel(this AssessmentReferralServiceModel referral);
 

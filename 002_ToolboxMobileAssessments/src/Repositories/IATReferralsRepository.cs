@@ -262,7 +262,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
             {
                 // With a single id, the result is narrowed to at most that referral, and it must
                 // still be in one of the states above.
-                result = [result.FirstOrDefault(x => x.Id == singleReferralId)];
+                result = [.. result.Where(x => x.Id == singleReferralId).Take(1)];
             }
 
             // Filtering on IsDirty happens before mapping, so post-instance setup only runs for
