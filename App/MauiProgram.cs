@@ -74,6 +74,10 @@ namespace Toolbox.Mobile
             services.AddSingleton<IAssessmentValidatorFactory, AssessmentValidatorFactory>();
 
             // Referrals and classification (part 002)
+            // Classification
+            services.AddSingleton<Assessments.AlgorithmProcessors.V10.IATClassificationAlgorithmProcessor>();
+            services.AddSingleton<Assessments.AlgorithmProcessors.V11.IATClassificationAlgorithmProcessor>();
+            services.AddSingleton<Assessments.AlgorithmProcessors.V12.IATClassificationAlgorithmProcessor>();
 
             // Sync (part 002)
 
