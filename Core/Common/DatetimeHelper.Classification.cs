@@ -14,7 +14,7 @@ namespace Toolbox.Mobile.Core.Common
         /// </summary>
         public static DateTimeOffset? ParseDateTimeOffset(string? value)
         {
-            return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var result) ? result : null;
+            return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result) ? result : null;
         }
     }
 }

@@ -1,3 +1,4 @@
+using Toolbox.Mobile.Assessments.Model.Assessments;
 using Toolbox.Mobile.Assessments.Model.Referrals;
 using Toolbox.Mobile.Services.Models.Assessments;
 
