@@ -84,6 +84,11 @@ namespace Toolbox.Mobile
             services.AddSingleton<SupportPlanReviewRepository>();
             services.AddSingleton<IATReferralsRepository>();
 
+            // Classification
+            services.AddSingleton<Assessments.AlgorithmProcessors.V10.IATClassificationAlgorithmProcessor>();
+            services.AddSingleton<Assessments.AlgorithmProcessors.V11.IATClassificationAlgorithmProcessor>();
+            services.AddSingleton<Assessments.AlgorithmProcessors.V12.IATClassificationAlgorithmProcessor>();
+
             // Sync (part 002)
             services.AddSingleton<HandshakeRepository>();
             services.AddSingleton<OrganisationRepository>();

@@ -22,6 +22,7 @@ public static class StandInServer
         builder.Services.AddSingleton<SignInStore>();
         builder.Services.AddSingleton<AssessmentStore>();
         builder.Services.AddSingleton<ClientStore>();
+        builder.Services.AddSingleton<ReferralStore>();
         builder.Services.AddSingleton<SyncStore>();
 
         var app = builder.Build();
@@ -32,6 +33,7 @@ public static class StandInServer
         app.MapSignInEndpoints();
         app.MapAssessmentEndpoints();
         app.MapClientEndpoints();
+        app.MapReferralEndpoints();
         app.MapSyncEndpoints();
 
         return app;
