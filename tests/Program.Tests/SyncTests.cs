@@ -6,6 +6,8 @@ using Toolbox.Mobile.Assessments.Model;
 using Toolbox.Mobile.Assessments.Model.Assessments;
 using Toolbox.Mobile.Assessments.Model.EnumTypes;
 using Toolbox.Mobile.Assessments.Model.Referrals;
+using Toolbox.Mobile.Assessments.Model.SupportPlan.Review;
+using Toolbox.Mobile.Assessments.Repositories;
 using Toolbox.Mobile.Business.Managers;
 using Toolbox.Mobile.Services.Interfaces;
 
@@ -67,7 +69,7 @@ public class SyncTests : IAsyncLifetime
 
         // The signed-in user, with the capabilities of the handshake.
         var user = TestApp.Get<AuthenticationManager>().User;
-        Assert.Equal(("assessor", "1-ABC"), (user.LoginId, user.Id));
+        Assert.Equal(("assessor", "assessor"), (user.LoginId, user.Id));
         Assert.True(user.CanDownloadRfaAssessments && user.CanRfaReferralBackup && user.CanDownloadIatAssessments && user.CanIatReferralBackup);
         Assert.Equal("assessor", _settings.LoginId);
 
@@ -77,6 +79,10 @@ public class SyncTests : IAsyncLifetime
         Assert.True(_persistence.Exists("facilities/unmatched"));
         Assert.True(_persistence.Exists("residential-referrals/RR-1"));
         Assert.False(_persistence.Exists("residential-referrals/RR-2"));
+
+        // The IAT referral assigned to the user, with its current review.
+        var review = (await TestApp.Get<IATReferralsRepository>().GetAsync("R-SAMPLE-1")).Assessment.SupportPlanReview;
+        Assert.Equal((ReviewStatusTypeModel.InProgress, ReviewPriorityTypeModel.Urgent, "Carer unwell"), (review.Status, review.Priority, review.RequestDetail.AttentionReason));
     }
 
     [Fact]
@@ -259,5 +265,36 @@ public class SyncTests : IAsyncLifetime
         await _sync.Sync(force: true);
         Assert.Equal(SyncStateModel.Success, _sync.SyncState);
         Assert.True((bool)_store.ResidentialReferrals[referral.Id]["IsBackup"]!);
+    }
+
+    [Fact]
+    public async Task A_changed_IAT_referral_is_uploaded_by_the_sync_step_and_by_a_forced_backup()
+    {
+        await FullSyncAsync();
+        var referrals = TestApp.Get<IATReferralsRepository>();
+        var referral = await referrals.GetAsync("R-SAMPLE-1");
+        var uploads = TestApp.ServerGet<ReferralStore>().Requests;
+        referral.IsDirty = true;
+        await referrals.UpdateReferralAsync(referral);
+        Assert.True(await _sync.IsPendingBackupReferralsAsync(referral));
+
+        await _sync.UploadIATReferralsAsync(CancellationToken.None, null);
+
+        Assert.Equal(SyncStateModel.Success, _sync.BackupReferralState(referral));
+        Assert.False(await _sync.IsPendingBackupReferralsAsync(referral));
+        Assert.True(TestApp.ServerGet<ReferralStore>().Requests > uploads);
+
+        // A forced backup uploads a change and clears its upload's state.
+        var results = new ConcurrentQueue<bool>();
+        EventHandler<bool> onCompleted = (_, result) => results.Enqueue(result);
+        _sync.StartReferralBackup(referral, onCompleted);
+        referral.Assessment.Assessment.IsDirty = true;
+        await _sync.ForceReferralBackup();
+        await _sync.StopReferralBackup(onCompleted);
+
+        Assert.Equal(new[] { true }, results.ToArray());
+        Assert.False(referral.IsDirty);
+        Assert.Equal(SyncStateModel.NeverSynced, _sync.BackupReferralState(referral));
+        Assert.Equal(SyncStateModel.NeverSynced, _sync.BackupReferralState(null));
     }
 }
