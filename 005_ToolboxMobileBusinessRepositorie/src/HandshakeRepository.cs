@@ -6,7 +6,7 @@ using Toolbox.Mobile.Services.Interfaces;
 namespace Toolbox.Mobile.Business.Repositories;
 
 /// <summary>
-/// Introduces the device to the server and keeps the capabilities that the server answers with.
+/// Introduces the device to the server and keeps the capabilities it answers with for the user.
 /// </summary>
 public class HandshakeRepository
 {
@@ -14,14 +14,12 @@ public class HandshakeRepository
 
     private readonly IRestWebService _restWebService;
     private readonly EnvironmentHelper _environmentHelper;
-    private readonly IHardwareService _hardwareService;
     private readonly RecordFolder<HandshakeModel> _handshakes;
 
-    public HandshakeRepository(IRestWebService restWebService, EnvironmentHelper environmentHelper, IHardwareService hardwareService, IPersistenceService persistenceService)
+    public HandshakeRepository(IRestWebService restWebService, EnvironmentHelper environmentHelper, IPersistenceService persistenceService)
     {
         _restWebService = restWebService;
         _environmentHelper = environmentHelper;
-        _hardwareService = hardwareService;
         _handshakes = new(persistenceService, SyncSerializerContext.Default, "handshake");
     }
 
@@ -30,8 +28,7 @@ public class HandshakeRepository
     /// </summary>
     public async Task<bool> PerformHandshakeAsync()
     {
-        var request = new HandshakeRequestModel { DeviceId = _hardwareService.DeviceId, AppVersion = _hardwareService.AppVersion };
-        var handshake = await _restWebService.GetDataAuthenticatedAsync<HandshakeModel>(SyncSerializerContext.Default, new Uri(_environmentHelper.HandshakeUrl), request, HttpMethod.Post);
+        var handshake = await _restWebService.GetDataAuthenticatedAsync<HandshakeModel>(SyncSerializerContext.Default, new Uri(_environmentHelper.HandshakeUrl), null, HttpMethod.Post);
         if (handshake is null)
         {
             return false;

@@ -1,14 +1,8 @@
 namespace Toolbox.Mobile.Business.Model
 {
     /// <summary>
-    /// What the device tells the server in a handshake, and what the server answers.
+    /// What the server answers a device's handshake.
     /// </summary>
-    public class HandshakeRequestModel
-    {
-        public string DeviceId { get; set; }
-        public string AppVersion { get; set; }
-    }
-
     public class HandshakeModel
     {
         /// <summary>

@@ -5,7 +5,6 @@ namespace Toolbox.Mobile.Business.Model
     /// <summary>
     /// JSON of what a sync downloads and keeps: handshakes, organisations, facilities and users.
     /// </summary>
-    [JsonSerializable(typeof(HandshakeRequestModel))]
     [JsonSerializable(typeof(HandshakeModel))]
     [JsonSerializable(typeof(List<OrganisationModel>))]
     [JsonSerializable(typeof(FacilityModel))]

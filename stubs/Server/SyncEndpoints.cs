@@ -22,7 +22,7 @@ public static class SyncEndpoints
         endpoints.MapGet("/users", (string organisationId, SyncStore store) =>
             List(store.Users.Values.Where(x => (string?)x["OrganisationId"] == organisationId)));
 
-        endpoints.MapPost("/handshake", (HttpRequest request, JsonObject handshake, SyncStore store) =>
+        endpoints.MapPost("/handshake", (HttpRequest request, SyncStore store) =>
             Json(Profile(request, store) is { } profile ? new JsonObject { ["Capabilities"] = profile["Capabilities"]?.DeepClone() ?? new JsonArray() } : null));
 
         endpoints.MapGet("/organisations", (HttpRequest request, SyncStore store) =>

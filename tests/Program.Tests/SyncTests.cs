@@ -268,6 +268,29 @@ public class SyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task The_referral_step_drops_what_is_pending_delete_and_old_complete_uploads_and_downloads_afresh()
+    {
+        var repository = TestApp.Get<ReferralRepository>();
+        var (pending, old, recent, redo) = (Referral("RR-pending"), Referral("RR-old"), Referral("RR-recent"), Referral("RR-" + Guid.NewGuid().ToString("N")[..6]));
+        pending.IsPendingDelete = true;
+        (old.IsComplete, old.UploadedOn) = (true, DateTime.Now.AddDays(-31));
+        (recent.IsComplete, recent.UploadedOn) = (true, DateTime.Now.AddDays(-29));
+        redo.IsAssessmentPendingDelete = true;
+        foreach (var referral in new[] { pending, old, recent, redo })
+        {
+            await repository.UpdateReferralAsync(referral);
+        }
+        _store.ResidentialReferrals[redo.Id] = new JsonObject { ["Id"] = redo.Id, ["AssessorId"] = "assessor", ["Assessment"] = new JsonObject { ["Assessment"] = new JsonObject { ["Id"] = "SERVER" } } };
+        _sync.ExpiryDays = 30;
+
+        await FullSyncAsync();
+
+        Assert.Equal((false, false, true), (_persistence.Exists("residential-referrals/RR-pending"), _persistence.Exists("residential-referrals/RR-old"), _persistence.Exists("residential-referrals/RR-recent")));
+        var downloaded = await _persistence.Deserialise<ReferralModel>(ResidentialReferralsSerializerContext.Default, "residential-referrals/" + redo.Id);
+        Assert.Equal(("SERVER", false), (downloaded.Assessment.Assessment.Id, downloaded.IsAssessmentPendingDelete));
+    }
+
+    [Fact]
     public async Task A_changed_IAT_referral_is_uploaded_by_the_sync_step_and_by_a_forced_backup()
     {
         await FullSyncAsync();

@@ -5,8 +5,6 @@ namespace Toolbox.Mobile.Assessments.IoiModels;
 /// </summary>
 public class ReferralSyncInfo
 {
-    public string ReferralId { get; set; }
-
     /// <summary>
     /// The upload; it ends when the upload has ended, whatever its outcome.
     /// </summary>

@@ -29,7 +29,7 @@ public class IATReferralManager
     public IEnumerable<ReferralSyncInfo> UploadIATReferralDetails(CancellationTokenSource cancellationTokenSource, bool isBackup, params IATReferralModel[] referrals) =>
         referrals.Select(referral =>
         {
-            var info = new ReferralSyncInfo { ReferralId = referral.Id };
+            var info = new ReferralSyncInfo();
             _details[(referral.Id, isBackup)] = info;
             info.Worker = UploadAsync(info, referral, isBackup, cancellationTokenSource.Token);
             return info;

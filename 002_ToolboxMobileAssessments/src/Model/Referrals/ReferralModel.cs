@@ -12,8 +12,6 @@ public class ReferralModel : BaseReferralModel
     /// </summary>
     public string AssessorId { get; set; }
 
-    public string FacilityId { get; set; }
-
     /// <summary>
     /// The description of the AN-ACC assessment type asked for (see AssessmentTypeModelMapper).
     /// </summary>
