@@ -1,5 +1,5 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
+using Toolbox.Mobile.Core.Extensions;
 
 namespace Toolbox.Mobile.Core.Common
 {
@@ -8,9 +8,6 @@ namespace Toolbox.Mobile.Core.Common
         /// <summary>
         /// A copy that shares no instance with the source, made through its JSON form.
         /// </summary>
-        public static T DeepCopy<T>(JsonSerializerContext ctx, T source) where T : class
-        {
-            return source is null ? null : JsonSerializer.Deserialize(JsonSerializer.Serialize(source, typeof(T), ctx), typeof(T), ctx) as T;
-        }
+        public static T DeepCopy<T>(JsonSerializerContext ctx, T source) where T : class => source.DeepCopy(ctx);
     }
 }
