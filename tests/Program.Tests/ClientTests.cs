@@ -245,7 +245,7 @@ public class ClientTests : IAsyncLifetime
                                                        ConsentObtainedFromTypeModel.Client, null, null));
         Assert.Null(client.Consents?.MHRClientConsent);
         Assert.True(await _clients.SetMHRConsentAsync(client, "E1", ConsentSettingTypeModel.AssessmentConsent, false, "Pat", "Lee", "Declined",
-                                                      ConsentObtainedFromTypeModel.Representative, ConsentDenialReasonTypeModel.ClientDeclined, true));
+                                                      ConsentObtainedFromTypeModel.Client, ConsentDenialReasonTypeModel.ClientDeclined, true));
         var consent = (await _clients.GetClientAsync(client.Id)).Consents.MHRClientConsent;
         Assert.Equal((ConsentDecisionTypeModel.No, ConsentStatusTypeModel.New, ConsentCategoryTypeModel.MyHealthRecord, "E1"),
                      (consent.Decision, consent.Status, consent.Category, consent.EntityID));

@@ -3,7 +3,6 @@ namespace Toolbox.Mobile.Business.Model.EnumTypes
     public enum ClientStatusModel
     {
         Active,
-        Inactive,
-        Deceased
+        Inactive
     }
 }

@@ -2,7 +2,6 @@ namespace Toolbox.Mobile.Business.Model.EnumTypes
 {
     public enum ConsentDenialReasonTypeModel
     {
-        ClientDeclined,
-        Other
+        ClientDeclined
     }
 }

@@ -3,8 +3,6 @@ namespace Toolbox.Mobile.Business.Model.EnumTypes
     public enum WalletCheckStatusModel
     {
         Unknown,
-        NotChecked,
-        Passed,
-        Failed
+        Passed
     }
 }
