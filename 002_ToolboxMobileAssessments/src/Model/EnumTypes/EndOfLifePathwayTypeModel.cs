@@ -16,17 +16,5 @@ public enum EndOfLifePathwayTypeModel
 /// </summary>
 public enum EndOfLifeFormVerificationTypeModel
 {
-    FormSighted,
-    FormNotSighted
-}
-
-/// <summary>
-/// End-of-life types as the records and the server carry them: by name.
-/// </summary>
-public static class EndOfLifePathwayTypeModelMapper
-{
-    public static string ToDescriptionString(this EndOfLifePathwayTypeModel pathway) => pathway.ToString();
-
-    public static EndOfLifePathwayTypeModel? FromDescriptionString(string? description) =>
-        Enum.TryParse<EndOfLifePathwayTypeModel>(description, out var pathway) ? pathway : null;
+    FormSighted
 }

@@ -13,7 +13,6 @@ public enum EpisodeAssessmentStatusTypeModel
     InProgress,
     SupportPlanReviewInProgress,
     Incomplete,
-    Completed,
     AssessmentCancelled,
     Cancelled
 }

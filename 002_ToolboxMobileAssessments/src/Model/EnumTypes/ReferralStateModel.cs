@@ -40,7 +40,4 @@ public enum ReferralStateModel
 public static class ReferralStateModelMapper
 {
     public static string ToDescriptionString(this ReferralStateModel state) => state.ToString();
-
-    public static ReferralStateModel? FromDescriptionString(string? description) =>
-        Enum.TryParse<ReferralStateModel>(description, out var state) ? state : null;
 }

@@ -9,7 +9,6 @@ public enum ReferralStatusModel
     Accepted,
     AcceptedPendingCheckout,
     Assessing,
-    Completed,
     Declined,
     Cancelled
 }
@@ -34,17 +33,10 @@ public enum PriorityModel
 }
 
 /// <summary>
-/// Referral statuses and priorities as the server carries them: by name.
+/// Referral priorities as the server carries them: by name.
 /// </summary>
 public static class ReferralStatusModelMapper
 {
-    public static string ToDescriptionString(this ReferralStatusModel status) => status.ToString();
-
-    public static ReferralStatusModel? FromDescriptionString(string? description) =>
-        Enum.TryParse<ReferralStatusModel>(description, out var status) ? status : null;
-
-    public static string ToDescriptionString(this PriorityModel priority) => priority.ToString();
-
     public static PriorityModel? ToPriorityModel(string? description) =>
         Enum.TryParse<PriorityModel>(description, out var priority) ? priority : null;
 }

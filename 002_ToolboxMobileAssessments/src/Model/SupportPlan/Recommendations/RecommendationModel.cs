@@ -14,6 +14,5 @@ public class RecommendationModel
 
 public enum RecommendationTypeModel
 {
-    General,
-    Goal
+    General
 }
