@@ -40,20 +40,14 @@ public partial class IATReferralModel
     }
 
     /// <summary>
-    /// Answers the questions the referral itself answers (the question titled "Referral.ID"
-    /// takes its id) and those answered in <paramref name="source"/>; unless
-    /// <paramref name="overwrite"/>, only empty answers.
+    /// Answers the questions the referral itself answers: the question titled "Referral.ID" takes
+    /// its id; unless <paramref name="overwrite"/>, only when empty.
     /// </summary>
     public void SetAssessmentDefaultAnswers(AssessmentModel assessment, AuthenticationManager authenticationManager, bool overwrite, AssessmentModel? source, LovsModel lovs)
     {
         foreach (var answer in assessment.Answers.Where(a => a.Question?.QuestionTitle == "Referral.ID"))
         {
             answer.PrePopulate(new Questions.AnswerModel { AnswerValue = Id }, overwrite);
-        }
-
-        foreach (var answer in source?.Answers ?? [])
-        {
-            assessment.Answers.FirstOrDefault(a => a.QuestionId == answer.QuestionId && a.RepeatId == answer.RepeatId)?.PrePopulate(answer, overwrite);
         }
     }
 

@@ -30,7 +30,6 @@ public class GoalModel
 {
     public string Focus { get; set; }
     public string Domain { get; set; }
-    public string Description { get; set; }
 }
 
 /// <summary>
@@ -50,7 +49,5 @@ public class SupportPlanSummaryModel
 /// </summary>
 public class SupportPlanSummaryAssessmentModel
 {
-    public string AssessmentId { get; set; }
-    public string Status { get; set; }
     public bool IsFinalised { get; set; }
 }
