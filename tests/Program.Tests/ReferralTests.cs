@@ -136,11 +136,13 @@ public class ReferralTests : IAsyncLifetime
         var client = await RegisterAsync();
         var assigned = _store.Assign(_userId, TestApp.ServerGet<ClientStore>().Clients[client.Id]);
         var id = (string)assigned["AssessmentReferral"]["ID"];
+        _store.Assessment(id)["SupportPlanSummary"] = new JsonObject { ["HasActiveHCP"] = true };
 
         Assert.True(await _referrals.SyncAsync());
         var down = await _referrals.GetAsync(id);
         Assert.Equal((ReferralStateModel.AcceptedPendingCheckout, EpisodeAssessmentStatusTypeModel.AssessmentPendingDetermination, client.FullName),
                      (down.State, down.Assessment.Status, down.Client.FullName));
+        Assert.True(down.Assessment.SupportPlanSummary.HasActiveHCP);
         Assert.Empty(await _referrals.GetReferralsPendingBackupAsync(id));
 
         // The referral goes up when asked; the server's details fill it in; a referral the server creates has its ids.

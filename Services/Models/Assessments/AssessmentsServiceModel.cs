@@ -1,4 +1,5 @@
 using Toolbox.Mobile.Assessments.Model.Questions;
+using Toolbox.Mobile.Assessments.Model.SupportPlan;
 using Toolbox.Mobile.Services.Models.Clients;
 
 namespace Toolbox.Mobile.Services.Models.Assessments
@@ -59,6 +60,11 @@ namespace Toolbox.Mobile.Services.Models.Assessments
         public string IATOutcome { get; set; }
         public List<IATAttributeServiceModel> IATAttributes { get; set; } = [];
         public List<AnswerModel> Answers { get; set; } = [];
+
+        /// <summary>
+        /// What the server knows of the client's earlier assessments and approvals.
+        /// </summary>
+        public SupportPlanSummaryModel SupportPlanSummary { get; set; }
     }
 
     /// <summary>
