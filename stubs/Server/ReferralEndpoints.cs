@@ -22,7 +22,6 @@ public static class ReferralEndpoints
         {
             foreach (var cancelled in (request["CancelledAssessments"] as JsonArray ?? []).OfType<JsonObject>())
             {
-                store.CancelledAssessments.Enqueue((JsonObject)cancelled.DeepClone());
                 var referralId = (string?)cancelled["ReferralId"];
                 if (referralId is not null && store.Assessment(referralId) is { } assessment)
                 {

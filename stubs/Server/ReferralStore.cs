@@ -1,7 +1,7 @@
 // Stand-in for the server's store of IAT referrals: each referral kept as the JSON the program
-// takes ({ AssessmentReferral, Assessments }), with the user it is assigned to, the cancelled
-// assessments and type conversions handed in, and the support plan reviews started. Data/Referrals
-// holds the referrals it starts with.
+// takes ({ AssessmentReferral, Assessments }), with the user it is assigned to, the type
+// conversions handed in, and the support plan reviews started. Data/Referrals holds the referrals
+// it starts with.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -31,8 +31,6 @@ public class ReferralStore
     /// The user each referral is assigned to, by referral id.
     /// </summary>
     public ConcurrentDictionary<string, string> AssignedTo { get; } = new();
-
-    public ConcurrentQueue<JsonObject> CancelledAssessments { get; } = new();
 
     public ConcurrentQueue<JsonObject> Conversions { get; } = new();
 
@@ -64,7 +62,7 @@ public class ReferralStore
     /// A new referral for the client, assigned to the user, with its assessment pending
     /// determination.
     /// </summary>
-    public JsonObject Assign(string userId, JsonObject client, string assessmentType = "HomeSupport", string outletName = "North outlet")
+    public JsonObject Assign(string userId, JsonObject client, string assessmentType = "HomeSupport")
     {
         var id = NextId("R-");
         var referral = new JsonObject
@@ -81,7 +79,7 @@ public class ReferralStore
                 ["AssessmentSetting"] = "Non-Hospital",
                 ["Priority"] = "Standard",
                 ["OutletId"] = "O-1",
-                ["OutletName"] = outletName,
+                ["OutletName"] = "North outlet",
                 ["IssueDate"] = DateTimeOffset.Now.AddDays(-1),
                 ["AcceptanceDate"] = DateTimeOffset.Now,
                 ["KpiDueDate"] = DateTimeOffset.Now.AddDays(28)

@@ -17,7 +17,7 @@ public class SyncStore
 
     public ConcurrentDictionary<string, JsonObject> Organisations { get; } = ById(Data["Organisations"], "Id");
 
-    public JsonObject UnmatchedFacility { get; set; } = Data["UnmatchedFacility"]!.DeepClone().AsObject();
+    public JsonObject UnmatchedFacility { get; } = Data["UnmatchedFacility"]!.DeepClone().AsObject();
 
     /// <summary>
     /// Residential facility referrals by Id, each with the LoginId of its assessor.
