@@ -9,7 +9,7 @@ namespace Toolbox.Mobile.Assessments.Model.Assessments;
 /// A referral's assessment in its episode: its status, consents, outcome and support plan, and
 /// the answered questionnaire.
 /// </summary>
-public partial class EpisodeAssessmentModel
+public class EpisodeAssessmentModel
 {
     public string Id { get; set; }
 
@@ -19,6 +19,11 @@ public partial class EpisodeAssessmentModel
     public string ServerAssessmentId { get; set; }
 
     public AssessmentModel? Assessment { get; set; }
+
+    /// <summary>
+    /// True when the answers changed since the last upload.
+    /// </summary>
+    public bool IsDirty => Assessment?.IsDirty ?? false;
 
     public EpisodeAssessmentStatusTypeModel Status { get; set; }
     public string StatusReason { get; set; }

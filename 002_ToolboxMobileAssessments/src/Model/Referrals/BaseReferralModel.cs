@@ -7,10 +7,8 @@ namespace Toolbox.Mobile.Assessments.Model.Referrals;
 /// What referrals have in common: the client referred, where the referral stands on the device
 /// and its status on the server.
 /// </summary>
-public partial class BaseReferralModel
+public class BaseReferralModel
 {
-    private bool _isDirty;
-
     public string Id { get; set; }
     public string ClientId { get; set; }
     public ClientModel? Client { get; set; }
@@ -32,16 +30,24 @@ public partial class BaseReferralModel
     public bool IsAssessmentReadonly { get; set; }
 
     /// <summary>
+    /// True when the server has given the referral to another assessor.
+    /// </summary>
+    public bool IsReassigned { get; set; }
+
+    /// <summary>
+    /// True when the referral could not be matched to a facility or outlet the server knows.
+    /// </summary>
+    public bool IsUnmatched { get; set; }
+
+    public DateTime? LastViewed { get; set; }
+
+    /// <summary>
     /// True when the referral has changes not yet backed up to the server.
     /// </summary>
-    public virtual bool IsDirty
-    {
-        get => _isDirty;
-        set => _isDirty = value;
-    }
+    public virtual bool IsDirty { get; set; }
 
     public virtual void ClearDirty()
     {
-        _isDirty = false;
+        IsDirty = false;
     }
 }
