@@ -166,12 +166,10 @@ public class AssessmentScreenTests
         Assert.IsType<ImageGroupVM>(factory.Create(Question("group", "ImageGroup")));
 
         // A segmented list needs no health conditions; a health-condition list does.
-        var buttons = Assert.IsType<ListButtonsVM>(factory.Create(Question("list", "HealthConditionType", "ShowAsSegmentedControl", "ShowScores")));
-        Assert.True(buttons.ShowScores);
-        Assert.False(buttons.IsVertical);
+        Assert.IsType<ListButtonsVM>(factory.Create(Question("list", "HealthConditionType", "ShowAsSegmentedControl")));
         Assert.Throws<Exception>(() => factory.Create(Question("list", "HealthConditionType")));
         factory.AssessmentHealthConditions = new LovVersionedData { Version = "3", Lov = [] };
-        Assert.Same(factory.AssessmentHealthConditions, Assert.IsType<ListHealthConditionsVM>(factory.Create(Question("list", "HealthConditionType"))).HealthConditions);
+        Assert.IsType<ListHealthConditionsVM>(factory.Create(Question("list", "HealthConditionType")));
 
         Assert.Throws<Exception>(() => factory.Create(Question("Bool")));
     }

@@ -29,8 +29,6 @@ public abstract class BaseQuestionViewModel : ObservableViewModel
         ? Question.QuestionValues.FirstOrDefault(v => v.ReturnValue == value)?.QuestionText ?? value
         : null;
 
-    public bool IsValid => Question.IsValid;
-
     public string? ValidationMessage => Question.ValidationOutput;
 
     /// <summary>
@@ -48,7 +46,7 @@ public abstract class BaseQuestionViewModel : ObservableViewModel
     /// Redraws the value and the validation as asked, and raises <see cref="OnRerendered"/> when
     /// <paramref name="raiseRerendered"/>.
     /// </summary>
-    public virtual Task RerenderAsync(bool updateValue = true, bool updateValidation = true, bool raiseRerendered = true)
+    public Task RerenderAsync(bool updateValue = true, bool updateValidation = true, bool raiseRerendered = true)
     {
         if (updateValue)
         {
@@ -57,7 +55,6 @@ public abstract class BaseQuestionViewModel : ObservableViewModel
 
         if (updateValidation)
         {
-            OnPropertyChanged(nameof(IsValid));
             OnPropertyChanged(nameof(ValidationMessage));
         }
 

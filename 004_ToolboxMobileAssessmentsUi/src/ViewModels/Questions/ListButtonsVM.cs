@@ -12,11 +12,5 @@ public class ListButtonsVM : ListVM
     public ListButtonsVM(IAnalyticsService analyticsService, QuestionUIFactory questionUIFactory, QuestionModel question, bool isVertical, bool showScores, string? isVerticalValue)
         : base(analyticsService, questionUIFactory, question)
     {
-        IsVertical = isVertical;
-        ShowScores = showScores;
     }
-
-    public bool IsVertical { get; }
-
-    public bool ShowScores { get; }
 }

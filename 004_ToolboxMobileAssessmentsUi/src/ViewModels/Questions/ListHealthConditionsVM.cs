@@ -13,8 +13,5 @@ public class ListHealthConditionsVM : ListVM
     public ListHealthConditionsVM(LovVersionedData healthConditions, IAnalyticsService analyticsService, QuestionUIFactory questionUIFactory, QuestionModel question)
         : base(analyticsService, questionUIFactory, question)
     {
-        HealthConditions = healthConditions;
     }
-
-    public LovVersionedData HealthConditions { get; }
 }
