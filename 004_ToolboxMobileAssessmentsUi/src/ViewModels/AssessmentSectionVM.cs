@@ -126,8 +126,7 @@ public class AssessmentSectionVM : ObservableViewModel
     {
         foreach (var answer in Section.GetAllQuestions().Select(q => q.Answer).Where(a => a != null))
         {
-            answer.AnswerScore = null;
-            answer.AnswerValue = null;
+            answer.ClearAnswer();
         }
 
         _assessment.IsDirty = true;
