@@ -92,7 +92,7 @@ public class AssessmentScreenTests
         Assert.StartsWith("The following error conditions", vm.SectionValidationMessage);
         Assert.False(vm.ShowWarnings);
         Assert.False(vm.CurrentSection.IsValid);
-        Assert.Contains(vm.AssessmentValidations, v => v.ValidationId == 1);
+        Assert.Contains(vm.AssessmentValidations, v => v.Message == message.Message);
     }
 
     [Fact]

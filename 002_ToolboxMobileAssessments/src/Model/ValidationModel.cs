@@ -6,7 +6,6 @@ namespace Toolbox.Mobile.Assessments.Model;
 /// </summary>
 public class ValidationModel
 {
-    public int ValidationId { get; set; }
     public string Message { get; set; }
     public string Severity { get; set; }
     public List<CalculationModel> Calculations { get; set; } = [];
