@@ -148,7 +148,7 @@ public class AssessmentScreenTests
 
         Assert.All(assessment.GetSections().First().GetAllQuestions(), q => Assert.Null(q.Answer?.AnswerValue));
         await Until(() => !vm.IsBusy && !vm.CurrentSection.IsValid);
-        var kept = await TestNetwork.Poll(() => TestApp.Get<AssessmentRepository>().GetAnswersAsync(assessment.Id).Result, answers => answers != null);
+        var kept = await TestNetwork.Poll(() => AssessmentTests.KeptAnswers(assessment), answers => answers != null);
         Assert.Null(kept.Single(a => a.QuestionId == 2).AnswerValue);
     }
 

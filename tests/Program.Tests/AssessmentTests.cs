@@ -98,7 +98,7 @@ public class AssessmentTests
         await ChangeAsync(assessment, 3, "Daughter");
         Assert.True(livesWith.IsValid);
         // The changed answers are kept on the device.
-        await Until(() => TestApp.Get<AssessmentRepository>().GetAnswersAsync(assessment.Id).ContinueWith(read => read.IsCompletedSuccessfully && read.Result?.Any(a => a.QuestionId == 3 && a.AnswerValue == "Daughter") == true).Result);
+        await Until(() => KeptAnswers(assessment)?.Any(a => a.QuestionId == 3 && a.AnswerValue == "Daughter") == true);
         // The question that prepopulates from it takes the value.
         Assert.Equal("Daughter", Answer(assessment, 26).AnswerValue);
 
@@ -243,6 +243,24 @@ public class AssessmentTests
         assessment.GetAllQuestions().First(q => q.QuestionId == questionId);
 
     private static AnswerModel Answer(AssessmentModel assessment, int questionId) => assessment.GetAnswerByQuestionId(questionId);
+
+    /// <summary>
+    /// The answers the validation pipeline kept on the device for the assessment; null while there
+    /// are none or they are being written.
+    /// </summary>
+    internal static List<AnswerModel>? KeptAnswers(AssessmentModel assessment)
+    {
+        var persistence = TestApp.Get<IPersistenceService>();
+        var file = Path.Combine("assessments", assessment.Id);
+        try
+        {
+            return persistence.Exists(file) ? persistence.Deserialise<List<AnswerModel>>(AssessmentsSerializerContext.Default, file).Result : null;
+        }
+        catch (AggregateException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>
     /// An IAT assessment on the current version; set up, linked to its answers and validated once

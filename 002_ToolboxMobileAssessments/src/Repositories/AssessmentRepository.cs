@@ -19,10 +19,5 @@ public class AssessmentRepository
     }
 
     public Task SaveAsync(AssessmentModel assessment) => _answers.SaveAsync(assessment.Id, [.. assessment.Answers]);
-
-    /// <summary>
-    /// The answers kept for the assessment, or null.
-    /// </summary>
-    public Task<List<AnswerModel>?> GetAnswersAsync(string assessmentId) => _answers.GetAsync(assessmentId);
 }
 
