@@ -2,20 +2,17 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Toolbox.Mobile.Assessments.Model.Questions;
 using Toolbox.Mobile.Business.Definitions.Models;
-using Toolbox.Mobile.Business.Model;
 using Toolbox.Mobile.Services.Models.Questions;
 
 namespace Toolbox.Mobile.Assessments.Model;
 
 /// <summary>
-/// JSON of the questionnaires, versions and versioned lists of values, as downloaded and as kept
-/// on the device.
+/// JSON of the questionnaires, versions and answers, as downloaded and as kept on the device.
 /// </summary>
 [JsonSerializable(typeof(QuestionModel))]
 [JsonSerializable(typeof(AssessmentLovsModel))]
 [JsonSerializable(typeof(QuestionnaireServiceModel))]
 [JsonSerializable(typeof(List<AssessmentUIVersionModel>))]
-[JsonSerializable(typeof(LovVersionedData))]
 [JsonSerializable(typeof(List<AnswerModel>))]
 public partial class AssessmentsSerializerContext : JsonSerializerContext
 {
