@@ -288,7 +288,7 @@ public class AssessmentTests
 
     private async Task<AssessmentModel> SetUpAsync(AssessmentModel assessment)
     {
-        await assessment.SetupQuestions(false, false, "outlet-1", _questionRepository, TestApp.Get<UserRepository>(), null, true);
+        await assessment.SetupQuestions(false, false, "outlet-1", _questionRepository, TestApp.Get<UserRepository>(), TestApp.Get<LovsManager>(), true);
         return assessment;
     }
 

@@ -28,13 +28,12 @@ public static partial class AssessmentModelExtensions
 
     /// <summary>
     /// Gives each list question carrying the attribute "DynamicLov" the codes of the list of
-    /// values its value names ("RelationshipTypes" or "AttachmentTypes") as its values. The
-    /// outlet's users are not among the lists: the user repository keeps none.
+    /// values its value names ("RelationshipTypes" or "AttachmentTypes") as its values.
     /// </summary>
     public static async Task SetDynamicLOVs(this AssessmentModel assessment, string outletId, UserRepository userRepository, LovsManager lovsManager)
     {
         var questions = assessment.GetAllQuestions().Where(q => q.HasAttribute("DynamicLov")).ToList();
-        if (questions.Count == 0 || lovsManager is null)
+        if (questions.Count == 0)
         {
             return;
         }
