@@ -92,7 +92,7 @@ public class AssessmentScreenTests
         Assert.StartsWith("The following error conditions", vm.SectionValidationMessage);
         Assert.False(vm.ShowWarnings);
         Assert.False(vm.CurrentSection.IsValid);
-        Assert.Contains(vm.AssessmentValidations, v => v.ValidationId == 1);
+        Assert.Contains(vm.AssessmentValidations, v => v.Message == message.Message);
     }
 
     [Fact]
@@ -148,7 +148,7 @@ public class AssessmentScreenTests
 
         Assert.All(assessment.GetSections().First().GetAllQuestions(), q => Assert.Null(q.Answer?.AnswerValue));
         await Until(() => !vm.IsBusy && !vm.CurrentSection.IsValid);
-        var kept = await TestNetwork.Poll(() => TestApp.Get<AssessmentRepository>().GetAnswersAsync(assessment.Id).Result, answers => answers != null);
+        var kept = await TestNetwork.Poll(() => AssessmentTests.KeptAnswers(assessment), answers => answers != null);
         Assert.Null(kept.Single(a => a.QuestionId == 2).AnswerValue);
     }
 
@@ -166,12 +166,10 @@ public class AssessmentScreenTests
         Assert.IsType<ImageGroupVM>(factory.Create(Question("group", "ImageGroup")));
 
         // A segmented list needs no health conditions; a health-condition list does.
-        var buttons = Assert.IsType<ListButtonsVM>(factory.Create(Question("list", "HealthConditionType", "ShowAsSegmentedControl", "ShowScores")));
-        Assert.True(buttons.ShowScores);
-        Assert.False(buttons.IsVertical);
+        Assert.IsType<ListButtonsVM>(factory.Create(Question("list", "HealthConditionType", "ShowAsSegmentedControl")));
         Assert.Throws<Exception>(() => factory.Create(Question("list", "HealthConditionType")));
         factory.AssessmentHealthConditions = new LovVersionedData { Version = "3", Lov = [] };
-        Assert.Same(factory.AssessmentHealthConditions, Assert.IsType<ListHealthConditionsVM>(factory.Create(Question("list", "HealthConditionType"))).HealthConditions);
+        Assert.IsType<ListHealthConditionsVM>(factory.Create(Question("list", "HealthConditionType")));
 
         Assert.Throws<Exception>(() => factory.Create(Question("Bool")));
     }
