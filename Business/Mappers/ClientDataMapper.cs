@@ -9,7 +9,7 @@ namespace Toolbox.Mobile.Business.Mappers
     /// Between the clients kept on the device and the business models; a relationship whose
     /// related client is the client itself maps to the same instance.
     /// </summary>
-    [Mapper(UseReferenceHandling = true)]
+    [Mapper(UseReferenceHandling = true, RequiredMappingStrategy = RequiredMappingStrategy.None)]
     public static partial class ClientDataMapper
     {
         public static partial ClientDataModel ToClientDataModel(this ClientModel client, [ReferenceHandler] IReferenceHandler refHandler);

@@ -10,7 +10,7 @@ namespace Toolbox.Mobile.Business.Mappers
     /// <summary>
     /// Between the clients as the server gives them and the business models.
     /// </summary>
-    [Mapper(PropertyNameMappingStrategy = PropertyNameMappingStrategy.CaseInsensitive)]
+    [Mapper(PropertyNameMappingStrategy = PropertyNameMappingStrategy.CaseInsensitive, RequiredMappingStrategy = RequiredMappingStrategy.None)]
     public static partial class ClientMapper
     {
         [MapProperty(nameof(AgedCareClientServiceModel.ClientId), nameof(ClientModel.Id))]

@@ -16,7 +16,7 @@ namespace Toolbox.Mobile.Assessments.Mappers;
 /// Between the IAT referrals kept on the device, as the server gives and takes them, and the
 /// business models. States, statuses and types go by their descriptions.
 /// </summary>
-[Mapper]
+[Mapper(RequiredMappingStrategy = RequiredMappingStrategy.None)]
 public static partial class IATReferralMapper
 {
     public static partial IATReferralModel ToIATReferralModel(this IATReferralDataModel referral);
