@@ -9,7 +9,6 @@ namespace Toolbox.Mobile.Services.Interfaces
     {
         void Raise(string eventName, PubSubEventArgs data);
         void Subscribe<S>(S subscriber, string eventName, EventHandler<PubSubEventArgs> delegated) where S : class;
-        void SubscribeAsync<S>(S subscriber, string eventName, Func<object, PubSubEventArgs, Task> asyncDelegated) where S : class;
         void UnSubscribe<S>(S subscriber, string eventName) where S : class;
     }
 }

@@ -6,11 +6,8 @@ namespace Toolbox.Mobile.Services.Interfaces
     public interface IStorageService
     {
         List<string> ManifestFiles();
-        List<string> ManifestFiles<T>();
         bool ManifestFileExists(string resource);
-        bool ManifestFileExists<T>(string resource);
         string GetManifestFile(string resource);
-        string GetManifestFile<T>(string resource);
         bool Exists(string pathName);
         bool Copy(string sourcePathName, string destinationPathName);
         bool Delete(string pathName);
@@ -22,12 +19,8 @@ namespace Toolbox.Mobile.Services.Interfaces
         byte[] GetBytes(Stream stream, int count);
         byte[] GetBytes(Stream content);
         long GetFilesize(string pathName);
-        string GetExtension(string filePath);
         List<string> GetFileNames(string pathName);
         List<string> GetDirectories(string pathName);
         string GetFilePath(string fileName);
-        string GetLibraryPath();
-        string GetTempFilename(string fileType);
-        string GetTempFilePath(string fileType);
     }
 }

@@ -11,14 +11,11 @@ namespace Toolbox.Mobile.Ui.Services.Interfaces
         Task<string> SerialiseAsString<T>(JsonSerializerContext ctx, T data) where T : class;
         Task<T> Deserialise<T>(JsonSerializerContext ctx, string filename) where T : class;
         Task<T> DeserialiseFromString<T>(JsonSerializerContext ctx, string encrypted) where T : class;
-        byte[] ToBase64bytes(string content);
-        string FromBase64bytes(byte[] content);
         Task<string> EncryptString(string contentToEncrypt, string algorithmKey = "EncryptionKey", byte[] algorithmDefaultKey = null, string hmacKey = "HMacKey", byte[] hmacDefaultKey = null);
         Task<string> DecryptString(string contentToDecrypt, string algorithmKey = "EncryptionKey", byte[] algorithmDefaultKey = null, string hmacKey = "HMacKey", byte[] hmacDefaultKey = null);
         string DecryptString(string contentToDecrypt, string key);
         Task<bool> SaveAsString(string path, string content);
         Task<bool> Save(string path, Stream content);
-        Task<byte[]> Load(string path);
         Task Load(string path, Action<Stream> streamCallback);
         Task<string> LoadAsString(string path);
     }

@@ -5,9 +5,6 @@ namespace Toolbox.Mobile.Ui.Services.Interfaces
     /// </summary>
     public interface IInactivitySessionService
     {
-        int AssessmentExpiredDays { get; set; }
-        int AppInactivityTimeout { get; set; }
-        TimeSpan SessionDuration { get; }
         EventHandler OnSessionExpired { get; set; }
         bool IsSessionActive { get; }
         Task StartTrackSessionAsync(int? appInactivityTimeoutInSeconds = null, int? assessmentExpiredTimeInDays = null);

@@ -7,7 +7,6 @@ namespace Toolbox.Mobile.Ui.Services.Interfaces
     /// </summary>
     public interface IPermissionsService
     {
-        Task<PermissionStatus> GetPermission<TPermission>() where TPermission : BasePermission, new();
         Task<bool> CheckAndRequestPermission<TPermission>(string rationale) where TPermission : BasePermission, new();
     }
 }
