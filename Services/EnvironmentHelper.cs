@@ -15,7 +15,7 @@ namespace Toolbox.Mobile.Services
             _settingService = settingService;
         }
 
-        public string Host => _settingService.GetSetting<string>("EnvironmentHost", false, "https://localhost").TrimEnd('/');
+        private string Host => _settingService.GetSetting<string>("EnvironmentHost", false, "https://localhost").TrimEnd('/');
 
         private string Url(string path) => $"{Host}/{path.TrimStart('/')}";
     }

@@ -5,8 +5,5 @@ namespace Toolbox.Mobile.Services.Exceptions
     /// </summary>
     public class InvalidUserRoleException : Exception
     {
-        public InvalidUserRoleException(string message) : base(message)
-        {
-        }
     }
 }

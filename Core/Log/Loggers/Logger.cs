@@ -3,11 +3,11 @@ using System.Runtime.CompilerServices;
 namespace Toolbox.Mobile.Core.Log.Loggers
 {
     /// <summary>
-    /// The program's logger: writes each entry at or above <see cref="Level"/> to the console.
+    /// The program's logger: writes each entry at or above <see cref="LogLevel.Info"/> to the console.
     /// </summary>
     public static class Logger
     {
-        public static LogLevel Level { get; set; } = LogLevel.Info;
+        private const LogLevel Level = LogLevel.Info;
 
         public static bool IsEnabledFor(LogLevel level) => level >= Level;
 

@@ -5,8 +5,6 @@ namespace Toolbox.Mobile.Ui.Models.Messages
     /// </summary>
     public enum MessagePosition
     {
-        Top,
-        Center,
-        Bottom
+        Center
     }
 }

@@ -5,8 +5,5 @@ namespace Toolbox.Mobile.Ui.Models.Messages
     /// </summary>
     public enum MessageState
     {
-        Information,
-        Warning,
-        Error
     }
 }

@@ -5,16 +5,5 @@ namespace Toolbox.Mobile.Ui.Models.QRScanner
     /// </summary>
     public enum MetadataType
     {
-        Other,
-        Orientation,
-        ByteSegments,
-        ErrorCorrectionLevel,
-        IssueNumber,
-        SuggestedPrice,
-        PossibleCountry,
-        UpcEanExtension,
-        Pdf417ExtraMetadata,
-        StructuredAppendSequence,
-        StructuredAppendParity
     }
 }

@@ -5,7 +5,6 @@ namespace Toolbox.Mobile.Ui.Models.QRScanner
     /// </summary>
     public enum ScanError
     {
-        PermissionDenied,
         Cancelled
     }
 }
