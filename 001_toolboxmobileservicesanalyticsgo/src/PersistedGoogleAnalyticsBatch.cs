@@ -9,18 +9,6 @@ namespace toolbox.mobile.services.analytics.google
 
 		public string? UserId { get; set; }
 
-		public List<PersistedGoogleAnalyticsEvent> Events { get; set; } = [];
-	}
-
-	/// <summary>
-	/// An event as kept in a file, with its device values filled or not.
-	/// </summary>
-	public class PersistedGoogleAnalyticsEvent
-	{
-		public string Name { get; set; }
-
-		public GoogleAnalyticsParams Params { get; set; }
-
-		public long TimestampMicros { get; set; }
+		public List<GoogleAnalyticsEvent> Events { get; set; } = [];
 	}
 }

@@ -1,6 +1,5 @@
-using System.ComponentModel;
-using System.Reflection;
 using Toolbox.Mobile.Business.Definitions.Enums;
+using Toolbox.Mobile.Core.Extensions;
 
 namespace Toolbox.Mobile.Business.Mappers
 {
@@ -9,7 +8,6 @@ namespace Toolbox.Mobile.Business.Mappers
         /// <summary>
         /// The app's description, or its name when it has none.
         /// </summary>
-        public static string ToDescriptionString(AppName appName)
-            => typeof(AppName).GetField(appName.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? appName.ToString();
+        public static string ToDescriptionString(AppName appName) => EnumExtensions.ToDescriptionString(appName);
     }
 }
