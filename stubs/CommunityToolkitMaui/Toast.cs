@@ -5,8 +5,7 @@ namespace CommunityToolkit.Maui.Core
 {
     public enum ToastDuration
     {
-        Short,
-        Long
+        Short
     }
 }
 

@@ -1,11 +1,9 @@
 // Stand-in for the Plugin.Fingerprint library (the phone's biometric sensor), which no registry
-// serves for this platform: a device whose sensor kind the host sets, a fingerprint reader unless
-// told otherwise. Only the members the program calls.
+// serves for this platform: a device with a fingerprint reader. Only the members the program calls.
 namespace Plugin.Fingerprint.Abstractions
 {
     public enum AuthenticationType
     {
-        None,
         Fingerprint,
         Face
     }
@@ -29,12 +27,8 @@ namespace Plugin.Fingerprint
 
     public class StandInFingerprint : IFingerprint
     {
-        /// <summary>The device's biometric sensor; None when it has none.</summary>
-        public AuthenticationType AuthenticationType { get; set; } = AuthenticationType.Fingerprint;
+        public Task<bool> IsAvailableAsync(bool allowAlternativeAuthentication = false) => Task.FromResult(true);
 
-        public Task<bool> IsAvailableAsync(bool allowAlternativeAuthentication = false)
-            => Task.FromResult(AuthenticationType != AuthenticationType.None);
-
-        public Task<AuthenticationType> GetAuthenticationTypeAsync() => Task.FromResult(AuthenticationType);
+        public Task<AuthenticationType> GetAuthenticationTypeAsync() => Task.FromResult(AuthenticationType.Fingerprint);
     }
 }

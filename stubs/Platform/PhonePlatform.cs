@@ -8,8 +8,6 @@ namespace Stubs.Platform;
 public static class PhonePlatform
 {
     public static StandInPreferences Preferences { get; } = new();
-    public static StandInSecureStorage SecureStorage { get; } = new();
-    public static StandInFileSystem FileSystem { get; } = new();
     public static StandInConnectivity Connectivity { get; } = new();
 
     /// <summary>
@@ -17,29 +15,22 @@ public static class PhonePlatform
     /// the app's data folder, builds the app with <paramref name="createMauiApp"/> (the program's
     /// MauiProgram.CreateMauiApp) and opens its window.
     /// </summary>
-    public static (MauiApp App, Window Window) Start(Func<MauiApp> createMauiApp, string appDataDirectory, string appPackageDirectory = null)
+    public static (MauiApp App, Window Window) Start(Func<MauiApp> createMauiApp, string appDataDirectory)
     {
-        Install(appDataDirectory, appPackageDirectory);
+        Directory.CreateDirectory(appDataDirectory);
+        DispatcherProvider.SetCurrent(new StandInDispatcherProvider());
+        SetHook(typeof(Microsoft.Maui.Storage.Preferences), "SetDefault", Preferences);
+        SetHook(typeof(Microsoft.Maui.ApplicationModel.VersionTracking), "SetDefault", new StandInVersionTracking());
+        SetHook(typeof(Microsoft.Maui.Storage.SecureStorage), "SetDefault", new StandInSecureStorage());
+        SetHook(typeof(Microsoft.Maui.Storage.FileSystem), "SetCurrent", new StandInFileSystem(appDataDirectory));
+        SetHook(typeof(Microsoft.Maui.Devices.DeviceInfo), "SetCurrent", new StandInDeviceInfo());
+        SetHook(typeof(Microsoft.Maui.ApplicationModel.AppInfo), "SetCurrent", new StandInAppInfo());
+        SetHook(typeof(Microsoft.Maui.Networking.Connectivity), "SetCurrent", Connectivity);
+
         var mauiApp = createMauiApp();
         var application = mauiApp.Services.GetRequiredService<IApplication>();
         var window = (Window)application.CreateWindow(null);
         return (mauiApp, window);
-    }
-
-    public static void Install(string appDataDirectory, string appPackageDirectory = null)
-    {
-        FileSystem.AppDataDirectory = appDataDirectory;
-        FileSystem.AppPackageDirectory = appPackageDirectory ?? AppContext.BaseDirectory;
-        Directory.CreateDirectory(appDataDirectory);
-
-        DispatcherProvider.SetCurrent(new StandInDispatcherProvider());
-        SetHook(typeof(Microsoft.Maui.Storage.Preferences), "SetDefault", Preferences);
-        SetHook(typeof(Microsoft.Maui.ApplicationModel.VersionTracking), "SetDefault", new StandInVersionTracking());
-        SetHook(typeof(Microsoft.Maui.Storage.SecureStorage), "SetDefault", SecureStorage);
-        SetHook(typeof(Microsoft.Maui.Storage.FileSystem), "SetCurrent", FileSystem);
-        SetHook(typeof(Microsoft.Maui.Devices.DeviceInfo), "SetCurrent", new StandInDeviceInfo());
-        SetHook(typeof(Microsoft.Maui.ApplicationModel.AppInfo), "SetCurrent", new StandInAppInfo());
-        SetHook(typeof(Microsoft.Maui.Networking.Connectivity), "SetCurrent", Connectivity);
     }
 
     private static void SetHook(Type type, string name, object implementation)

@@ -58,18 +58,19 @@ public class StandInSecureStorage : ISecureStorage
     public void RemoveAll() => _values.Clear();
 }
 
-public class StandInFileSystem : IFileSystem
+/// <summary>
+/// The app's data folder is the one the host chooses; the files bundled with the app are those
+/// beside the host's program.
+/// </summary>
+public class StandInFileSystem(string appDataDirectory) : IFileSystem
 {
-    public string AppDataDirectory { get; set; }
-
-    /// <summary>The folder that holds the files bundled with the app.</summary>
-    public string AppPackageDirectory { get; set; }
+    public string AppDataDirectory => appDataDirectory;
 
     public string CacheDirectory => Path.Combine(AppDataDirectory, "cache");
 
     public Task<Stream> OpenAppPackageFileAsync(string filename)
-        => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppPackageDirectory, filename)));
+        => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
 
     public Task<bool> AppPackageFileExistsAsync(string filename)
-        => Task.FromResult(File.Exists(Path.Combine(AppPackageDirectory, filename)));
+        => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
 }

@@ -10,9 +10,9 @@ namespace Stubs.Server;
 /// </summary>
 public class AnalyticsStore
 {
-    public string ApiSecret { get; set; } = "stand-in-secret";
+    public string ApiSecret { get; } = "stand-in-secret";
 
-    public string MeasurementId { get; set; } = "G-STANDIN";
+    public string MeasurementId { get; } = "G-STANDIN";
 
     public ConcurrentQueue<JsonElement> Batches { get; } = new();
 }

@@ -15,7 +15,7 @@ public class SignInStore
     private readonly ConcurrentDictionary<string, (string RequestUserToken, DateTime Expiry, string User)> _accessTokens = new();
     private int _reauthentications;
 
-    public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromHours(1);
+    private static readonly TimeSpan AccessTokenLifetime = TimeSpan.FromHours(1);
 
     /// <summary>The number of re-authentications asked for.</summary>
     public int Reauthentications => _reauthentications;
@@ -58,7 +58,6 @@ public class SignInStore
         return new
         {
             access_token = accessToken,
-            token_type = "Bearer",
             expires_in = (int)AccessTokenLifetime.TotalSeconds,
             request_user_token = requestUserToken,
             device_key = deviceKey
