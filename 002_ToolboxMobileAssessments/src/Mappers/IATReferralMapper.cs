@@ -30,7 +30,15 @@ public static partial class IATReferralMapper
     [MapProperty(nameof(AssessmentReferralServiceModel.FirstInterventionOutcome), "FirstIntervention.Outcome")]
     [MapProperty(nameof(AssessmentReferralServiceModel.FirstInterventionTiming), "FirstIntervention.Timing")]
     [MapperIgnoreTarget(nameof(IATReferralModel.Assessment))]
+    [MapPropertyFromSource(nameof(IATReferralModel.State), Use = nameof(StateFromServer))]
     public static partial IATReferralModel ToIATReferralModel(this AssessmentReferralServiceModel referral);
+
+    /// <summary>
+    /// A support plan review taken from the server waits for its commencement, any other referral
+    /// for its check-out.
+    /// </summary>
+    private static ReferralStateModel StateFromServer(AssessmentReferralServiceModel referral) =>
+        referral.AssessmentType == AssessmentTypeModel.SupportPlanReview.ToDescriptionString() ? ReferralStateModel.SPRPendingCommencement : ReferralStateModel.AcceptedPendingCheckout;
 
     [MapProperty(nameof(IATReferralModel.Id), nameof(AssessmentReferralServiceModel.ID))]
     [MapProperty(nameof(IATReferralModel.Id), nameof(AssessmentReferralServiceModel.AssessmentReferralId))]
