@@ -47,6 +47,11 @@ public class AssessmentScreenTests
         var summary = await vm.GetSummaryAsync();
         Assert.Equal(["Triage", "Daily living"], summary.Select(r => r.Title));
 
+        var notified = new List<string>();
+        vm.PropertyChanged += (_, e) => notified.Add(e.PropertyName);
+        await vm.Rerender();
+        Assert.Contains(nameof(vm.ProgressPercentComplete), notified);
+
         vm.Dispose();
         Assert.Empty(vm.Questions);
         Assert.All(vm.AssessmentSections.SelectMany(s => s.AllQuestions), q => Assert.True(q.ShouldDispose));

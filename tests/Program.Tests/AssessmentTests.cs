@@ -113,6 +113,10 @@ public class AssessmentTests
         // Question 138 revalidates the whole assessment.
         await ChangeAsync(assessment, 138, "Yes", 1);
         await Until(() => started.Contains(null));
+
+        // A question's own attribute validation marks it with its message.
+        await ChangeAsync(assessment, 17, new string('x', 31));
+        Assert.Equal(("WARNING", "Keep the comment short"), (Question(assessment, 17).Severity, Question(assessment, 17).ValidationOutput));
     }
 
     [Fact]
@@ -127,6 +131,8 @@ public class AssessmentTests
         Assert.Equal(5, Answer(assessment, 13).AnswerScore);
         Assert.Equal("5", Answer(assessment, 15).AnswerValue);
         Assert.Equal(5m, assessment.CalculateScore(Question(assessment, 13)));
+        Assert.True(Question(assessment, 13).IsReadOnly);
+        Assert.False(Question(assessment, 11).IsReadOnly);
     }
 
     [Fact]
@@ -153,6 +159,10 @@ public class AssessmentTests
         await ChangeAsync(assessment, 23, "Yes", 1);
         await Until(() => sections["Support"].Severity == null);
         Assert.Equal("No", Answer(assessment, 21).AnswerValue);
+
+        // Hidden, the group hides its questions.
+        await ChangeAsync(assessment, 2, "No", 0);
+        Assert.All(Question(assessment, 20).SubQuestions, q => Assert.False(q.IsVisible));
     }
 
     [Fact]

@@ -225,6 +225,19 @@ public class ConnectivityTests
             Assert.True(state.IsOnline && state.HasInternet && state.HasHealthAccess && state.HasAuthentication);
             Assert.Equal(new[] { "Authenticate", "Health", "Internet", "Online" }, raised.Distinct().Order());
             Assert.True(await _connectivity.PerformHealthCheckNow());
+
+            // On demand, a health check that is not answered takes the health access away.
+            _settings.SetSetting("EnvironmentHost", TestNetwork.ClosedAddress(), false);
+            try
+            {
+                Assert.False(await _connectivity.PerformHealthCheckNow());
+                Assert.False(_connectivity.HasHealthAccess);
+            }
+            finally
+            {
+                _settings.SetSetting("EnvironmentHost", TestApp.ServerAddress, false);
+            }
+            Assert.True(await _connectivity.PerformHealthCheckNow() && _connectivity.HasHealthAccess);
         }
         finally
         {

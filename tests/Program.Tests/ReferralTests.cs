@@ -1,10 +1,12 @@
 using System.Text.Json.Nodes;
 using Stubs.Server;
+using Toolbox.Mobile.Assessments.Extensions;
 using Toolbox.Mobile.Assessments.Model.EnumTypes;
 using Toolbox.Mobile.Assessments.Model.Referrals;
 using Toolbox.Mobile.Assessments.Repositories;
 using Toolbox.Mobile.Business.Managers;
 using Toolbox.Mobile.Business.Model;
+using Toolbox.Mobile.Business.Model.EnumTypes;
 using Toolbox.Mobile.Business.Repositories;
 
 namespace Program.Tests;
@@ -94,6 +96,12 @@ public class ReferralTests : IAsyncLifetime
         Assert.False(await _referrals.CompleteTriageAsync(referral));
         await TestNetwork.Poll(() => (string)_store.Assessment(referral.Id)?["Status"], status => status == "Triage");
 
+        // A clinical recommendation completes it, with the eligibility that follows.
+        referral.Assessment.Assessment.GetAnswer("client_TypeOfAssessorRecommendedTriage").AnswerValue = "Clinical";
+        Assert.True(await _referrals.CompleteTriageAsync(referral));
+        Assert.Equal((ReferralStateModel.TriageCompleted, "Comprehensive (clinical) assessment required"),
+                     (referral.State, referral.Assessment.Assessment.GetAnswer("client_AssessmentEligibilityTriage").AnswerValue));
+
         // On the end-of-life pathway an urgent referral completes triage and is uploaded.
         referral = await NewReferralAsync();
         Assert.True(await _referrals.SetEOLPathway(referral, EndOfLifeFormVerificationTypeModel.FormSighted, "Palliative"));
@@ -112,6 +120,10 @@ public class ReferralTests : IAsyncLifetime
         Assert.Equal((ReferralStateModel.AcceptedPendingCheckout, EpisodeAssessmentStatusTypeModel.InProgress), (stored.State, stored.Assessment.Status));
         Assert.Equal(("Carer", "Provided for assessment"), stored.Assessment.Consents.Where(c => c.Status == EpisodeAssessmentStatusTypeModel.InProgress).Select(c => (c.ObtainedBy, c.Type)).Single());
         Assert.True(stored.IsDirty);
+        TestApp.Get<AuthenticationManager>().User.IsMHRIntegrationEnabled = true;
+        Assert.True(await _referrals.SetMHRConsentAsync(stored, true, "Pat", "Lee", "", ConsentObtainedFromTypeModel.Client, null));
+        var mhr = (await TestApp.Get<ClientRepository>().GetClientAsync(stored.Client.Id)).Consents.MHRClientConsent;
+        Assert.Equal((ConsentDecisionTypeModel.Yes, referral.Id), (mhr.Decision, mhr.EntityID));
 
         // A conversion changes the type at once and tells the server.
         Assert.True(await _referrals.ConvertAssessmentTypeAsync(stored, AssessmentTypeModel.Comprehensive, "A1", "P1", "Ann", "Assessor", "S1", "Sue", "Supervisor", "Clinical needs", "None"));
@@ -137,6 +149,7 @@ public class ReferralTests : IAsyncLifetime
         var assigned = _store.Assign(_userId, TestApp.ServerGet<ClientStore>().Clients[client.Id]);
         var id = (string)assigned["AssessmentReferral"]["ID"];
         _store.Assessment(id)["SupportPlanSummary"] = new JsonObject { ["HasActiveHCP"] = true };
+        var reviewId = (string)_store.Assign(_userId, TestApp.ServerGet<ClientStore>().Clients[client.Id], "SupportPlanReview")["AssessmentReferral"]["ID"];
 
         Assert.True(await _referrals.SyncAsync());
         var down = await _referrals.GetAsync(id);
@@ -144,6 +157,13 @@ public class ReferralTests : IAsyncLifetime
                      (down.State, down.Assessment.Status, down.Client.FullName));
         Assert.True(down.Assessment.SupportPlanSummary.HasActiveHCP);
         Assert.Empty(await _referrals.GetReferralsPendingBackupAsync(id));
+
+        // A support plan review comes down pending its commencement, which tells the server.
+        var review = await _referrals.GetAsync(reviewId);
+        Assert.Equal(ReferralStateModel.SPRPendingCommencement, review.State);
+        Assert.True(await _referrals.CommenceSupportPlanReviewAsync(review));
+        Assert.Equal((ReferralStateModel.AcceptedPendingCheckout, EpisodeAssessmentStatusTypeModel.SupportPlanReviewInProgress, "Started"),
+                     ((await _referrals.GetAsync(reviewId)).State, review.Assessment.Status, _store.Reviews[reviewId]));
 
         // The referral goes up when asked; the server's details fill it in; a referral the server creates has its ids.
         down.PriorityReason = "Carer away";
@@ -170,6 +190,8 @@ public class ReferralTests : IAsyncLifetime
         var other = _store.Assign(_userId, TestApp.ServerGet<ClientStore>().Clients[client.Id]);
         var otherId = (string)other["AssessmentReferral"]["ID"];
         _store.Assessment(otherId)["IsCheckedOut"] = true;
+        var newerId = (string)_store.Assign(_userId, TestApp.ServerGet<ClientStore>().Clients[client.Id])["AssessmentReferral"]["ID"];
+        _store.Assessment(newerId)["NsafVersionNumber"] = "13.0";
         Assert.True(await _referrals.SyncAsync());
         Assert.True((await _referrals.GetAsync(otherId)).IsDownloaded);
         _store.AssignedTo.TryRemove(otherId, out _);
@@ -178,6 +200,19 @@ public class ReferralTests : IAsyncLifetime
         _store.AssignedTo[otherId] = _userId;
         Assert.True(await _referrals.SyncAsync());
         Assert.Equal(ReferralStateModel.ReallocatedPendingCheckout, (await _referrals.GetAsync(otherId)).State);
+
+        // Gone from the server, one marked removed is checked in and deleted, and one on a newer
+        // version is deleted; one uploaded days ago is cleaned up.
+        _store.AssignedTo.TryRemove(otherId, out _);
+        _store.AssignedTo.TryRemove(newerId, out _);
+        await _referrals.RemoveAsync(await _referrals.GetAsync(otherId), false);
+        Assert.True(await _referrals.SyncAsync());
+        Assert.False(await _referrals.ReferralExists(otherId) || await _referrals.ReferralExists(newerId));
+        Assert.False((bool)_store.Assessment(otherId)["IsCheckedOut"]);
+        uploaded.SuccessfullyUploadedTime = DateTimeOffset.Now.AddDays(-2);
+        await _referrals.UpdateReferralAsync(uploaded);
+        Assert.True(await _referrals.RemoveUploadedReferralsAsync());
+        Assert.False(await _referrals.ReferralExists(id));
     }
 
     [Fact]
@@ -196,6 +231,10 @@ public class ReferralTests : IAsyncLifetime
         Assert.NotNull(consent.EndDate);
         var cancelled = (await _referrals.GetCancelledAssessmentsAsync()).Single(c => c.ReferralId == referral.Id);
         Assert.Equal(("AS-1", "SelfReferralCancelled", "Client does not consent", "Refused"), (cancelled.AssessmentId, cancelled.Status, cancelled.StatusReason, cancelled.StatusComment));
+
+        var changed = await NewReferralAsync();
+        await _referrals.CancelAsync(changed);
+        Assert.Contains(changed.Id, (await _referrals.GetCancelledAssessmentsAsync()).Select(c => c.ReferralId));
     }
 
     [Fact]

@@ -47,6 +47,7 @@ public class StorageTests
         var files = _storage.ManifestFiles();
         Assert.All(files, name => Assert.True(_storage.ManifestFileExists(name.ToUpperInvariant())));
         Assert.False(_storage.ManifestFileExists("no.such.resource"));
+        Assert.Contains("<ResourceDictionary", _storage.GetManifestFile(Assert.Single(files, name => name.EndsWith("Labels.xaml"))));
     }
 
     [Fact]

@@ -319,5 +319,10 @@ public class SyncTests : IAsyncLifetime
         Assert.False(referral.IsDirty);
         Assert.Equal(SyncStateModel.NeverSynced, _sync.BackupReferralState(referral));
         Assert.Equal(SyncStateModel.NeverSynced, _sync.BackupReferralState(null));
+
+        referral.IsDirty = true;
+        await referrals.UpdateReferralAsync(referral);
+        await _sync.UploadPendingBackupReferralsAsync(new CancellationTokenSource());
+        Assert.False(await _sync.IsPendingBackupReferralsAsync(referral));
     }
 }

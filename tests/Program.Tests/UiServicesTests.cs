@@ -184,6 +184,9 @@ public class UiServicesTests
         Assert.Same(vm, Stack[0].BindingContext);
         Assert.True(completed);
         Assert.Equal(new[] { typeof(FirstPage).FullName, typeof(SecondPage).FullName }, sources);
+
+        Assert.True(await navigation.PopTo("Second", isRootPage: true));
+        await Until(() => Stack.Count == 1 && Stack[0] is SecondPage);
     }
 
     [Fact]
