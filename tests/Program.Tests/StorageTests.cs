@@ -89,11 +89,12 @@ public class StorageTests
     {
         var manager = TestApp.Get<EncryptionManager>();
         var secureStorage = TestApp.Get<ISecureStorageService>();
-        await _encryption.EncryptString("x");
-        var key = await secureStorage.GetString("EncryptionKey");
+        // Key names of this test's own, so that no other test's purge or cached key is in the way.
+        await _encryption.EncryptString("x", "SecureKey", null, "SecureHmac");
+        var key = await secureStorage.GetString("SecureKey");
         Assert.False(string.IsNullOrEmpty(key));
-        await _encryption.EncryptString("y");
-        Assert.Equal(key, await secureStorage.GetString("EncryptionKey"));
+        await _encryption.EncryptString("y", "SecureKey", null, "SecureHmac");
+        Assert.Equal(key, await secureStorage.GetString("SecureKey"));
 
         manager.IsEncrypted = false;
         try
