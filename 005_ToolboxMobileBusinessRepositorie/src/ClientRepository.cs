@@ -217,6 +217,11 @@ public class ClientRepository
                     updatedClientOnServer = await _clientService.UpdateClientDetailsAsync(clientServiceModel);
                 }
             }
+
+            if (updatedClientOnServer)
+            {
+                client.ClientNotes?.ToList().ForEach(note => note.Uploaded = true);
+            }
         }
 
         // PreserveReferenceHandler keeps object identity while mapping, so a relationship whose

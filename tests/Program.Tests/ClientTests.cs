@@ -182,6 +182,20 @@ public class ClientTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Notes_uploaded_with_the_client_come_back_once_from_a_merge()
+    {
+        var client = await RegisterAsync("Nora", Unique("Notes"));
+        client.ClientNotes.Add(new ClientNoteModel { Id = "N1", Note = "First" });
+        client.ClientNotes.Add(new ClientNoteModel { Id = "N2", Note = "Second" });
+        Assert.Equal((true, true), await _clients.UpsertAsync(client));
+        client.ClientNotes.Add(new ClientNoteModel { Id = "N3", Note = "Not uploaded" });
+
+        Assert.True(await _clients.DownloadAndMergeClientAsync(client));
+
+        Assert.Equal(new[] { "N1", "N2", "N3" }, client.ClientNotes.Select(x => x.Id));
+    }
+
+    [Fact]
     public async Task A_generated_verification_code_is_accepted_and_another_refused()
     {
         var client = await RegisterAsync("Vera", Unique("Code"));
