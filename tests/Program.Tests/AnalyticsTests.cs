@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Stubs.Server;
 using toolbox.mobile.services.analytics.google;
+using Toolbox.Mobile.Business.Managers;
 using Toolbox.Mobile.Services;
 using Toolbox.Mobile.Services.Interfaces;
 using Toolbox.Mobile.Services.Models.EnumTypes;
@@ -46,20 +47,24 @@ public class AnalyticsTests : IDisposable
     private static IEnumerable<JsonElement> Events(JsonElement batch) => batch.GetProperty("events").EnumerateArray();
 
     [Fact]
-    public async Task A_full_queue_is_posted_once_a_user_login_gives_a_client_id()
+    public async Task A_full_queue_is_posted_once_a_signed_in_user_gives_a_client_id()
     {
-        _settings.UserLogin = null;
+        _settings.UserLogin = _settings.LoginId = null;
         await _manager.AddEvent(NewEvent());
         await _manager.AddEvent(NewEvent());
         Assert.Empty(_store.Batches);
         Assert.True(_manager.HasCachedEvents);
 
-        _settings.UserLogin = "assessor";
+        // The sign-in's own timed calls wait in the queue until the user's profile is in.
+        _settings.GoogleAnalyticsEventLimit = 100;
+        Assert.True((await TestNetwork.SignIn()).success);
+        await TestApp.Get<AuthenticationManager>().RefreshUserProfileAndValidateRoles();
+        _settings.GoogleAnalyticsEventLimit = 2;
         await _manager.AddEvent(NewEvent());
 
         var batch = Assert.Single(_store.Batches);
         Assert.Matches(@"^\d+\.\d+$", batch.GetProperty("client_id").GetString());
-        Assert.Equal("1-ABC", batch.GetProperty("user_id").GetString());
+        Assert.Equal("assessor", batch.GetProperty("user_id").GetString());
         Assert.Equal(2, Events(batch).Count());
         Assert.All(Events(batch), e =>
         {

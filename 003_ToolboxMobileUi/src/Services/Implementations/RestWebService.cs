@@ -258,6 +258,10 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
                 var response = await authenticationService
                                     .Authenticate(this, deviceId, deviceDescription, operatingSystem, authorisationBasicHeaderValue, clientId, clientSecret, scope, grantType, appNamePassed, deviceKey)
                                     .ConfigureAwait(false);
+                if (response.Success)
+                {
+                    settingsService.UserLogin = username;
+                }
                 return (response.Success, response.Error);
             }
             catch (InternalServerException ise)
