@@ -1,4 +1,5 @@
 using Toolbox.Mobile.Services.Interfaces;
+using Toolbox.Mobile.Ui.Styles;
 
 namespace Toolbox.Mobile
 {
@@ -12,6 +13,7 @@ namespace Toolbox.Mobile
         {
             // Keeps the connectivity state from the start; the web service and analytics read it.
             services.GetRequiredService<IConnectivityService>();
+            Resources.MergedDictionaries.Add(new Labels());
         }
 
         protected override Window CreateWindow(IActivationState activationState)

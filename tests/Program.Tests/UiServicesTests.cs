@@ -246,8 +246,8 @@ public class UiServicesTests
     }
 
     [Fact]
-    public void The_labels_style_dictionary_loads_its_styles()
+    public void The_started_app_holds_the_label_styles()
     {
-        Assert.Contains(new Labels().Values, value => value is Style style && style.TargetType == typeof(Label));
+        Assert.Contains(((Application)TestApp.Window.Parent).Resources.MergedDictionaries.OfType<Labels>().SelectMany(d => d.Values), value => value is Style style && style.TargetType == typeof(Label));
     }
 }
