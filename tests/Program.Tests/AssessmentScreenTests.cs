@@ -142,7 +142,7 @@ public class AssessmentScreenTests
     }
 
     [Fact]
-    public async Task Clearing_a_section_empties_its_answers_and_keeps_the_assessment()
+    public async Task Clearing_a_section_empties_its_answers()
     {
         // Answers kept from before: loading them changes nothing, the clear does.
         var (vm, assessment, _) = await PreparedAsync(new AnswerModel { QuestionId = 2, AnswerValue = "Yes", AnswerScore = 1 },
@@ -153,8 +153,6 @@ public class AssessmentScreenTests
 
         Assert.All(assessment.GetSections().First().GetAllQuestions(), q => Assert.Null(q.Answer?.AnswerValue));
         await Until(() => !vm.IsBusy && !vm.CurrentSection.IsValid);
-        var kept = await TestNetwork.Poll(() => AssessmentTests.KeptAnswers(assessment), answers => answers != null);
-        Assert.Null(kept.Single(a => a.QuestionId == 2).AnswerValue);
     }
 
     [Fact]

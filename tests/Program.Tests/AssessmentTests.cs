@@ -1,5 +1,4 @@
 using Toolbox.Mobile.Assessments.Extensions;
-using Toolbox.Mobile.Assessments.Model;
 using Toolbox.Mobile.Assessments.Model.Assessments;
 using Toolbox.Mobile.Assessments.Model.Questions;
 using Toolbox.Mobile.Assessments.Model.Referrals;
@@ -97,8 +96,6 @@ public class AssessmentTests
 
         await ChangeAsync(assessment, 3, "Daughter");
         Assert.True(livesWith.IsValid);
-        // The changed answers are kept on the device.
-        await Until(() => KeptAnswers(assessment)?.Any(a => a.QuestionId == 3 && a.AnswerValue == "Daughter") == true);
         // The question that prepopulates from it takes the value.
         Assert.Equal("Daughter", Answer(assessment, 26).AnswerValue);
 
@@ -255,24 +252,6 @@ public class AssessmentTests
     private static AnswerModel Answer(AssessmentModel assessment, int questionId) => assessment.GetAnswerByQuestionId(questionId);
 
     /// <summary>
-    /// The answers the validation pipeline kept on the device for the assessment; null while there
-    /// are none or they are being written.
-    /// </summary>
-    internal static List<AnswerModel>? KeptAnswers(AssessmentModel assessment)
-    {
-        var persistence = TestApp.Get<IPersistenceService>();
-        var file = Path.Combine("assessments", assessment.Id);
-        try
-        {
-            return persistence.Exists(file) ? persistence.Deserialise<List<AnswerModel>>(AssessmentsSerializerContext.Default, file).Result : null;
-        }
-        catch (AggregateException)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>
     /// An IAT assessment on the current version; set up, linked to its answers and validated once
     /// unless asked not to.
     /// </summary>
@@ -311,7 +290,7 @@ public class AssessmentTests
     /// <summary>
     /// Sets an answer as the screen does and waits for its validation to complete.
     /// </summary>
-    private static async Task ChangeAsync(AssessmentModel assessment, int questionId, string value, int? score = null)
+    internal static async Task ChangeAsync(AssessmentModel assessment, int questionId, string value, int? score = null)
     {
         var answer = Answer(assessment, questionId);
         var completed = new TaskCompletionSource();

@@ -83,6 +83,18 @@ public class ReferralTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_answer_changed_after_the_last_save_is_there_when_the_referral_is_read_again()
+    {
+        var referral = await _referrals.GetAsync((await NewReferralAsync()).Id, setupQuestions: true);
+        await AssessmentTests.ChangeAsync(referral.Assessment.Assessment, 4, "82");
+        Assert.True(await _referrals.UpdateReferralAsync(referral));
+
+        await AssessmentTests.ChangeAsync(referral.Assessment.Assessment, 4, "90");
+
+        Assert.Equal("90", (await _referrals.GetAsync(referral.Id)).Assessment.Assessment.Answers.Single(a => a.QuestionId == 4).AnswerValue);
+    }
+
+    [Fact]
     public async Task Triage_then_assessment_commence_and_change_the_states_as_the_code_says()
     {
         var referral = await NewReferralAsync();

@@ -13,7 +13,6 @@ namespace Toolbox.Mobile.Assessments.Model;
 [JsonSerializable(typeof(AssessmentLovsModel))]
 [JsonSerializable(typeof(QuestionnaireServiceModel))]
 [JsonSerializable(typeof(List<AssessmentUIVersionModel>))]
-[JsonSerializable(typeof(List<AnswerModel>))]
 public partial class AssessmentsSerializerContext : JsonSerializerContext
 {
     /// <summary>

@@ -1,23 +1,28 @@
-using Toolbox.Mobile.Assessments.Model;
 using Toolbox.Mobile.Assessments.Model.Assessments;
-using Toolbox.Mobile.Assessments.Model.Questions;
 using Toolbox.Mobile.Data.Assessments.Repositories;
-using Toolbox.Mobile.Services.Interfaces;
 
 namespace Toolbox.Mobile.Assessments.Repositories;
 
 /// <summary>
-/// Keeps each assessment's answers on the device as they change, one record per assessment.
+/// Keeps each assessment's answers on the device as they change, in the kept referral that holds
+/// the assessment, where the referral is read from.
 /// </summary>
 public class AssessmentRepository
 {
-    private readonly RecordFolder<List<AnswerModel>> _answers;
+    private readonly IATReferralDataRepository _referrals;
 
-    public AssessmentRepository(IPersistenceService persistenceService)
+    public AssessmentRepository(IATReferralDataRepository referrals)
     {
-        _answers = new(persistenceService, AssessmentsSerializerContext.Default, "assessments");
+        _referrals = referrals;
     }
 
-    public Task SaveAsync(AssessmentModel assessment) => _answers.SaveAsync(assessment.Id, [.. assessment.Answers]);
+    public async Task SaveAsync(AssessmentModel assessment)
+    {
+        var referral = (await _referrals.GetAsync()).FirstOrDefault(x => x.Assessment?.Id == assessment.Id);
+        if (referral != null)
+        {
+            referral.Assessment.Answers = [.. assessment.Answers];
+            await _referrals.UpsertAsync(referral);
+        }
+    }
 }
-
