@@ -1,7 +1,8 @@
 // Stand-in for the server's IAT referral endpoints: the referrals assigned to a user (taking in
-// the assessments the device cancelled), uploads and their status, check-in, check-out and type
-// conversion of assessments, a referral's details, their update and new referrals, and the start
-// and check-in of support plan reviews. Each needs a signed-in user.
+// the assessments the device cancelled: their status and reason are recorded and the referral is
+// no longer assigned), uploads and their status, check-in, check-out and type conversion of
+// assessments, a referral's details, their update and new referrals, and the start and check-in
+// of support plan reviews. Each needs a signed-in user.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -23,9 +24,12 @@ public static class ReferralEndpoints
             foreach (var cancelled in (request["CancelledAssessments"] as JsonArray ?? []).OfType<JsonObject>())
             {
                 var referralId = (string?)cancelled["ReferralId"];
-                if (referralId is not null && store.Assessment(referralId) is { } assessment)
+                if (referralId is not null && store.Assessment(referralId) is { } assessment && (string?)assessment["ID"] == (string?)cancelled["AssessmentId"])
                 {
-                    assessment["Status"] = "Cancelled";
+                    foreach (var name in new[] { "Status", "StatusReason", "StatusComment" })
+                    {
+                        assessment[name] = cancelled[name]?.DeepClone();
+                    }
                     store.AssignedTo.TryRemove(referralId, out _);
                 }
             }
