@@ -216,25 +216,32 @@ public class ReferralTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_cancelled_assessment_comes_back_from_the_cancelled_assessments()
+    public async Task A_referral_cancelled_on_the_device_is_cancelled_on_the_server_by_the_next_sync()
     {
-        var referral = await NewReferralAsync();
-        referral.Assessment.ServerAssessmentId = "AS-1";
+        var client = TestApp.ServerGet<ClientStore>().Clients[(await RegisterAsync()).Id];
+        var id = (string)_store.Assign(_userId, client)["AssessmentReferral"]["ID"];
+        var changedId = (string)_store.Assign(_userId, client)["AssessmentReferral"]["ID"];
+        Assert.True(await _referrals.SyncAsync());
+        var referral = await _referrals.GetAsync(id);
 
+        // Cancelled before triage: no answers, the consent closed; a changed client cancels too.
         Assert.True(await _referrals.CancelAssessmentAsync(referral, "Not today", "Unwell", "Refused"));
-
         Assert.Equal((ReferralStateModel.IATChangedClient, ReferralStatusModel.Cancelled, EpisodeAssessmentStatusTypeModel.Cancelled),
                      (referral.State, referral.Status, referral.Assessment.Status));
         Assert.Empty(referral.Assessment.Assessment.Answers);
         var consent = referral.Assessment.Consents.Single();
         Assert.Equal(("Consent was not given", "Provided for triage", "Refused"), (consent.ObtainedBy, consent.Type, consent.Reason));
         Assert.NotNull(consent.EndDate);
-        var cancelled = (await _referrals.GetCancelledAssessmentsAsync()).Single(c => c.ReferralId == referral.Id);
-        Assert.Equal(("AS-1", "SelfReferralCancelled", "Client does not consent", "Refused"), (cancelled.AssessmentId, cancelled.Status, cancelled.StatusReason, cancelled.StatusComment));
+        await _referrals.CancelAsync(await _referrals.GetAsync(changedId));
 
-        var changed = await NewReferralAsync();
-        await _referrals.CancelAsync(changed);
-        Assert.Contains(changed.Id, (await _referrals.GetCancelledAssessmentsAsync()).Select(c => c.ReferralId));
+        // The server records the cancellations as the device set them and stops assigning both;
+        // the device keeps the referral as it was cancelled.
+        Assert.True(await _referrals.SyncAsync());
+        var cancelled = _store.Assessment(id);
+        Assert.Equal(("SelfReferralCancelled", "Client does not consent", "Refused"), ((string)cancelled["Status"], (string)cancelled["StatusReason"], (string)cancelled["StatusComment"]));
+        Assert.Equal("SelfReferralCancelled", (string)_store.Assessment(changedId)["Status"]);
+        Assert.False(_store.AssignedTo.ContainsKey(id) || _store.AssignedTo.ContainsKey(changedId));
+        Assert.Equal(ReferralStateModel.IATChangedClient, (await _referrals.GetAsync(id)).State);
     }
 
     [Fact]

@@ -375,7 +375,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
 
                     // Get the list of referrals from the server that we have access to
                     var servers = await _iatAssessmentRepository.GetAssessmentsFromServerAsync(_authenticationManager.User.Id,
-                                                                                               Enumerable.Empty<CancelledAssessmentServiceModel>(),
+                                                                                               await GetCancelledAssessmentsAsync(),
                                                                                                100,
                                                                                                referralId);
 
