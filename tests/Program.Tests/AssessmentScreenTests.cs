@@ -79,6 +79,18 @@ public class AssessmentScreenTests
     }
 
     [Fact]
+    public async Task An_answer_that_shows_a_section_adds_it_to_the_screen()
+    {
+        var (vm, assessment, _) = await PreparedAsync();
+        var livesAlone = assessment.GetAnswerByQuestionId(2);
+
+        livesAlone.AnswerScore = 1;
+        livesAlone.AnswerValue = "Yes";
+
+        await Until(() => vm.AssessmentSectionsVisible.Select(s => s.Name).SequenceEqual(["Triage", "Daily living", "Support", "Health"]));
+    }
+
+    [Fact]
     public async Task A_failed_validation_shows_its_message_at_the_question_that_gives_it()
     {
         var (vm, assessment, _) = await PreparedAsync();
