@@ -241,7 +241,7 @@ public class AssessmentScreenTests
     /// The screen of a new IAT assessment on the current version, with the answers given kept from
     /// before, once its first section shows and every visible section is drawn.
     /// </summary>
-    private static async Task<(AssessmentVM Vm, AssessmentModel Assessment, List<AnswerModel> Changed)> PreparedAsync(params AnswerModel[] keptAnswers)
+    internal static async Task<(AssessmentVM Vm, AssessmentModel Assessment, List<AnswerModel> Changed)> PreparedAsync(params AnswerModel[] keptAnswers)
     {
         await QuestionnairesKept.Value;
         var assessment = new AssessmentModel

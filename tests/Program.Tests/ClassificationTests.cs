@@ -169,6 +169,29 @@ public class ClassificationTests
     }
 
     [Fact]
+    public async Task A_served_assessment_once_answered_is_classified_by_the_processor_of_its_version()
+    {
+        var (_, assessment, _) = await AssessmentScreenTests.PreparedAsync();
+        var referral = new IATReferralModel { Assessment = new EpisodeAssessmentModel { Assessment = assessment } };
+        var processor = TestApp.Get<V12.IATClassificationAlgorithmProcessor>();
+        Assert.Equal(12.1, assessment.UIVersion.AssessmentVersionId);
+        Assert.False(processor.CanCalculateIATOutcome(referral));
+
+        // An answer to each score's questions, all scoring 0 but tiredness, a frailty item.
+        foreach (var (serverId, value, score) in new[] { ("living_Mobility", "0", 0), ("client_Bathing", "No", 0), ("client_Shopping", "No", 0),
+                                                         ("client_FeelTired_Bln", "Yes", 1), ("client_ExperiencesDifficultySleeping_Bln", "No", 0), ("client_MemoryConcerns_Bln", "No", 0) })
+        {
+            var answer = assessment.GetAnswer(serverId);
+            answer.AnswerScore = score;
+            answer.AnswerValue = value;
+        }
+
+        // Functional 0 and needs met 0 fall in the lowest bands; frailty makes the needs complex.
+        Assert.True(await TestNetwork.Poll(() => processor.CanCalculateIATOutcome(referral), done => done));
+        Assert.Equal("SaH Classification 8", processor.CalculateIATOutcome(referral));
+    }
+
+    [Fact]
     public void Version_12_loads_the_four_prompts_from_the_server_assessment()
     {
         var processor = TestApp.Get<V12.IATClassificationAlgorithmProcessor>();
