@@ -99,8 +99,9 @@ public class ReferralTests : IAsyncLifetime
         // A clinical recommendation completes it, with the eligibility that follows.
         referral.Assessment.Assessment.GetAnswer("client_TypeOfAssessorRecommendedTriage").AnswerValue = "Clinical";
         Assert.True(await _referrals.CompleteTriageAsync(referral));
-        Assert.Equal((ReferralStateModel.TriageCompleted, "Comprehensive (clinical) assessment required"),
-                     (referral.State, referral.Assessment.Assessment.GetAnswer("client_AssessmentEligibilityTriage").AnswerValue));
+        Assert.Equal((ReferralStateModel.TriageCompleted, "Comprehensive (clinical) assessment required", "Yes"),
+                     (referral.State, referral.Assessment.Assessment.GetAnswer("client_AssessmentEligibilityTriage").AnswerValue,
+                      referral.Assessment.Assessment.GetAnswer("global_FinaliseTriage_Bln").AnswerValue));
 
         // On the end-of-life pathway an urgent referral completes triage and is uploaded.
         referral = await NewReferralAsync();
@@ -115,7 +116,11 @@ public class ReferralTests : IAsyncLifetime
         Assert.NotNull(referral.Assessment.TriageCompletionDate);
         Assert.Equal("TriageCompleted", (string)_store.Assessment(referral.Id)["Status"]);
 
+        referral.Assessment.Assessment.GetAnswer("triage_LivesAlone").AnswerValue = "Yes";
         Assert.True(await _referrals.CommenceAssessmentAsync(referral, "Carer", populateFromTriage: true));
+        // The referral's id is answered and the triage answer copied into the assessment.
+        Assert.Equal((referral.Id, "Yes"), (referral.Assessment.Assessment.GetAnswerByQuestionTitle("Referral.ID").AnswerValue,
+                                            referral.Assessment.Assessment.GetAnswer("client_LivesAlone").AnswerValue));
         var stored = await _referrals.GetAsync(referral.Id);
         Assert.Equal((ReferralStateModel.AcceptedPendingCheckout, EpisodeAssessmentStatusTypeModel.InProgress), (stored.State, stored.Assessment.Status));
         Assert.Equal(("Carer", "Provided for assessment"), stored.Assessment.Consents.Where(c => c.Status == EpisodeAssessmentStatusTypeModel.InProgress).Select(c => (c.ObtainedBy, c.Type)).Single());
