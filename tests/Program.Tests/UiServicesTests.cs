@@ -1,8 +1,10 @@
 using System.Text;
+using Plugin.Fingerprint.Abstractions;
 using Toolbox.Mobile.Services.Interfaces;
 using Toolbox.Mobile.Services.Models.PubSub;
 using Toolbox.Mobile.Ui.Analytics.Models;
 using Toolbox.Mobile.Ui.Models.QRScanner;
+using Toolbox.Mobile.Ui.Services.Implementations;
 using Toolbox.Mobile.Ui.Services.Interfaces;
 using Toolbox.Mobile.Ui.Styles;
 using Toolbox.Mobile.Ui.ViewModels;
@@ -17,7 +19,21 @@ public class SecondPage : ContentPage;
 
 public class ThirdPage : ContentPage;
 
+public class ArgumentPage(string title) : ContentPage;
+
 public class NoticePopup : BasePopup;
+
+/// <summary>A fingerprint reader that answers its authentication type a moment later, as a device does.</summary>
+public class LateFingerprint : IFingerprint
+{
+    public Task<bool> IsAvailableAsync(bool allowAlternativeAuthentication = false) => Task.FromResult(true);
+
+    public async Task<AuthenticationType> GetAuthenticationTypeAsync()
+    {
+        await Task.Delay(100);
+        return AuthenticationType.Fingerprint;
+    }
+}
 
 public class PageViewModel : BaseViewModel;
 
@@ -31,6 +47,7 @@ public class UiServicesTests
         navigation.RegisterNavigationType("First", typeof(FirstPage));
         navigation.RegisterNavigationType("Second", typeof(SecondPage));
         navigation.RegisterNavigationType("Third", typeof(ThirdPage));
+        navigation.RegisterNavigationType("Argument", typeof(ArgumentPage));
         navigation.RegisterNavigationType("Notice", typeof(NoticePopup));
         return navigation;
     });
@@ -100,6 +117,12 @@ public class UiServicesTests
         await tracking.WaitAsync(Patience);
         Assert.Equal(0, expired);
         Assert.Equal(3, TestApp.Get<ISettingService>().GetSetting<int>("AppActivityTimeout", false, null));
+    }
+
+    [Fact]
+    public void Biometric_hardware_is_known_once_the_service_is_made()
+    {
+        Assert.True(new HardwareService(TestApp.Get<ISettingService>(), new LateFingerprint()).HasFingerprintHardware);
     }
 
     [Fact]
@@ -176,6 +199,8 @@ public class UiServicesTests
             await Until(() => Stack.Count == 1 && Stack[0] is FirstPage);
             navigation.NavigateTo("Second", onCompletion: () => completed = true);
             await Until(() => Stack.Count == 2 && Stack[1] is SecondPage);
+            Assert.False(await navigation.PopTo("Third"));
+            Assert.Equal(2, Stack.Count);
             Assert.True(await navigation.PopTo("First"));
             await Until(() => Stack.Count == 1);
         });
@@ -207,9 +232,11 @@ public class UiServicesTests
         navigation.RemovePagesInBetween("First");
         await Until(() => Stack.Count == 2);
         Assert.IsType<ThirdPage>(navigation.CurrentPage);
+        navigation.RemovePagesInBetween("Second");
+        Assert.Equal(2, Stack.Count);
 
         await navigation.NavigateToAsync("Second");
-        navigation.RemovePagesNotInList(new List<string> { "First", "Second" });
+        navigation.RemovePagesNotInList(new List<string> { "First", "Second", "Argument" });
         await Until(() => Stack.Count == 2);
         Assert.IsType<SecondPage>(Stack[1]);
 

@@ -30,10 +30,16 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
             _settingService = settingService;
             _fingerprint = fingerprint;
 
-            // Initialise is not awaited. The constructor blocks until availability is known, but
-            // the flags may still be false when it returns, because the authentication type is
-            // awaited afterwards. Exceptions after that point are not observed.
-            Initialise();
+            // The constructor blocks until the flags are known. An exception from the plugin is
+            // logged, and the flags stay false.
+            try
+            {
+                Initialise().GetAwaiter().GetResult();
+            }
+            catch (Exception e)
+            {
+                Loggers.Logger.Exception(e);
+            }
         }
 
         /// <summary>
@@ -142,7 +148,8 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
             {
                 // Runs only when biometrics are available; otherwise all three hardware flags stay
                 // false.
-                var authType = await _fingerprint.GetAuthenticationTypeAsync();
+                // Not resumed on the calling thread, which the constructor blocks.
+                var authType = await _fingerprint.GetAuthenticationTypeAsync().ConfigureAwait(false);
 
                 // We have provide a builder of the service above - so we know it works.
                 HasFaceIdHardware      = (authType == AuthenticationType.Face);
@@ -150,11 +157,9 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
                 // Think we can work out iOS Touch ID if it has fingerprint on iOS system.
                 if (Platform == nameof(Microsoft.Maui.Devices.DevicePlatform.iOS))
                 {
-                    // CanUseFaceId also requires the UseFingerprint setting as it stands when this
-                    // runs, so the result depends on that setting and not only on the detected
-                    // type. On iOS HasFingerprintHardware stays false; elsewhere
-                    // HasTouchIdHardware stays false.
-                    HasTouchIdHardware = !CanUseFaceId;
+                    // Read from the detected type alone. On iOS HasFingerprintHardware stays false;
+                    // elsewhere HasTouchIdHardware stays false.
+                    HasTouchIdHardware = !HasFaceIdHardware;
                 }
                 else
                 {

@@ -261,6 +261,7 @@ public class NavigationService : INavigationService
                 // its type and is never shown itself. The stack is walked from the top down, and
                 // collection stops at the nearest page of that type.
                 List<Page> pagesInWay = new List<Page>();
+                bool found = false;
 
                 Type stackPageType = pageInstance.GetType();
 
@@ -273,6 +274,7 @@ public class NavigationService : INavigationService
                     else
                     {
                         Logger.Info($"NavigationService.PopTo: Successfully found Page {TypeDescriptor.GetClassName(page)} to pop to");
+                        found = true;
                         break;
                     }
                 }
@@ -280,9 +282,9 @@ public class NavigationService : INavigationService
                 // Index 0 is the current top page; it stays in place and is popped at the end with
                 // a normal pop. The rest is reversed so those pages are removed from the bottom
                 // up. Example: stack A, B, C, D with target B collects D, C; C is removed, then D
-                // is popped, leaving A, B. If the top page already has the target type, nothing is
-                // collected and the result is false.
-                if (pagesInWay.Any())
+                // is popped, leaving A, B. If the top page already has the target type, or no page
+                // has it, nothing is removed and the result is false.
+                if (found && pagesInWay.Any())
                 {
                     pagesInWay.RemoveAt(0);
                     pagesInWay.Reverse();
@@ -320,11 +322,11 @@ public class NavigationService : INavigationService
                 pagesInStack.Add(page);
             }
 
-            // Each entry keeps the lowest stack page of its registered type. An unregistered name
-            // yields null, and removing null from the list changes nothing.
+            // Each entry keeps the lowest stack page of its registered type. A name with no page on
+            // the stack yields null, and removing null from the list changes nothing.
             foreach (string? navigationPage in navigationPages)
             {
-                Page? pageToFind = GetPageInNavigationStack(navigationPage) ?? GetInstanceFromNavigatePage(navigationPage); ;
+                Page? pageToFind = GetPageInNavigationStack(navigationPage);
                 pagesInStack.Remove(pageToFind);
             }
 
@@ -343,10 +345,13 @@ public class NavigationService : INavigationService
     {
         Application.Current!.Dispatcher.Dispatch(() =>
         {
-            // The instance already on the stack is looked up first because the overload below
-            // matches by reference.
-            Page? pageToFind = GetPageInNavigationStack(navigationPage) ?? GetInstanceFromNavigatePage(navigationPage); ;
-            RemovePagesInBetween(pageToFind, popLastPage);
+            // The instance on the stack is looked up because the overload below matches by
+            // reference; with none there, nothing is removed.
+            Page? pageToFind = GetPageInNavigationStack(navigationPage);
+            if (pageToFind != null)
+            {
+                RemovePagesInBetween(pageToFind, popLastPage);
+            }
         });
     }
 
@@ -359,8 +364,9 @@ public class NavigationService : INavigationService
             // Unlike PopTo, this compares instances by reference, so the page must be the very
             // object on the stack. Example: stack A, B, C, D with B collects D, C; the top page D
             // is skipped and C is removed. With popLastPage, D is then popped, leaving A, B;
-            // without it the stack is A, B, D.
+            // without it the stack is A, B, D. A page not on the stack removes nothing.
             List<Page> pagesInWay = new List<Page>();
+            bool found = false;
 
             foreach (Page? page in Application.Current!.Windows[0].Page!.Navigation.NavigationStack.Reverse())
             {
@@ -371,11 +377,12 @@ public class NavigationService : INavigationService
                 else
                 {
                     Logger.Info($"NavigationService.RemovePagesInBetween: Successfully found Page {TypeDescriptor.GetClassName(page)} to pop to");
+                    found = true;
                     break;
                 }
             }
 
-            if (pagesInWay.Any())
+            if (found && pagesInWay.Any())
             {
                 pagesInWay.RemoveAt(0);
 
