@@ -70,6 +70,9 @@ public class StorageTests
         var note = new StoredNote("note", 2);
         var asString = await _encryption.SerialiseAsString(TestSerializerContext.Default, note);
         Assert.Equal(note, await _encryption.DeserialiseFromString<StoredNote>(TestSerializerContext.Default, asString));
+        var tampered = Convert.FromBase64String(asString);
+        tampered[^1] ^= 0xFF;
+        Assert.Null(await _encryption.DeserialiseFromString<StoredNote>(TestSerializerContext.Default, Convert.ToBase64String(tampered)));
     }
 
     [Fact]
@@ -117,6 +120,9 @@ public class StorageTests
         await secureStorage.SetBytes("bytes", new byte[] { 65, 0, 0, 0 });
         Assert.Equal("value", await secureStorage.GetString("name"));
         Assert.Equal(new byte[] { 65, 0, 0, 0 }, await secureStorage.GetBytes("bytes"));
+        var key = new byte[] { 0x00, 0xD8, 0x00, 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 7 };
+        await secureStorage.SetBytes("key", key);
+        Assert.Equal(key, await secureStorage.GetBytes("key"));
 
         Assert.True(secureStorage.RemoveKey("name"));
         Assert.Null(await secureStorage.GetString("name"));

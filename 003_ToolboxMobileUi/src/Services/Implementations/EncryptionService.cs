@@ -140,9 +140,10 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
         public async Task<T> DeserialiseFromString<T>(JsonSerializerContext ctx , string encrypted) where T : class
         {
             // Uses the default key names, so it reads what SerialiseAsString writes. Both paths
-            // encode the JSON with TextEncoding before encryption and decode it after.
+            // encode the JSON with TextEncoding before encryption and decode it after. Empty input
+            // or a failed signature check decrypts to null, which returns null.
             var serialData = await DecryptString(encrypted);
-            return JsonSerializer.Deserialize(serialData, typeof(T), ctx) as T;
+            return serialData == null ? null : JsonSerializer.Deserialize(serialData, typeof(T), ctx) as T;
         }
 
         /// <summary>
@@ -570,9 +571,10 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
         {
             byte[]? keyBytes = null;
 
-            // A blocking wait inside an async method. SemaphoreSlim is not tied to a thread, so
-            // releasing it after the awaits below is allowed.
-            if (_semaphore.Wait(_millisecondsSemaphoreDuration))
+            // Awaited, so a caller on the UI thread does not block it while another call holds the
+            // lock. SemaphoreSlim is not tied to a thread, so releasing it after the awaits below
+            // is allowed.
+            if (await _semaphore.WaitAsync(_millisecondsSemaphoreDuration))
             {
                 try
                 {

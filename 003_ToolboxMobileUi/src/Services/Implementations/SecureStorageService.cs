@@ -16,7 +16,7 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
 
             if (!string.IsNullOrWhiteSpace(data))
             {
-                return System.Text.Encoding.UTF32.GetBytes(data);
+                return Convert.FromBase64String(data);
             }
 
             return null;
@@ -76,11 +76,11 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
         }
 
         /// <summary>
-        /// Every 4 bytes decode to one UTF-32 character, which GetBytes encodes back.
+        /// The bytes are kept as Base64 text, which GetBytes decodes back.
         /// </summary>
         public async Task SetBytes(string name, byte[] bytes)
         {
-            var data = System.Text.Encoding.UTF32.GetString(bytes);
+            var data = Convert.ToBase64String(bytes);
 
             await SetString(name, data);
         }
