@@ -40,7 +40,10 @@ namespace Windows.Data.Pdf
         public PdfPage GetPage(uint pageIndex) => new(_contents, (int)pageIndex);
     }
 
-    public class PdfPage
+    /// <summary>
+    /// Closable, as on Windows; the stand-in holds no native page to release.
+    /// </summary>
+    public class PdfPage : IDisposable
     {
         private readonly byte[] _contents;
         private readonly int _index;
@@ -55,6 +58,10 @@ namespace Windows.Data.Pdf
         {
             Conversion.SaveJpeg(outputStream.Content, _contents, _index);
             return Task.CompletedTask;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

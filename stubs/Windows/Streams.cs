@@ -31,11 +31,7 @@ namespace System.IO
     {
         public static IRandomAccessStream AsRandomAccessStream(this Stream stream) => new StreamRandomAccessStream(stream);
 
-        /// <summary>The content from its start.</summary>
-        public static Stream AsStream(this IRandomAccessStream windowsRuntimeStream)
-        {
-            windowsRuntimeStream.Content.Position = 0;
-            return windowsRuntimeStream.Content;
-        }
+        /// <summary>The content at the position the random-access stream is at, as the Windows adapter hands it on.</summary>
+        public static Stream AsStream(this IRandomAccessStream windowsRuntimeStream) => windowsRuntimeStream.Content;
     }
 }

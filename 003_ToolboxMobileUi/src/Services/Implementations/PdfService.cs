@@ -112,14 +112,16 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
                     // so the method returns null.
                     for (uint pageIndex = 0; pageIndex < pdfdocument.PageCount; pageIndex++)
                     {
-                        var PdfImage = pdfdocument.GetPage(pageIndex);
+                        using var PdfImage = pdfdocument.GetPage(pageIndex);
 
                         using (InMemoryRandomAccessStream secondStream = new InMemoryRandomAccessStream())
                         {
                             await PdfImage.RenderToStreamAsync(secondStream);
 
-                            // Display converted image
+                            // Display converted image, read from its start: rendering left the
+                            // stream at its end.
                             var bitmapImage = secondStream.AsStream();
+                            bitmapImage.Position = 0;
 
                             using (var memoryStream = new MemoryStream())
                             {
