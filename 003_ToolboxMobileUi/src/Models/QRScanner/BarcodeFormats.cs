@@ -1,8 +1,7 @@
 namespace Toolbox.Mobile.Ui.Models.QRScanner
 {
     /// <summary>
-    /// Groups are OR-ed together, which needs each BarcodeFormat value to be a separate bit. A
-    /// format may sit in both groups, since OR makes duplicates harmless.
+    /// Groups are OR-ed together, which needs each BarcodeFormat value to be a separate bit.
     /// </summary>
     public static class BarcodeFormats
     {
@@ -22,7 +21,6 @@ namespace Toolbox.Mobile.Ui.Models.QRScanner
         public static BarcodeFormat TwoDimensional =>
             BarcodeFormat.Aztec |
             BarcodeFormat.DataMatrix |
-            BarcodeFormat.Itf |
             BarcodeFormat.MaxiCode |
             BarcodeFormat.Pdf417 |
             BarcodeFormat.QrCode |
