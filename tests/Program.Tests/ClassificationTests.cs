@@ -157,6 +157,9 @@ public class ClassificationTests
         var cessation = new AnswerModel { ControlId = "global_ApprovalCessationDate_Dte", AnswerValue = "not a date" };
         answers.Add(cessation);
         Assert.False(processor.CalculateRCPPrompt(referral));
+        // An approval that ended two years ago does not prompt.
+        cessation.AnswerValue = DateTime.Today.AddYears(-2).ToString("yyyy-MM-dd");
+        Assert.False(processor.CalculateRCPPrompt(referral));
         cessation.AnswerValue = DateTime.Today.AddMonths(1).ToString("yyyy-MM-dd");
         Assert.True(processor.CalculateRCPPrompt(referral));
 

@@ -137,12 +137,12 @@ public class IATClassificationAlgorithmProcessor : IATClassificationAlgorithmPro
                     int hasRCP = globalClassificationSelection.Count(c => c == "SaH Restorative Care Pathway");
 
                     var currentDate = DatetimeHelper.GetCurrentDateTimeOffsetDate;
-                    // Each clause can pass on its own: cessation on or after 12 months ago, today
-                    // strictly between commencement and cessation, or cessation no later than 3
-                    // months from today. Both dates are known to be non-null here.
-                    bool timeSensitive = (cessationDate >= currentDate.AddMonths(-12)) ||
+                    // Each clause can pass on its own: cessation within the last 12 months, today
+                    // strictly between commencement and cessation, or cessation within the next 3
+                    // months. Both dates are known to be non-null here.
+                    bool timeSensitive = (cessationDate >= currentDate.AddMonths(-12) && cessationDate <= currentDate) ||
                                          (commencementDate < currentDate && currentDate < cessationDate) ||
-                                         (currentDate.AddMonths(3) >= cessationDate);
+                                         (currentDate.AddMonths(3) >= cessationDate && cessationDate >= currentDate);
                     
                     Logger.Debug($"CalculateRCPPrompt: hasEoL:{hasEoL}, hasRCP:{hasRCP}, timeSensitive:{timeSensitive}",nameof(CalculateRCPPrompt));        
                     // Precedence is (hasEoL || hasRCP <= 2) && timeSensitive. A count of zero RCP
