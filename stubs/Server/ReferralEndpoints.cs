@@ -2,7 +2,8 @@
 // the assessments the device cancelled: their status and reason are recorded and the referral is
 // no longer assigned), uploads and their status, check-in, check-out and type conversion of
 // assessments, a referral's details, their update and new referrals, and the start and check-in
-// of support plan reviews. Each needs a signed-in user.
+// of support plan reviews. Each needs a signed-in user; a path put in SyncStore.FailingPaths
+// answers 500.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -16,7 +17,9 @@ public static class ReferralEndpoints
         var iat = app.MapGroup("/api/iat").RequireSignIn().AddEndpointFilter(async (context, next) =>
         {
             context.HttpContext.RequestServices.GetRequiredService<ReferralStore>().Count();
-            return await next(context);
+            return context.HttpContext.RequestServices.GetRequiredService<SyncStore>().FailingPaths.ContainsKey(context.HttpContext.Request.Path)
+                ? Results.Text("The server failed", statusCode: StatusCodes.Status500InternalServerError)
+                : await next(context);
         });
 
         iat.MapPost("/assessments/assigned", (JsonObject request, ReferralStore store) =>

@@ -146,6 +146,11 @@ public class ReferralTests : IAsyncLifetime
         Assert.True(await _referrals.ConvertAssessmentTypeAsync(stored, AssessmentTypeModel.Comprehensive, "A1", "P1", "Ann", "Assessor", "S1", "Sue", "Supervisor", "Clinical needs", "None"));
         Assert.Equal((AssessmentTypeModel.Comprehensive, "Comprehensive"), (stored.Assessment.AssessmentType, stored.AssessmentType));
         await TestNetwork.Poll(() => _store.Conversions.Any(c => (string)c["ReferralId"] == referral.Id) && (string)_store.Assessment(referral.Id)["Status"] == "InProgress", done => done);
+        // A conversion whose upload fails says so.
+        TestApp.ServerGet<SyncStore>().FailingPaths["/api/iat/assessments/upload"] = true;
+        var converted = await _referrals.ConvertAssessmentTypeAsync(stored, AssessmentTypeModel.HomeSupport, "A1", "P1", "Ann", "Assessor", "S1", "Sue", "Supervisor", "Lower needs", "None");
+        TestApp.ServerGet<SyncStore>().FailingPaths.Clear();
+        Assert.False(converted);
 
         // Urgent services skip triage; exceptional circumstances take consents and their own questionnaire.
         var urgent = await NewReferralAsync();

@@ -963,7 +963,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
             return returnModel;
         }
 
-        public Task<bool> ConvertAssessmentTypeAsync(IATReferralModel referral,
+        public async Task<bool> ConvertAssessmentTypeAsync(IATReferralModel referral,
             AssessmentTypeModel assessmentType, string changedByAssessorId,
             string changedByAssessorPositionId,
             string changedByAssessorFirstName,
@@ -975,15 +975,13 @@ namespace Toolbox.Mobile.Assessments.Repositories
             string comments,
             DateTimeOffset? changedOn = null)
         {
-            _iatAssessmentRepository.ConvertAssessmentType(referral, assessmentType, changedByAssessorId, changedByAssessorPositionId, changedByAssessorFirstName, changedByAssessorLastName, supervisingAssessorId, supervisingAssessorFirstName, supervisingAssessorLastName, reason, comments, changedOn);
+            await _iatAssessmentRepository.ConvertAssessmentType(referral, assessmentType, changedByAssessorId, changedByAssessorPositionId, changedByAssessorFirstName, changedByAssessorLastName, supervisingAssessorId, supervisingAssessorFirstName, supervisingAssessorLastName, reason, comments, changedOn);
 
             // For offline mode, upload referral can be skipped as we will be doing it during triage completion
             if (referral.Client.IsSavedClient)
-                UpdateReferralAsync(referral, false);
+                return await UpdateReferralAsync(referral, false);
             else
-                UpdateServerAsync(referral, true);
-
-            return Task.FromResult(true);
+                return await UpdateServerAsync(referral, true);
         }
 
         public async Task<bool> CommenceSupportPlanReviewAsync(IATReferralModel referral)
