@@ -360,8 +360,12 @@ namespace Toolbox.Mobile.Assessments.Managers
                     {
                         // The timer is re-enabled even when the update or upload throws. The
                         // exception still propagates after this. With no assessment the timer
-                        // stays off until StartReferralBackup runs again.
-                        _timer.Enabled = (anaccReferral.Assessment != null);
+                        // stays off until StartReferralBackup runs again. It is left as it is when
+                        // the backup was stopped or moved to another referral meanwhile.
+                        if (_backupReferral == anaccReferral)
+                        {
+                            _timer.Enabled = (anaccReferral.Assessment != null);
+                        }
                     }
                     break;
                 default:
@@ -383,7 +387,10 @@ namespace Toolbox.Mobile.Assessments.Managers
                     }
                     finally
                     {
-                        _timer.Enabled = (iatReferral?.Assessment != null);
+                        if (_backupReferral == iatReferral)
+                        {
+                            _timer.Enabled = (iatReferral?.Assessment != null);
+                        }
                     }
 
                     break;
@@ -393,12 +400,19 @@ namespace Toolbox.Mobile.Assessments.Managers
 
         /// <summary>
         /// Elapsed handlers must return void, so this is async void. It runs on a thread-pool
-        /// thread.
+        /// thread, so an exception from the backup is logged here rather than left unhandled.
         /// </summary>
         private async void TimerEvent(object? source, ElapsedEventArgs? e)
         {
             Logger.Info(() => $"Event Raised at {e?.SignalTime:HH:mm:ss.fff} - Ignoring: {_timer.Enabled}");
-            await ForceReferralBackup();
+            try
+            {
+                await ForceReferralBackup();
+            }
+            catch (Exception ex)
+            {
+                Logger.Exception(ex);
+            }
         }
 
         /// <summary>
@@ -972,6 +986,8 @@ namespace Toolbox.Mobile.Assessments.Managers
 
         public void Dispose()
         {
+            _timer.Elapsed -= TimerEvent;
+            _timer.Dispose();
             _cancellationTokenSource.Dispose();
             GC.SuppressFinalize(this);
         }
