@@ -294,11 +294,12 @@ public static partial class AssessmentModelExtensions
         bool result = false;
         List<AnswerModel> answersQueryable = [.. assessment.Answers];
 
-        // result is captured by the lambda rather than declared inside it. A validation with
-        // calculations counts as failed only when every calculation evaluates true; evaluation
-        // stops at the first false one.
+        // result is captured by the lambda and reset for each validation, so one without
+        // calculations never counts as failed. A validation with calculations counts as failed
+        // only when every calculation evaluates true; evaluation stops at the first false one.
         List<ValidationModel> failedValidations = [.. assessment.GetValidations().Where(validation =>
         {
+            result = false;
             if (validation.Calculations.Count > 0)
             {
                 foreach (var calculation in validation.Calculations)
@@ -499,6 +500,7 @@ public static partial class AssessmentModelExtensions
         catch (Exception e)
         {
             Logger.Log(LogLevel.Error, e);
+            assessment.IsLoading = false;
         }
     }
 

@@ -212,7 +212,7 @@ public class AssessmentModel : Toolbox.Mobile.Business.Definitions.Model.Assessm
                 // one in the map.
                 if (answerMap.ContainsKey(key))
                 {
-                    var firstKey = answerMap.Keys.FirstOrDefault(a => a == key);
+                    var firstKey = answerMap.Keys.FirstOrDefault(a => a.Equals(key));
                     Logger.Error($"Duplicate key detected, key:{key}, dictKey:{firstKey}, existing - [value:{answerMap[key]?.AnswerValue}, score:{answerMap[key]?.AnswerScore}], new - [value:{answer?.AnswerValue}, score:{answer?.AnswerScore}]");
                 }
                 answerMap[key] = answer;
