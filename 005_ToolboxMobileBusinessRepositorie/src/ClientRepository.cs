@@ -877,6 +877,7 @@ public class ClientRepository
             updatedRelationshipsList.AddRange(localDirtyRelationships);
             updatedRelationshipsList.AddRange(remoteWithChangesRelationships);
 
+            offlineClient.Relationships ??= new();
             offlineClient.Relationships.ReplaceRange(updatedRelationshipsList);
         }
 

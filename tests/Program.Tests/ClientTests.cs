@@ -178,6 +178,11 @@ public class ClientTests : IAsyncLifetime
         Assert.True(saved.IsDirty);
         Assert.Equal("Dr", saved.Title);
 
+        // A device client with no relationship list takes the server's.
+        client.Relationships = null;
+        Assert.True(await _clients.DownloadAndMergeClientAsync(client));
+        Assert.Equal("G1", Assert.Single(client.Relationships).Id);
+
         Assert.False(await _clients.DownloadAndMergeClientAsync(new ClientModel { AgedCareID = "AC-none" }));
     }
 
