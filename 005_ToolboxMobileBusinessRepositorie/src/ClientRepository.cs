@@ -215,6 +215,10 @@ public class ClientRepository
                     // Only one retry is made, and its result is what gets reported as
                     // serverSuccess.
                     updatedClientOnServer = await _clientService.UpdateClientDetailsAsync(clientServiceModel);
+                    if (updatedClientOnServer && client.Relationships is not null && !client.Relationships.Any(x => x.IsDirty && x.RelatedClient != client))
+                    {
+                        client.ClearDirty();
+                    }
                 }
             }
 
@@ -322,7 +326,11 @@ public class ClientRepository
 
     public async Task<ClientModel?> GetClientDetailsFromWebServiceAsync(string acgId, bool onlyClient = false)
     {
-        var client = (await _clientService.GetClientAsync(acgId)).ToClientModel();
+        var client = (await _clientService.GetClientAsync(acgId))?.ToClientModel();
+        if (client is null)
+        {
+            return null;
+        }
         client.Relationships?.ToList().ForEach(relationship =>
         {
             // Due to the backend behavior where the relationship object may be null or outlet object may be null, explicitly set it to null to avoid adding blank outlets
@@ -750,7 +758,8 @@ public class ClientRepository
             // Preserve the locally entered DVA number for saved clients
             string? preservedDvaNumber = null;
             // Only a non-empty DVA number of a saved client is kept. It is written back onto the
-            // server's GovernmentIDs object after that object replaces the local one.
+            // server's GovernmentIDs object after that object replaces the local one (onto a new
+            // one when the server sends none).
             if (offlineClient.IsSavedClient && !string.IsNullOrEmpty(offlineClient.GovernmentIDs?.DvaNumber))
             {
                 preservedDvaNumber = offlineClient.GovernmentIDs?.DvaNumber;
@@ -759,6 +768,7 @@ public class ClientRepository
             offlineClient.GovernmentIDs = onlineClient.GovernmentIDs;
             if (!string.IsNullOrEmpty(preservedDvaNumber))
             {
+                offlineClient.GovernmentIDs ??= new();
                 offlineClient.GovernmentIDs.DvaNumber = preservedDvaNumber;
             }
 
@@ -786,7 +796,7 @@ public class ClientRepository
                 // Preserve offline SMS and Email consent for saved clients (ignore the online)
                 bool? preservedSmsEmail = null;
                 DateTimeOffset? preservedSmsEmailDate = null;
-                if (offlineClient.IsSavedClient && offlineClient.Consents.SMSAndEmail.HasValue)
+                if (offlineClient.IsSavedClient && offlineClient.Consents?.SMSAndEmail.HasValue == true)
                 {
                     preservedSmsEmail = offlineClient.Consents.SMSAndEmail.Value;
                     // Relies on SMSAndEmailDate having a value whenever SMSAndEmail does.
@@ -797,7 +807,7 @@ public class ClientRepository
                 // Preserve offline Service Consent for saved clients (ignore the online)
                 bool? preservedCanCreate = null;
                 DateTimeOffset? preservedCanCreateDate = null;
-                if (offlineClient.IsSavedClient && offlineClient.Consents.CanCreate.HasValue)
+                if (offlineClient.IsSavedClient && offlineClient.Consents?.CanCreate.HasValue == true)
                 {
                     preservedCanCreate = offlineClient.Consents.CanCreate.Value;
                     // Relies on CanCreateDate having a value whenever CanCreate does. Otherwise
