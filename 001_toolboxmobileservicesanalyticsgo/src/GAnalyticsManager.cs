@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using Toolbox.Mobile.Core.Common;
 using Toolbox.Mobile.Core.Log;
 using Toolbox.Mobile.Core.Log.Loggers;
@@ -69,10 +71,11 @@ namespace toolbox.mobile.services.analytics.google
                 // queued.
                 if (!string.IsNullOrEmpty(userLogin))
                 {
-                    // Math.Abs keeps both parts free of a minus sign, giving an ID such as
-                    // "12345.67890".
-                    var hash = Math.Abs(_hardwareService.DeviceId.GetHashCode());
-                    var userLoginHash = Math.Abs(userLogin.GetHashCode());
+                    // A SHA-256 of each part gives the same ID on every launch, where string hash
+                    // codes change with each process. Math.Abs keeps both parts free of a minus
+                    // sign, giving an ID such as "12345.67890".
+                    var hash = Math.Abs((long)BitConverter.ToInt32(SHA256.HashData(Encoding.UTF8.GetBytes(_hardwareService.DeviceId))));
+                    var userLoginHash = Math.Abs((long)BitConverter.ToInt32(SHA256.HashData(Encoding.UTF8.GetBytes(userLogin))));
                     clientId = $"{hash}.{userLoginHash}";
                 }
 

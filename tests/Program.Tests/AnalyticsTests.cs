@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Stubs.Server;
 using toolbox.mobile.services.analytics.google;
@@ -63,7 +65,9 @@ public class AnalyticsTests : IDisposable
         await _manager.AddEvent(NewEvent());
 
         var batch = Assert.Single(_store.Batches);
-        Assert.Matches(@"^\d+\.\d+$", batch.GetProperty("client_id").GetString());
+        // The client id hashes the device id and the login the same way on every launch.
+        static long Hash(string s) => Math.Abs((long)BitConverter.ToInt32(SHA256.HashData(Encoding.UTF8.GetBytes(s))));
+        Assert.Equal($"{Hash(TestApp.Get<IHardwareService>().DeviceId)}.{Hash(_settings.UserLogin)}", batch.GetProperty("client_id").GetString());
         Assert.Equal("assessor", batch.GetProperty("user_id").GetString());
         Assert.Equal(2, Events(batch).Count());
         Assert.All(Events(batch), e =>
