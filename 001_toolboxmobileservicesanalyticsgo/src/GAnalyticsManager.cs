@@ -161,9 +161,18 @@ namespace toolbox.mobile.services.analytics.google
 		public async Task SendBatchedEvents()
         {
             // Storing first turns the whole in-memory queue into files, so every event goes out
-            // through the file path. Unlike SendQueue, this does not take _semaphore.
-            await StoreQueue();
-            await SendStoredEvents();
+            // through the file path. Like SendQueue, this takes _semaphore, so a batch that
+            // SendQueue is sending is neither stored nor sent twice.
+            await _semaphore.WaitAsync();
+            try
+            {
+                await StoreQueue();
+                await SendStoredEvents();
+            }
+            finally
+            {
+                _semaphore.Release();
+            }
         }
 
 		/// <summary>
@@ -425,7 +434,7 @@ namespace toolbox.mobile.services.analytics.google
                 // Caught in SendQueue, which then persists the queue instead of sending.
                 throw new NotConnectedException("App is not online");
             }
-            var request = new HttpRequestMessage()
+            using var request = new HttpRequestMessage()
             {
                 RequestUri = uri,
                 Method = HttpMethod.Post,
@@ -470,6 +479,7 @@ namespace toolbox.mobile.services.analytics.google
             }
 
             // read all the content
+            using var sentResponse = response;
             string responseString = await response.Content.ReadAsStringAsync();
             Logger.Debug(() => $"Response: {uri.GetLeftPart(UriPartial.Path)}\n {responseString}");
 
