@@ -412,12 +412,12 @@ public class AssessmentVM : ObservableViewModel
             {
                 try
                 {
+                    var changedQuestionId = answerChanged?.QuestionId;
+                    var changedRepeatId = answerChanged?.RepeatId;
                     foreach (var section in AssessmentSectionsVisible)
                     {
                         if (section != CurrentSection)
                         {
-                            var changedQuestionId = answerChanged?.QuestionId;
-                            var changedRepeatId = answerChanged?.RepeatId;
                             answerChanged = null;
                             await section.RerenderAsync(false, changedQuestionId, changedRepeatId, true, null);
                         }
@@ -586,7 +586,7 @@ public class AssessmentVM : ObservableViewModel
         //Show validation messages, if there are any.
         ShowValidationMessages = ValidationMessages.Any();
 
-        if (ShowValidationMessages)
+        if (ShowValidationMessages || existingValidationModels.Any())
         {
             var allVisibleQuestions = CurrentSection.AllVisibleQuestions.ToList();
 
@@ -778,6 +778,13 @@ public class AssessmentVM : ObservableViewModel
 
     public override void Dispose()
     {
+        // The handlers that Prepare attached are detached, so the assessment no longer calls back.
+        if (Assessment is not null)
+        {
+            Assessment.OnValidationStarted -= OnValidationStartedCallback;
+            Assessment.OnValidationCompleted -= OnValidationCompletedCallback;
+        }
+
         // Every question in every section is flagged for disposal. Only questions of a section
         // that was left were disposed directly.
         foreach (var question in AssessmentSections.SelectMany(x => x.AllQuestions))
