@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using Toolbox.Mobile.Core.Common;
 using Toolbox.Mobile.Core.Log;
 using Toolbox.Mobile.Core.Log.Loggers;
@@ -69,10 +71,11 @@ namespace toolbox.mobile.services.analytics.google
                 // queued.
                 if (!string.IsNullOrEmpty(userLogin))
                 {
-                    // Math.Abs keeps both parts free of a minus sign, giving an ID such as
-                    // "12345.67890".
-                    var hash = Math.Abs(_hardwareService.DeviceId.GetHashCode());
-                    var userLoginHash = Math.Abs(userLogin.GetHashCode());
+                    // A SHA-256 of each part gives the same ID on every launch, where string hash
+                    // codes change with each process. Math.Abs keeps both parts free of a minus
+                    // sign, giving an ID such as "12345.67890".
+                    var hash = Math.Abs((long)BitConverter.ToInt32(SHA256.HashData(Encoding.UTF8.GetBytes(_hardwareService.DeviceId))));
+                    var userLoginHash = Math.Abs((long)BitConverter.ToInt32(SHA256.HashData(Encoding.UTF8.GetBytes(userLogin))));
                     clientId = $"{hash}.{userLoginHash}";
                 }
 
@@ -158,9 +161,18 @@ namespace toolbox.mobile.services.analytics.google
 		public async Task SendBatchedEvents()
         {
             // Storing first turns the whole in-memory queue into files, so every event goes out
-            // through the file path. Unlike SendQueue, this does not take _semaphore.
-            await StoreQueue();
-            await SendStoredEvents();
+            // through the file path. Like SendQueue, this takes _semaphore, so a batch that
+            // SendQueue is sending is neither stored nor sent twice.
+            await _semaphore.WaitAsync();
+            try
+            {
+                await StoreQueue();
+                await SendStoredEvents();
+            }
+            finally
+            {
+                _semaphore.Release();
+            }
         }
 
 		/// <summary>
@@ -422,7 +434,7 @@ namespace toolbox.mobile.services.analytics.google
                 // Caught in SendQueue, which then persists the queue instead of sending.
                 throw new NotConnectedException("App is not online");
             }
-            var request = new HttpRequestMessage()
+            using var request = new HttpRequestMessage()
             {
                 RequestUri = uri,
                 Method = HttpMethod.Post,
@@ -467,6 +479,7 @@ namespace toolbox.mobile.services.analytics.google
             }
 
             // read all the content
+            using var sentResponse = response;
             string responseString = await response.Content.ReadAsStringAsync();
             Logger.Debug(() => $"Response: {uri.GetLeftPart(UriPartial.Path)}\n {responseString}");
 
