@@ -986,6 +986,8 @@ namespace Toolbox.Mobile.Assessments.Managers
 
         public void Dispose()
         {
+            // A backup still under way then leaves the disposed timer alone.
+            _backupReferral = null;
             _timer.Elapsed -= TimerEvent;
             _timer.Dispose();
             _cancellationTokenSource.Dispose();
