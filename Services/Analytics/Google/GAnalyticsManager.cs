@@ -350,12 +350,12 @@ namespace toolbox.mobile.services.analytics.google
             {
                 // Chunk throws when QueueLimit is below 1. For example, 25 events with a limit of
                 // 10 give files of 10, 10 and 5.
-                List<GoogleAnalyticsEvent[]> orders = _analyticsEvents.Keys.Chunk(QueueLimit).ToList();
-                if (orders.Count > 0)
+                List<GoogleAnalyticsEvent[]> chunks = _analyticsEvents.Keys.Chunk(QueueLimit).ToList();
+                if (chunks.Count > 0)
                 {
                     try
                     {
-                        foreach (var item in orders)
+                        foreach (var item in chunks)
                         {
                             if (item.Length > 0)
                             {
