@@ -261,11 +261,11 @@ namespace toolbox.mobile.services.analytics.google
             if (batch?.Events?.Count > 0)
             {
                 //  mapping from persisted events to a google analytics batch.
-                var val = GoogleAnalyticsMapper.ToGoogleAnalyticsBatch(batch);
+                var eventBatch = GoogleAnalyticsMapper.ToGoogleAnalyticsBatch(batch);
                 try
                 {
                     // A failed or refused send keeps the file for the next attempt.
-                    if (await SendEvents(val))
+                    if (await SendEvents(eventBatch))
                     {
                         _persistenceService.Delete(file);
                         Logger.Debug($"Events sent, {file} deleted");
