@@ -391,7 +391,7 @@ public class AssessmentVM : ObservableViewModel
             // The visible sections are refreshed before the progress values are raised, so the
             // counts below use the new set. This step returns true only when it also picked the
             // first section.
-            var updateSectionProperties = UpdateVisibleSectionVMsAsync(answerChanged);
+            var updateSectionProperties = UpdateVisibleSectionVMs(answerChanged);
 
             AssessmentValidations.ReplaceRangeWithoutResetEvent(Assessment.FailedValidations.ToList(), true);
 
@@ -624,7 +624,7 @@ public class AssessmentVM : ObservableViewModel
         Questions.ReportItemChange(sender as BaseQuestionViewModel);
     }
 
-    private bool UpdateVisibleSectionVMsAsync(AnswerModel? answerChanged)
+    private bool UpdateVisibleSectionVMs(AnswerModel? answerChanged)
     {
         // Only answers to care-type questions or questions with section dependencies can change
         // which sections are shown. A null answer means a full pass and always refreshes.
