@@ -705,9 +705,9 @@ public class AssessmentVM : ObservableViewModel
         {
             await InvokeOnMainThreadAsync(() =>
             {
-                foreach (var se in Questions)
+                foreach (var question in Questions)
                 {
-                    Questions.ReportItemChange(se);
+                    Questions.ReportItemChange(question);
                 }
 
                 IsBusy = false;
