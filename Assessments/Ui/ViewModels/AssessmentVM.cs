@@ -418,7 +418,6 @@ public class AssessmentVM : ObservableViewModel
                     {
                         if (section != CurrentSection)
                         {
-                            answerChanged = null;
                             await section.RerenderAsync(false, changedQuestionId, changedRepeatId, true, null);
                         }
                     }
