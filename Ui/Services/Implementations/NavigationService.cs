@@ -597,7 +597,7 @@ public class NavigationService : INavigationService
 
             if (navigationPage != null)
             {
-                if (navigationPage is NavigationPage navigationPage1 && navigationPage1.RootPage.GetType() == type
+                if (navigationPage is NavigationPage navPage && navPage.RootPage.GetType() == type
                  || navigationPage.GetType() == type)
                 {
                     Logger.Info($"NavigationService.GetPageInNavigationStack: Index:{i} Page:{TypeDescriptor.GetClassName(navigationPage)}");
