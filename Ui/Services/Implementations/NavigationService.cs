@@ -229,15 +229,13 @@ public class NavigationService : INavigationService
     public async Task<bool> PopTo(string navigatePage, bool isRootPage = false, params object[] args)
     {
         Page? pageInstance = GetInstanceFromNavigatePage(navigatePage, args);
-        bool result = await PopTo(pageInstance, isRootPage);
-        return result;
+        return await PopTo(pageInstance, isRootPage);
     }
 
     public async Task<bool> PopTo<T>(bool isRootPage = false, params object[] args)
     {
         Page? pageInstance = GetInstance<T>(args) as Page;
-        bool result = await PopTo(pageInstance, isRootPage);
-        return result;
+        return await PopTo(pageInstance, isRootPage);
     }
 
     public async Task<bool> PopTo(Page pageInstance, bool isRootPage = false)

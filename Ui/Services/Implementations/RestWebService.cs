@@ -220,8 +220,7 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
                 newHeaders.Add(new KeyValuePair<string, string>("Authorization", string.Format("Bearer {0}", settingsService.AccessToken)));
                 newHeaders.Add(new KeyValuePair<string, string>("RequestUserToken", settingsService.RequestUserToken));                
 
-                var response = await GetDataAsync<T>(ctx, uri, newHeaders, content, method).ConfigureAwait(false);
-                return response;
+                return await GetDataAsync<T>(ctx, uri, newHeaders, content, method).ConfigureAwait(false);
             }
             catch (Exception e)
             {
