@@ -112,20 +112,20 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
                     // so the method returns null.
                     for (uint pageIndex = 0; pageIndex < pdfdocument.PageCount; pageIndex++)
                     {
-                        using var PdfImage = pdfdocument.GetPage(pageIndex);
+                        using var pdfPage = pdfdocument.GetPage(pageIndex);
 
                         using (InMemoryRandomAccessStream secondStream = new InMemoryRandomAccessStream())
                         {
-                            await PdfImage.RenderToStreamAsync(secondStream);
+                            await pdfPage.RenderToStreamAsync(secondStream);
 
                             // Display converted image, read from its start: rendering left the
                             // stream at its end.
-                            var bitmapImage = secondStream.AsStream();
-                            bitmapImage.Position = 0;
+                            var imageStream = secondStream.AsStream();
+                            imageStream.Position = 0;
 
                             using (var memoryStream = new MemoryStream())
                             {
-                                bitmapImage.CopyTo(memoryStream);
+                                imageStream.CopyTo(memoryStream);
 
                                 // A random name for each page means repeated calls never overwrite
                                 // earlier images. This method never deletes these files, so they
