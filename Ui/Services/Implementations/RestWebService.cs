@@ -49,19 +49,19 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
         /// hanging.
         /// </summary>
         [GeneratedRegex("[|:~_+=]+", RegexOptions.None, 2000)]
-        private static partial Regex SafeHeader1Regex();
+        private static partial Regex CharactersToDashRegex();
 
         [GeneratedRegex("[\\[<{]+", RegexOptions.None, 2000)]
-        private static partial Regex SafeHeader2Regex();
+        private static partial Regex OpeningBracketsRegex();
 
         [GeneratedRegex("[\\]>}]+", RegexOptions.None, 2000)]
-        private static partial Regex SafeHeader3Regex();
+        private static partial Regex ClosingBracketsRegex();
 
         [GeneratedRegex("[,+*;$%~!@#%^&*]+", RegexOptions.None, 2000)]
-        private static partial Regex SafeHeader4Regex();
+        private static partial Regex CharactersToDotRegex();
 
         [GeneratedRegex("[\\\\\\[\\]\"/÷]+", RegexOptions.None, 2000)]
-        private static partial Regex SafeHeader5Regex();
+        private static partial Regex CharactersToQuestionMarkRegex();
 
         private HttpClient GetHttpClient() => proxyInfoProvider.GetHttpClient();
 
@@ -431,11 +431,11 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
                 return raw;
             }
 
-            var temp = SafeHeader1Regex().Replace(raw, "-");
-            temp = SafeHeader2Regex().Replace(temp, "(");
-            temp = SafeHeader3Regex().Replace(temp, ")");
-            temp = SafeHeader4Regex().Replace(temp, ".");
-            temp = SafeHeader5Regex().Replace(temp, "?");
+            var temp = CharactersToDashRegex().Replace(raw, "-");
+            temp = OpeningBracketsRegex().Replace(temp, "(");
+            temp = ClosingBracketsRegex().Replace(temp, ")");
+            temp = CharactersToDotRegex().Replace(temp, ".");
+            temp = CharactersToQuestionMarkRegex().Replace(temp, "?");
 
             // The ASCII round trip turns any remaining non-ASCII character into '?'.
             var bytes = System.Text.Encoding.ASCII.GetBytes(temp);
