@@ -423,7 +423,7 @@ public class NavigationService : INavigationService
             {
                 try
                 {
-                    await popup.CloseAsync();;
+                    await popup.CloseAsync();
                 }
                 catch (NullReferenceException e)
                 {
