@@ -7,7 +7,7 @@ namespace Toolbox.Mobile.Ui.Services.Implementations
     public class SecureStorageService : ISecureStorageService
     {
         /// <summary>
-        /// Returns the UTF-32 encoding of the stored string, mirroring SetBytes. A missing, empty
+        /// Returns the bytes decoded from the stored Base64 text, mirroring SetBytes. A missing, empty
         /// or whitespace value gives null, so an empty array stored by SetBytes reads back as null.
         /// </summary>
         public async Task<byte[]> GetBytes(string name)
