@@ -118,7 +118,6 @@ public class IATClassificationAlgorithmProcessor : IATClassificationAlgorithmPro
 	private string CalculateIATClassification(AssessmentScores? score, ComplexityCalculator? complexity)
 	{
 		// Calls the implementation found in the V11.CalculateClassification.xslx workingpapers
-		/// HIGH PRIORITY STEP 1
 		Logger.Debug("Classification calc scores");
 		Logger.Debug(score.ToString);
 
@@ -139,7 +138,6 @@ public class IATClassificationAlgorithmProcessor : IATClassificationAlgorithmPro
 			return "Ineligible for CHSP/SaH";
 		}
 
-		/// HIGH PRIORITY STEP 2
 		/// Calculate weighted complexity factors
 		Logger.Debug("Classification weighted factors");
 		// The rules below are first-match. Functional picks a band (42-48, 35-41, 30-34, 25-29,
