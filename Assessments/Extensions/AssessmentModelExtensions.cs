@@ -454,7 +454,7 @@ public static partial class AssessmentModelExtensions
     /// The third argument is a match timeout of 2000 ms. A pattern that runs longer throws
     /// RegexMatchTimeoutException.
     /// </summary>
-    [GeneratedRegex(@"QuestionId==(\d+)", RegexOptions.None, 2000)]
+    [GeneratedRegex(MatchQuestionIdPattern, RegexOptions.None, 2000)]
     private static partial Regex MatchQuestionIdRegex();
 
     /// <summary>
