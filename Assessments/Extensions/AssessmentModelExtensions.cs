@@ -171,8 +171,7 @@ public static partial class AssessmentModelExtensions
                 isExceptionalCircumstancesPathway ? QuestionLoaderMode.ExceptionCircumstancesPathway :
                 QuestionLoaderMode.Normal;
 
-            AssessmentLovsModel assessmentLovsModel = questionRepository.GetAssessmentVersionConfig(version.AssessmentVersionId, version.UIVersionNumber, assessment.AssessmentType, questionLoaderMode);
-            assessment.AssessmentLovs = assessmentLovsModel;
+            assessment.AssessmentLovs = questionRepository.GetAssessmentVersionConfig(version.AssessmentVersionId, version.UIVersionNumber, assessment.AssessmentType, questionLoaderMode);
         }
     }
 
@@ -185,9 +184,7 @@ public static partial class AssessmentModelExtensions
     public static bool ExecuteLinq(this AssessmentModel assessment, string? linq, IAssessmentValidator assessmentValidator, bool defaultValue = false)
     {
         // The answers are copied to a new list on every call.
-        bool result = ExpressionEvaluator.Evaluate<bool>(null, linq, answers: assessment.Answers.ToList(), defaultValue: defaultValue, assessmentValidator: assessmentValidator);
-
-        return result;
+        return ExpressionEvaluator.Evaluate<bool>(null, linq, answers: assessment.Answers.ToList(), defaultValue: defaultValue, assessmentValidator: assessmentValidator);
     }
 
     /// <summary>
@@ -280,8 +277,7 @@ public static partial class AssessmentModelExtensions
     {
         // float.TryParse uses the current culture, so "1,5" may or may not count as numeric. A
         // null value gives false.
-        bool result = float.TryParse(answer.AnswerValue, out _);
-        return result;
+        return float.TryParse(answer.AnswerValue, out _);
     }
 
     /// <summary>
