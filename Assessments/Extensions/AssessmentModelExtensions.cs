@@ -459,7 +459,6 @@ public static partial class AssessmentModelExtensions
     /// </summary>
     private static List<int> GetQuestionIdsFromLinq(string linq) => MatchQuestionIdRegex()
             .Matches(linq.Replace(" ", ""))
-            .Cast<Match>()
             .Select(m => int.Parse(m.Groups[1].Value))
             .ToList();
 
