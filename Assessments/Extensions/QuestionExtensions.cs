@@ -377,8 +377,8 @@ public static class QuestionExtensions
         
         // When "No one" is answered Yes, every other sub-question answered Yes is set to "No" with
         // score 0. This happens before the sub-questions are validated.
-        const string whoCheckedHeaderText = "Who helps?";
-        if (question.QuestionText == whoCheckedHeaderText)
+        const string whoHelpsHeaderText = "Who helps?";
+        if (question.QuestionText == whoHelpsHeaderText)
         {
             var noOneCheckbox = question.SubQuestions?.Any(a => a.QuestionText == "No one" && a.Answer.AnswerValue == "Yes") ?? false;
             if (noOneCheckbox is true)
