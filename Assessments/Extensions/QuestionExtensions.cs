@@ -179,13 +179,13 @@ public static class QuestionExtensions
         //If question is a sub question then check parent also has dependency
         if (question.ParentQuestionId.HasValue)
         {
-            var parentQuestions = answers.Where(x => x.QuestionId == question.ParentQuestionId);
-            foreach (var parentQuestion in parentQuestions)
+            var parentAnswers = answers.Where(x => x.QuestionId == question.ParentQuestionId);
+            foreach (var parentAnswer in parentAnswers)
             {
-                var parentAnswer = parentQuestion.Question;
-                if (parentAnswer != null)
+                var parentQuestion = parentAnswer.Question;
+                if (parentQuestion != null)
                 {
-                    updated = AncestorDependsOnQuestion(parentAnswer, answers, questionIdChangedString);
+                    updated = AncestorDependsOnQuestion(parentQuestion, answers, questionIdChangedString);
                 }
 
                 //If an ancestor has a dependency then set appropriately
