@@ -679,7 +679,7 @@ namespace Toolbox.Mobile.Assessments.Managers
                 {
                     // This source is not linked to the sync token, so CancelSyncInProgress does
                     // not stop these uploads.
-                    var cancellationToken01 = new CancellationTokenSource();
+                    var uploadCancellationTokenSource = new CancellationTokenSource();
 
                     var bulkUpdateState = cancellationDetails.Where(x => PendingCancellationStates.Contains(x.State.ToDescriptionString())).ToList();
                     var singleUpdateState = cancellationDetails.Where(x => !PendingCancellationStates.Contains(x.State.ToDescriptionString())).ToList();
@@ -692,7 +692,7 @@ namespace Toolbox.Mobile.Assessments.Managers
                             // false. Its failures are logged and swallowed so that the single
                             // uploads still run. Task.WaitAll blocks this thread until every
                             // worker ends.
-                            Task.WaitAll(_iatReferralManager.UploadIATReferralDetails(cancellationToken01, false, bulkUpdateState.ToArray()).Select(x => x.Worker).ToArray());
+                            Task.WaitAll(_iatReferralManager.UploadIATReferralDetails(uploadCancellationTokenSource, false, bulkUpdateState.ToArray()).Select(x => x.Worker).ToArray());
                         }
                     }
                     catch (Exception e)
@@ -704,7 +704,7 @@ namespace Toolbox.Mobile.Assessments.Managers
                     {
                         // Failures here arrive wrapped in an AggregateException from Task.WaitAll
                         // and fail the step through the general catch.
-                        Task.WaitAll(_iatReferralManager.UploadIATReferralDetails(cancellationToken01, true, singleUpdateState.ToArray()).Select(x => x.Worker).ToArray());
+                        Task.WaitAll(_iatReferralManager.UploadIATReferralDetails(uploadCancellationTokenSource, true, singleUpdateState.ToArray()).Select(x => x.Worker).ToArray());
                     }
                 }
 
