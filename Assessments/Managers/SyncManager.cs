@@ -668,21 +668,21 @@ namespace Toolbox.Mobile.Assessments.Managers
             string errMsg;
             try
             {
-                var cancellationDetails = (await _iatReferralsRepository
+                var pendingReferrals = (await _iatReferralsRepository
                                                     .GetReferralsPendingBackupAsync())
                                                    ?.ToList()
                                                    ?? new List<IATReferralModel>();
 
                 // If there is nothing pending, or the user cannot back up IAT referrals, nothing
                 // is uploaded and the step still succeeds.
-                if (cancellationDetails.Any() && _authenticationManager.User.CanIatReferralBackup)
+                if (pendingReferrals.Any() && _authenticationManager.User.CanIatReferralBackup)
                 {
                     // This source is not linked to the sync token, so CancelSyncInProgress does
                     // not stop these uploads.
                     var uploadCancellationTokenSource = new CancellationTokenSource();
 
-                    var bulkUpdateState = cancellationDetails.Where(x => PendingCancellationStates.Contains(x.State.ToDescriptionString())).ToList();
-                    var singleUpdateState = cancellationDetails.Where(x => !PendingCancellationStates.Contains(x.State.ToDescriptionString())).ToList();
+                    var bulkUpdateState = pendingReferrals.Where(x => PendingCancellationStates.Contains(x.State.ToDescriptionString())).ToList();
+                    var singleUpdateState = pendingReferrals.Where(x => !PendingCancellationStates.Contains(x.State.ToDescriptionString())).ToList();
 
                     try
                     {
