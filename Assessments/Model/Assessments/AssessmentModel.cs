@@ -82,14 +82,14 @@ public class AssessmentModel : Toolbox.Mobile.Business.Definitions.Model.Assessm
         {
             // Any type other than UA or New, including one whose description does not map, uses
             // "IAT". A missing UIVersion passes 0 for both version numbers.
-            string iatAssessmentTypeDescription = "IAT";
+            string assessmentTypeDescription = "IAT";
             AssessmentTypeModel? assessmentType = AssessmentTypeModelMapper.FromDescriptionString(AssessmentType);
             if (assessmentType == AssessmentTypeModel.UA || assessmentType == AssessmentTypeModel.New)
             {
-                iatAssessmentTypeDescription = "ANACC";
+                assessmentTypeDescription = "ANACC";
             }
 
-            AssessmentValidator = assessmentValidatorFactory.CreateAssessmentValidator(iatAssessmentTypeDescription, UIVersion?.AssessmentVersionId ?? 0, UIVersion?.UIVersionNumber ?? 0);
+            AssessmentValidator = assessmentValidatorFactory.CreateAssessmentValidator(assessmentTypeDescription, UIVersion?.AssessmentVersionId ?? 0, UIVersion?.UIVersionNumber ?? 0);
         }
 
         Logger.Debug($"ValidationPipeline is null? {_validationPipeline == null}");
