@@ -262,10 +262,10 @@ public class AssessmentModel : Toolbox.Mobile.Business.Definitions.Model.Assessm
             {
                 // The RepeatId is null here, so this lookup matches a saved answer for the
                 // question whatever its RepeatId or AnswerOrder.
-                var alreadyExisting = new AnswerKey { QuestionId = question.QuestionId, RepeatId = null, AnswerOrder = 1 };
-                if (answerMap.TryGetValue(alreadyExisting, out var repeatAnswer))
+                var answerKey = new AnswerKey { QuestionId = question.QuestionId, RepeatId = null, AnswerOrder = 1 };
+                if (answerMap.TryGetValue(answerKey, out var existingAnswer))
                 {
-                    question.Answer = repeatAnswer;
+                    question.Answer = existingAnswer;
                 }
             }
 
