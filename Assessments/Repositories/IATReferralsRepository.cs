@@ -1391,12 +1391,12 @@ namespace Toolbox.Mobile.Assessments.Repositories
 
         private RecommendationModel? GenerateGeneralRecommendation(string actionResponsibility, string description)
         {
-            RecommendationModel? widgetRecommendation = null;
+            RecommendationModel? recommendation = null;
 
             // A null responsibility yields null, so nothing is generated.
             if (actionResponsibility is not null)
             {
-                widgetRecommendation = new RecommendationModel
+                recommendation = new RecommendationModel
                 {
                     RecommendationType = RecommendationTypeModel.General,
                     ActionResponsibilities = [actionResponsibility],
@@ -1406,7 +1406,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
                 };
             }
 
-            return widgetRecommendation;
+            return recommendation;
         }
 
         public async Task<bool> SetMHRConsentAsync(IATReferralModel referral, bool decision, string decisionProviderFirstName, string decisionProviderLastName, string comments, ConsentObtainedFromTypeModel consentObtainedFrom, ConsentDenialReasonTypeModel? consentDenialReason)
