@@ -953,11 +953,11 @@ namespace Toolbox.Mobile.Assessments.Repositories
         {
             CreateReferralResultModel returnModel = null;
 
-            var webService = await _referralService.CreateReferralDetailAsync(id, refPriority, refReason, assessmentType, outletId, assessmentSetting, endOfLifePathway);
+            var serviceResult = await _referralService.CreateReferralDetailAsync(id, refPriority, refReason, assessmentType, outletId, assessmentSetting, endOfLifePathway);
 
-            if (webService is not null)
+            if (serviceResult is not null)
             {
-                returnModel = webService.ToCreateReferralResultModel();
+                returnModel = serviceResult.ToCreateReferralResultModel();
             }
 
             return returnModel;
