@@ -374,12 +374,12 @@ namespace Toolbox.Mobile.Assessments.Repositories
                     }
 
                     // Get the list of referrals from the server that we have access to
-                    var servers = await _iatAssessmentRepository.GetAssessmentsFromServerAsync(_authenticationManager.User.Id,
+                    var serverAssessments = await _iatAssessmentRepository.GetAssessmentsFromServerAsync(_authenticationManager.User.Id,
                                                                                                await GetCancelledAssessmentsAsync(),
                                                                                                100,
                                                                                                referralId);
 
-                    if (servers == null)
+                    if (serverAssessments == null)
                     {
                         return false;
                     }
@@ -389,7 +389,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
                     // support plan review carries on with the rest of the sync. A referral missing
                     // on the device also returns false, because null does not match the pattern on
                     // the next check.
-                    if (!string.IsNullOrEmpty(referralId) && !servers.Any(x => x.AssessmentReferral.ID == referralId))
+                    if (!string.IsNullOrEmpty(referralId) && !serverAssessments.Any(x => x.AssessmentReferral.ID == referralId))
                     {
                         var data = await _dataRepository.GetAsync(referralId);
                         var model = data?.ToIATReferralModel();
@@ -408,7 +408,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
                     }
 
                     // Update self managed user assessment type
-                    foreach (var referral in servers.Where(x => x.AssessmentReferral.IsSelfReferral && x.Assessments.Any(a => string.IsNullOrWhiteSpace(a.Type))))
+                    foreach (var referral in serverAssessments.Where(x => x.AssessmentReferral.IsSelfReferral && x.Assessments.Any(a => string.IsNullOrWhiteSpace(a.Type))))
                     {
                         foreach (var assessment in referral.Assessments.Where(a => string.IsNullOrWhiteSpace(a.Type)))
                         {
@@ -420,7 +420,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
                     // these five is dropped, so validation is not run on assessments this tool
                     // cannot open. UpdateExistingReferrals skips the same five statuses for new
                     // referrals, so the two lists must stay in step.
-                    var validatedServerAssessments = servers.Where(x =>
+                    var validatedServerAssessments = serverAssessments.Where(x =>
                     {
                         var status = x.Assessments.FirstOrDefault()?.Status;
 
