@@ -875,21 +875,21 @@ namespace Toolbox.Mobile.Assessments.Repositories
             var consentType = referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.TriageCompleted.ToDescriptionString() || referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.InProgress.ToDescriptionString()
                 ? "Provided for assessment"
                 : "Provided for triage";
-            var isInProgressOrTriage = referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.AssessmentPendingDetermination.ToDescriptionString() || referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.SupportPlanReviewInProgress.ToDescriptionString();
+            var isUntriaged = referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.AssessmentPendingDetermination.ToDescriptionString() || referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.SupportPlanReviewInProgress.ToDescriptionString();
 
             // Untriaged referrals (AssessmentPendingDetermination or SupportPlanReviewInProgress)
             // and InProgress assessments become Cancelled with state IATChangedClient. That state
             // is what GetCancelledAssessmentsAsync reports. The first two also lose all answers
             // and get a fixed reason.
-            if (referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.InProgress.ToDescriptionString() || isInProgressOrTriage)
+            if (referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.InProgress.ToDescriptionString() || isUntriaged)
             {
-                if (isInProgressOrTriage)
+                if (isUntriaged)
                 {
                     referral.Assessment.Assessment.Answers.Clear();
                 }
 
-                referral.Assessment.StatusReason = isInProgressOrTriage ? "Client does not consent" : referralReason;
-                referral.Assessment.CompletionReason = isInProgressOrTriage ? "Client does not consent" : referralReason;
+                referral.Assessment.StatusReason = isUntriaged ? "Client does not consent" : referralReason;
+                referral.Assessment.CompletionReason = isUntriaged ? "Client does not consent" : referralReason;
                 referral.Assessment.Status = EpisodeAssessmentStatusTypeModel.Cancelled;
                 referral.Assessment.StatusComments = assessmentReason;
                 referral.State = ReferralStateModel.IATChangedClient;
