@@ -319,7 +319,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
             // The token is passed to Task.Run, where it can only stop the work from starting. Once
             // the body is running it is not checked. Any exception inside the body is logged and
             // reported as false.
-            var result = await Task.Run(async () =>
+            return await Task.Run(async () =>
             {
                 try
                 {
@@ -491,8 +491,6 @@ namespace Toolbox.Mobile.Assessments.Repositories
 
                 return false;
             }, cancellationToken.Value).ConfigureAwait(false);
-
-            return result;
         }
 
         private async Task CheckInRemovedReferralsAsync()
