@@ -179,13 +179,13 @@ public static class QuestionExtensions
         //If question is a sub question then check parent also has dependency
         if (question.ParentQuestionId.HasValue)
         {
-            var parentQuestions = answers.Where(x => x.QuestionId == question.ParentQuestionId);
-            foreach (var parentQuestion in parentQuestions)
+            var parentAnswers = answers.Where(x => x.QuestionId == question.ParentQuestionId);
+            foreach (var parentAnswer in parentAnswers)
             {
-                var parentAnswer = parentQuestion.Question;
-                if (parentAnswer != null)
+                var parentQuestion = parentAnswer.Question;
+                if (parentQuestion != null)
                 {
-                    updated = AncestorDependsOnQuestion(parentAnswer, answers, questionIdChangedString);
+                    updated = AncestorDependsOnQuestion(parentQuestion, answers, questionIdChangedString);
                 }
 
                 //If an ancestor has a dependency then set appropriately
@@ -377,8 +377,8 @@ public static class QuestionExtensions
         
         // When "No one" is answered Yes, every other sub-question answered Yes is set to "No" with
         // score 0. This happens before the sub-questions are validated.
-        const string whoCheckedHeaderText = "Who helps?";
-        if (question.QuestionText == whoCheckedHeaderText)
+        const string whoHelpsHeaderText = "Who helps?";
+        if (question.QuestionText == whoHelpsHeaderText)
         {
             var noOneCheckbox = question.SubQuestions?.Any(a => a.QuestionText == "No one" && a.Answer.AnswerValue == "Yes") ?? false;
             if (noOneCheckbox is true)

@@ -319,7 +319,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
             // The token is passed to Task.Run, where it can only stop the work from starting. Once
             // the body is running it is not checked. Any exception inside the body is logged and
             // reported as false.
-            var result = await Task.Run(async () =>
+            return await Task.Run(async () =>
             {
                 try
                 {
@@ -374,12 +374,12 @@ namespace Toolbox.Mobile.Assessments.Repositories
                     }
 
                     // Get the list of referrals from the server that we have access to
-                    var servers = await _iatAssessmentRepository.GetAssessmentsFromServerAsync(_authenticationManager.User.Id,
+                    var serverAssessments = await _iatAssessmentRepository.GetAssessmentsFromServerAsync(_authenticationManager.User.Id,
                                                                                                await GetCancelledAssessmentsAsync(),
                                                                                                100,
                                                                                                referralId);
 
-                    if (servers == null)
+                    if (serverAssessments == null)
                     {
                         return false;
                     }
@@ -389,7 +389,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
                     // support plan review carries on with the rest of the sync. A referral missing
                     // on the device also returns false, because null does not match the pattern on
                     // the next check.
-                    if (!string.IsNullOrEmpty(referralId) && !servers.Any(x => x.AssessmentReferral.ID == referralId))
+                    if (!string.IsNullOrEmpty(referralId) && !serverAssessments.Any(x => x.AssessmentReferral.ID == referralId))
                     {
                         var data = await _dataRepository.GetAsync(referralId);
                         var model = data?.ToIATReferralModel();
@@ -408,7 +408,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
                     }
 
                     // Update self managed user assessment type
-                    foreach (var referral in servers.Where(x => x.AssessmentReferral.IsSelfReferral && x.Assessments.Any(a => string.IsNullOrWhiteSpace(a.Type))))
+                    foreach (var referral in serverAssessments.Where(x => x.AssessmentReferral.IsSelfReferral && x.Assessments.Any(a => string.IsNullOrWhiteSpace(a.Type))))
                     {
                         foreach (var assessment in referral.Assessments.Where(a => string.IsNullOrWhiteSpace(a.Type)))
                         {
@@ -420,7 +420,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
                     // these five is dropped, so validation is not run on assessments this tool
                     // cannot open. UpdateExistingReferrals skips the same five statuses for new
                     // referrals, so the two lists must stay in step.
-                    var validatedServerAssessments = servers.Where(x =>
+                    var validatedServerAssessments = serverAssessments.Where(x =>
                     {
                         var status = x.Assessments.FirstOrDefault()?.Status;
 
@@ -491,8 +491,6 @@ namespace Toolbox.Mobile.Assessments.Repositories
 
                 return false;
             }, cancellationToken.Value).ConfigureAwait(false);
-
-            return result;
         }
 
         private async Task CheckInRemovedReferralsAsync()
@@ -875,21 +873,21 @@ namespace Toolbox.Mobile.Assessments.Repositories
             var consentType = referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.TriageCompleted.ToDescriptionString() || referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.InProgress.ToDescriptionString()
                 ? "Provided for assessment"
                 : "Provided for triage";
-            var isInProgressOrTriage = referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.AssessmentPendingDetermination.ToDescriptionString() || referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.SupportPlanReviewInProgress.ToDescriptionString();
+            var isUntriaged = referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.AssessmentPendingDetermination.ToDescriptionString() || referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.SupportPlanReviewInProgress.ToDescriptionString();
 
             // Untriaged referrals (AssessmentPendingDetermination or SupportPlanReviewInProgress)
             // and InProgress assessments become Cancelled with state IATChangedClient. That state
             // is what GetCancelledAssessmentsAsync reports. The first two also lose all answers
             // and get a fixed reason.
-            if (referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.InProgress.ToDescriptionString() || isInProgressOrTriage)
+            if (referral.Assessment.Status.ToDescriptionString() == EpisodeAssessmentStatusTypeModel.InProgress.ToDescriptionString() || isUntriaged)
             {
-                if (isInProgressOrTriage)
+                if (isUntriaged)
                 {
                     referral.Assessment.Assessment.Answers.Clear();
                 }
 
-                referral.Assessment.StatusReason = isInProgressOrTriage ? "Client does not consent" : referralReason;
-                referral.Assessment.CompletionReason = isInProgressOrTriage ? "Client does not consent" : referralReason;
+                referral.Assessment.StatusReason = isUntriaged ? "Client does not consent" : referralReason;
+                referral.Assessment.CompletionReason = isUntriaged ? "Client does not consent" : referralReason;
                 referral.Assessment.Status = EpisodeAssessmentStatusTypeModel.Cancelled;
                 referral.Assessment.StatusComments = assessmentReason;
                 referral.State = ReferralStateModel.IATChangedClient;
@@ -953,11 +951,11 @@ namespace Toolbox.Mobile.Assessments.Repositories
         {
             CreateReferralResultModel returnModel = null;
 
-            var webService = await _referralService.CreateReferralDetailAsync(id, refPriority, refReason, assessmentType, outletId, assessmentSetting, endOfLifePathway);
+            var serviceResult = await _referralService.CreateReferralDetailAsync(id, refPriority, refReason, assessmentType, outletId, assessmentSetting, endOfLifePathway);
 
-            if (webService is not null)
+            if (serviceResult is not null)
             {
-                returnModel = webService.ToCreateReferralResultModel();
+                returnModel = serviceResult.ToCreateReferralResultModel();
             }
 
             return returnModel;
@@ -1391,12 +1389,12 @@ namespace Toolbox.Mobile.Assessments.Repositories
 
         private RecommendationModel? GenerateGeneralRecommendation(string actionResponsibility, string description)
         {
-            RecommendationModel? widgetRecommendation = null;
+            RecommendationModel? recommendation = null;
 
             // A null responsibility yields null, so nothing is generated.
             if (actionResponsibility is not null)
             {
-                widgetRecommendation = new RecommendationModel
+                recommendation = new RecommendationModel
                 {
                     RecommendationType = RecommendationTypeModel.General,
                     ActionResponsibilities = [actionResponsibility],
@@ -1406,7 +1404,7 @@ namespace Toolbox.Mobile.Assessments.Repositories
                 };
             }
 
-            return widgetRecommendation;
+            return recommendation;
         }
 
         public async Task<bool> SetMHRConsentAsync(IATReferralModel referral, bool decision, string decisionProviderFirstName, string decisionProviderLastName, string comments, ConsentObtainedFromTypeModel consentObtainedFrom, ConsentDenialReasonTypeModel? consentDenialReason)

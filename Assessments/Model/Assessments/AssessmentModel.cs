@@ -82,14 +82,14 @@ public class AssessmentModel : Toolbox.Mobile.Business.Definitions.Model.Assessm
         {
             // Any type other than UA or New, including one whose description does not map, uses
             // "IAT". A missing UIVersion passes 0 for both version numbers.
-            string iatAssessmentTypeDescription = "IAT";
+            string assessmentTypeDescription = "IAT";
             AssessmentTypeModel? assessmentType = AssessmentTypeModelMapper.FromDescriptionString(AssessmentType);
             if (assessmentType == AssessmentTypeModel.UA || assessmentType == AssessmentTypeModel.New)
             {
-                iatAssessmentTypeDescription = "ANACC";
+                assessmentTypeDescription = "ANACC";
             }
 
-            AssessmentValidator = assessmentValidatorFactory.CreateAssessmentValidator(iatAssessmentTypeDescription, UIVersion?.AssessmentVersionId ?? 0, UIVersion?.UIVersionNumber ?? 0);
+            AssessmentValidator = assessmentValidatorFactory.CreateAssessmentValidator(assessmentTypeDescription, UIVersion?.AssessmentVersionId ?? 0, UIVersion?.UIVersionNumber ?? 0);
         }
 
         Logger.Debug($"ValidationPipeline is null? {_validationPipeline == null}");
@@ -262,10 +262,10 @@ public class AssessmentModel : Toolbox.Mobile.Business.Definitions.Model.Assessm
             {
                 // The RepeatId is null here, so this lookup matches a saved answer for the
                 // question whatever its RepeatId or AnswerOrder.
-                var alreadyExisting = new AnswerKey { QuestionId = question.QuestionId, RepeatId = null, AnswerOrder = 1 };
-                if (answerMap.TryGetValue(alreadyExisting, out var repeatAnswer))
+                var answerKey = new AnswerKey { QuestionId = question.QuestionId, RepeatId = null, AnswerOrder = 1 };
+                if (answerMap.TryGetValue(answerKey, out var existingAnswer))
                 {
-                    question.Answer = repeatAnswer;
+                    question.Answer = existingAnswer;
                 }
             }
 
