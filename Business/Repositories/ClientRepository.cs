@@ -486,8 +486,7 @@ public class ClientRepository
                 {
                     return null;
                 }
-                var models = serviceModels.Select(static x => x.ToClientModel()).ToList();
-                return models;
+                return serviceModels.Select(static x => x.ToClientModel()).ToList();
             }
             catch (Exception ex)
             {
@@ -513,8 +512,7 @@ public class ClientRepository
                 return null;
             }
 
-            var model = serviceModel.ToClientModel();
-            return model;
+            return serviceModel.ToClientModel();
         }
         catch (Exception ex)
         {
