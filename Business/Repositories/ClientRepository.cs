@@ -879,14 +879,13 @@ public class ClientRepository
                 }
             }
 
-            var updatedRelationshipsList = updatedRelationships;
             // The resulting order is server relationships first, then local-saved ones, then
             // locally changed server ones.
-            updatedRelationshipsList.AddRange(localDirtyRelationships);
-            updatedRelationshipsList.AddRange(remoteWithChangesRelationships);
+            updatedRelationships.AddRange(localDirtyRelationships);
+            updatedRelationships.AddRange(remoteWithChangesRelationships);
 
             offlineClient.Relationships ??= new();
-            offlineClient.Relationships.ReplaceRange(updatedRelationshipsList);
+            offlineClient.Relationships.ReplaceRange(updatedRelationships);
         }
 
 
