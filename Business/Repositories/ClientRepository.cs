@@ -486,8 +486,7 @@ public class ClientRepository
                 {
                     return null;
                 }
-                var models = serviceModels.Select(static x => x.ToClientModel()).ToList();
-                return models;
+                return serviceModels.Select(static x => x.ToClientModel()).ToList();
             }
             catch (Exception ex)
             {
@@ -513,8 +512,7 @@ public class ClientRepository
                 return null;
             }
 
-            var model = serviceModel.ToClientModel();
-            return model;
+            return serviceModel.ToClientModel();
         }
         catch (Exception ex)
         {
@@ -881,14 +879,13 @@ public class ClientRepository
                 }
             }
 
-            var updatedRelationshipsList = updatedRelationships;
             // The resulting order is server relationships first, then local-saved ones, then
             // locally changed server ones.
-            updatedRelationshipsList.AddRange(localDirtyRelationships);
-            updatedRelationshipsList.AddRange(remoteWithChangesRelationships);
+            updatedRelationships.AddRange(localDirtyRelationships);
+            updatedRelationships.AddRange(remoteWithChangesRelationships);
 
             offlineClient.Relationships ??= new();
-            offlineClient.Relationships.ReplaceRange(updatedRelationshipsList);
+            offlineClient.Relationships.ReplaceRange(updatedRelationships);
         }
 
 
